@@ -1,0 +1,21 @@
+namespace Zenrilin.Auth;
+
+/// <summary>
+/// Sent and CooldownActive are the only outcomes of a send request.
+/// </summary>
+public enum OtpRequestStatus
+{
+	Sent,
+	CooldownActive
+}
+
+/// <summary>
+/// Only Verified is a success. The other three values are distinct reasons for failure.
+/// </summary>
+public enum OtpVerificationStatus
+{
+	Verified,
+	InvalidCode,
+	Expired,
+	TooManyAttempts
+}

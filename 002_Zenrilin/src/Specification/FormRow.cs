@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace Zenrilin.Specification
+{
+    /// <remarks>Instances are shared between ASP.NET and Dart; be sure to apply obfuscation that matches Dart properties after changing this.</remarks>
+    [Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public class FormRow
+    {
+        /// <summary>
+        /// May be null; Form.Fixup skips a null Items list.
+        /// </summary>
+        public List<FormItem> Items { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace Zenrilin.Specification
+{
+    /// <remarks>Instances are shared between ASP.NET and Dart; be sure to apply obfuscation that matches Dart properties after changing this.</remarks>
+    [Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public class PrimaryKeyColumns
+    {
+        /// <summary>
+        /// Column names making up the key, in order; a composite key has several entries.
+        /// </summary>
+        public List<string> Items { get; set; }
+    }
+}
