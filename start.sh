@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# Starts the program in the hosted mode with its services, on http://127.0.0.1:5080.
+set -euo pipefail
+cd "$(dirname "$0")"
+. ./scripts/env.sh
+. ./scripts/services.sh
+start_services
+exec dotnet run --project 001_Zenrilin/src --urls "${ZENRILIN_URLS:-http://127.0.0.1:5080}"
