@@ -1,5 +1,48 @@
-# Installs (by package name) and starts on 127.0.0.1 the services the program and its tests use.
-# Sourced by start.sh and .ci/run.
+# Installs (by package name) and starts on 127.0.0.1 the services the program and its tests use:
+# Redis (cache, one-time codes) and Azurite (Azure Table and Blob storage, accounts kamari and
+# pyrgos), then creates the tables and containers the storage code uses. Sourced by start.sh,
+# test.sh and .ci/run after scripts/env.sh.
+ZENRILIN_RUN_DIR="${ZENRILIN_RUN_DIR:-$(pwd)/.run}"
+
+apt_install() {
+  local missing=()
+  for p in "$@"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
+  [ ${#missing[@]} -eq 0 ] && return 0
+  apt-get update -qq >/dev/null && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
+}
+
+wait_for_port() {
+  for _ in $(seq 1 60); do
+    (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+    sleep 0.5
+  done
+  echo "nothing answers on 127.0.0.1:$1" >&2
+  return 1
+}
+
+start_redis() {
+  apt_install redis-server || return 1
+  if ! redis-cli -h 127.0.0.1 -p 6379 ping >/dev/null 2>&1; then
+    redis-server --bind 127.0.0.1 --port 6379 --save "" --appendonly no --daemonize yes >/dev/null || return 1
+  fi
+  wait_for_port 6379
+}
+
+start_azurite() {
+  mkdir -p "$ZENRILIN_RUN_DIR/azurite-data"
+  if [ ! -x "$ZENRILIN_RUN_DIR/node_modules/.bin/azurite" ]; then
+    npm install --silent --no-audit --no-fund --prefix "$ZENRILIN_RUN_DIR" azurite@3 @azure/data-tables@13 @azure/storage-blob@12 >/dev/null || return 1
+  fi
+  if ! (echo > /dev/tcp/127.0.0.1/10002) 2>/dev/null; then
+    AZURITE_ACCOUNTS="kamari:$ZENRILIN_PRIVATE_STORAGE_ACCOUNT_KEY;pyrgos:$ZENRILIN_PUBLIC_BLOB_ACCOUNT_KEY" \
+      nohup "$ZENRILIN_RUN_DIR/node_modules/.bin/azurite" --silent --loose --skipApiVersionCheck --disableProductStyleUrl \
+      --location "$ZENRILIN_RUN_DIR/azurite-data" --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1 \
+      > "$ZENRILIN_RUN_DIR/azurite.log" 2>&1 &
+  fi
+  wait_for_port 10000 && wait_for_port 10002 || return 1
+  NODE_PATH="$ZENRILIN_RUN_DIR/node_modules" node scripts/provision-storage.js
+}
+
 start_services() {
-  return 0
+  start_redis && start_azurite
 }

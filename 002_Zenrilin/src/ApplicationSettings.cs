@@ -62,7 +62,7 @@ public class ApplicationSettings
 
     public static readonly string AzurePublicBlobAccountName = "pyrgos";
     public static readonly string AzurePrivateStorageAccountName = "kamari";
-    public static readonly string AzurePublicBlobStorageUrl = "https://publicstorage.example";
+    public static readonly string AzurePublicBlobStorageUrl = Environment.GetEnvironmentVariable("ZENRILIN_PUBLIC_BLOB_STORAGE_URL") ?? "https://publicstorage.example";
     public static readonly string BackgroundImageUrlPrefix = "https://publicstorage.example/bgimages";
     public static readonly string ProfilePicUrlPrefix = "https://publicstorage.example/cache";
     private static string? siteUrl;

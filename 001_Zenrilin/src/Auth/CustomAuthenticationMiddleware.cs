@@ -29,7 +29,7 @@ namespace Zenrilin.Auth
 
 		public async Task Invoke(HttpContext context)
 		{
-			TokenPayload? tokenPayload = TokenPayload.GetTokenPayload(context, this.tokenGenerator, logResults: true);
+			TokenPayload? tokenPayload = TokenPayload.GetTokenPayload(context, this.tokenGenerator, extendExpirationIfNeeded: true);
 
 			if (tokenPayload != null)
 			{
@@ -41,7 +41,7 @@ namespace Zenrilin.Auth
 				{
 					try
 					{
-						Specification.Authorization authorization = await this.storage.GetAuthorization(appId, tokenPayload.UserEmail);
+						AuthorizationEntity authorization = await this.storage.GetAuthorization(appId, tokenPayload.UserEmail);
 						role = authorization.UserRoles;
 					}
 					catch (AjaxException e)

@@ -113,7 +113,7 @@ namespace Zenrilin.Controllers
                 string? appUrl = null;
                 if (string.IsNullOrEmpty(entity.HostId))
                 {
-                    if (ApplicationSettings.IsDalsanex)
+                    if (ApplicationSettings.IsReportr)
                     {
                         appUrl = $"https://app.report-site.example/apps/{appId}/";
                     }

@@ -24,7 +24,7 @@ namespace Zenrilin.Controllers
 			try
 			{
 				TokenGenerator tokenGenerator = new TokenGenerator(ApplicationSettings.TokenSecret);
-				TokenPayload? user = TokenPayload.GetTokenPayload(this.HttpContext, tokenGenerator, logResults: true);
+				TokenPayload? user = TokenPayload.GetTokenPayload(this.HttpContext, tokenGenerator, extendExpirationIfNeeded: true);
 				if (user == null) return this.NotFound();
 
 				return this.Ok(user);
@@ -47,7 +47,7 @@ namespace Zenrilin.Controllers
 			try
 			{
 				TokenGenerator tokenGenerator = new TokenGenerator(ApplicationSettings.TokenSecret);
-				TokenPayload? user = TokenPayload.GetTokenPayload(this.HttpContext, tokenGenerator, logResults: true);
+				TokenPayload? user = TokenPayload.GetTokenPayload(this.HttpContext, tokenGenerator, extendExpirationIfNeeded: true);
 				if (user == null) return this.Unauthorized();
 
 				bool hostAdmin = false;

@@ -105,7 +105,7 @@ public class OtpService : IOtpService
 
 		var plainTextCode = result.PlainTextCode;
 
-		var productId = ApplicationSettings.IsDalsanex ? AppConstants.DalsanexProductId : AppConstants.ZenteTiaProductId;
+		var productId = ApplicationSettings.IsReportr ? AppConstants.ReportrProductId : AppConstants.VisualDBProductId;
 		var emailJob = EmailBuilder.SendOtpCode(email, plainTextCode, OtpAuth.CodeTtlMinutes, productId);
 
 		await emailQueue.EnqueueAsync(emailJob);

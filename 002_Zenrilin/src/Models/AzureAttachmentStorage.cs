@@ -6,12 +6,12 @@ namespace Zenrilin.Models;
 
 public class AzureAttachmentStorage : IAttachmentStorage
 {
-	private readonly Storage.AzureBlobStorage storage;
+	private readonly Zenrilin.Storage.AzureBlobStorage storage;
 	private const string AttachmentsContainerName = "attachments";
 
 	public AzureAttachmentStorage()
 	{
-		storage = Storage.AzureBlobStorage.GetAttachmentStorage();
+		storage = Zenrilin.Storage.AzureBlobStorage.GetAttachmentStorage();
 	}
 
 	public void ValidateConfiguration()

@@ -350,20 +350,6 @@ namespace Zenrilin.Models
     public class StorageUtils
     {
         /// <summary>
-        /// A self-hosted site sees every app. Any other site sees only apps with a null or empty
-        /// HostId, copied into a list so the filter runs once.
-        /// </summary>
-        public static IEnumerable<AuthorizationEntity> FilterAppsForThisSite(IEnumerable<AuthorizationEntity> apps)
-        {
-            if (ApplicationSettings.IsSelfHosted)
-            {
-                return apps;
-            }
-
-            return apps.Where(app => string.IsNullOrEmpty(app.HostId)).ToList();
-        }
-
-        /// <summary>
         /// Decrypts the stored password with the site key; the plain text lives only on the
         /// returned Connection.
         /// </summary>

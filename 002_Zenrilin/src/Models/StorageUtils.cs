@@ -9,6 +9,20 @@ namespace Zenrilin.Models
     public class StorageUtils
     {
         /// <summary>
+        /// A self-hosted site sees every app. Any other site sees only apps with a null or empty
+        /// HostId, copied into a list so the filter runs once.
+        /// </summary>
+        public static IEnumerable<AuthorizationEntity> FilterAppsForThisSite(IEnumerable<AuthorizationEntity> apps)
+        {
+            if (ApplicationSettings.IsSelfHosted)
+            {
+                return apps;
+            }
+
+            return apps.Where(app => string.IsNullOrEmpty(app.HostId)).ToList();
+        }
+
+        /// <summary>
         /// Decrypts the stored password with the application-wide encryption key, so data must have
         /// been encrypted with that same key.
         /// </summary>

@@ -29,8 +29,8 @@ public class AzureBlobStorage
     // Can return null if storage not available
     public static AzureBlobStorage? GetAttachmentStorage()
     {
-        var url = ApplicationSettings.AttachmentBlobStorageUrl;
-        var key = ApplicationSettings.AttachmentBlobAccountKey;
+        var url = ApplicationSettings.UserBlobStorageUrl;
+        var key = ApplicationSettings.UserBlobAccountKey;
         // Attachment storage is optional, so an empty URL or key means it is not configured and
         // the caller gets null.
         if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(key))
