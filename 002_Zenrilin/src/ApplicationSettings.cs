@@ -81,6 +81,11 @@ public class ApplicationSettings
     public static readonly string ImageSourceForCDN = "publicstorage.example";
 
     /// <summary>
+    /// The hosted service that a self-hosted site calls for storage, sign-in, mail and AI.
+    /// </summary>
+    public static string HostingServiceUrl => ReadVariable("ZENRILIN_HOSTING_URL") ?? "https://app.hosting.example";
+
+    /// <summary>
     /// Self-hosted skips the key vault. In SaaS a vault failure is only logged, so EncryptionKey
     /// later falls back to VDB_ENCRYPTION_KEY and throws if that is missing too.
     /// </summary>

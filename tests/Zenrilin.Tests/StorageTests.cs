@@ -105,4 +105,16 @@ public class StorageTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
         Assert.Equal(HttpStatusCode.OK, (await owner.PostAsync($"/api/Apps/{appId}/Authorizations/UpdateUserRoles?emailOrDomain={viewerEmail}&roles=Owner", null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await viewer.PostAsync($"/api/Apps/{appId}/AppManagement/ResetPublicApiKey", null)).StatusCode);
     }
+
+    [Fact]
+    public async Task SupportMailIsSentWithTheUserToReplyTo()
+    {
+        var (owner, appId) = await factory.CreateApp();
+        string email = (string)(await Read(await owner.GetAsync("/api/User/GetUser")))["userEmail"]!;
+        var response = await owner.PostAsync($"/api/Apps/{appId}/Mail/EmailSupport", Json("\"Line one\\n<b>two</b>\""));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var folder = Environment.GetEnvironmentVariable("ZENRILIN_MAIL_FOLDER")!;
+        var mail = Directory.GetFiles(folder).Select(File.ReadAllText).Single(m => m.Contains($"Reply-To: {email}"));
+        Assert.Contains("Line one<br />&lt;b&gt;two&lt;/b&gt;", mail);
+    }
 }

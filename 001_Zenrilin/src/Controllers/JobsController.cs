@@ -34,7 +34,7 @@ public class JobsController : Controller
 
     [HttpGet("[action]")]
     [ProducesResponseType(200, Type = typeof(List<Job>))]
-    [Authorize(Roles = Role.Builder)]
+    [Authorize(Roles = nameof(Role.Builder))]
     public async Task<ActionResult> GetJobs([FromRoute] string appId)
     {
         try
@@ -61,7 +61,7 @@ public class JobsController : Controller
 
 
     [HttpGet("[action]")]
-    [Authorize(Roles = Role.Builder)]
+    [Authorize(Roles = nameof(Role.Builder))]
     public ActionResult ClearJob([FromRoute] string appId, string jobId)
     {
         // This is logged before the user check and the delete, so the entry is written even when

@@ -18,7 +18,7 @@ public class MailController(ILogger<MailController> logger) : Controller
     private string UserEmail => User.FindFirstValue(ClaimTypes.Email);
 
 
-    [Authorize(Roles = Role.User)]
+    [Authorize(Roles = nameof(Role.User))]
     [HttpPost("[action]")]
     public async Task<ActionResult> EmailSupport([FromRoute] string appId, [FromBody] string message)
     {

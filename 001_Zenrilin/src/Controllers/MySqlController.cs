@@ -28,7 +28,7 @@ public class MySqlController : ControllerBase
     } // MySqlController()
     
 
-    [Authorize(Roles = Role.DatabaseAdmin)]
+    [Authorize(Roles = nameof(Role.DatabaseAdmin))]
     [HttpPost("[action]")]
     [ProducesResponseType(200, Type = typeof(string[]))]
     public async Task<ActionResult> GetDatabases([FromRoute] string appId, [FromBody] Connection connection)
@@ -59,7 +59,7 @@ public class MySqlController : ControllerBase
     /// <summary>
     /// The connection binds from the body and databaseName from the query string.
     /// </summary>
-    [Authorize(Roles = Role.DatabaseAdmin)]
+    [Authorize(Roles = nameof(Role.DatabaseAdmin))]
     [HttpPost("[action]")]
     public async Task<ActionResult> CreateDatabase([FromRoute] string appId, [FromBody] Connection connection, string databaseName)
     {
@@ -84,7 +84,7 @@ public class MySqlController : ControllerBase
     } // CreateDatabase()
 
 
-    [Authorize(Roles = Role.DatabaseAdmin)]
+    [Authorize(Roles = nameof(Role.DatabaseAdmin))]
     [HttpPost("[action]")]
     public async Task<ActionResult> TestConnectionString([FromRoute] string appId, [FromBody] Connection connection)
     {

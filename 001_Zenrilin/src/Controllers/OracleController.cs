@@ -29,7 +29,7 @@ public class OracleController : ControllerBase
     } // OracleController()
 
 
-    [Authorize(Roles = Role.DatabaseAdmin)]
+    [Authorize(Roles = nameof(Role.DatabaseAdmin))]
     [HttpPost("[action]")]
     public async Task<ActionResult> TestConnectionString([FromRoute] string appId, [FromBody] Connection connection)
     {

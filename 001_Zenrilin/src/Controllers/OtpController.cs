@@ -67,7 +67,7 @@ public class OtpController(IOtpService otpService, ILogger<OtpController> logger
         {
             OtpVerificationResult result = await otpService.VerifyOtpCode(email, otpCode);
 
-            if (result.Status == OtpVerificationStatus.Success)
+            if (result.Status == OtpVerificationStatus.Verified)
             {
                 // A profile token means a new user: no cookie is set yet, and the client must send
                 // the token with a full name to LoginUsingProfileToken.
@@ -95,7 +95,7 @@ public class OtpController(IOtpService otpService, ILogger<OtpController> logger
             // message.
             switch (result.Status)
             {
-                case OtpVerificationStatus.IncorrectCode:
+                case OtpVerificationStatus.InvalidCode:
                     // For example, with two attempts left: "Incorrect code. 2 attempt(s)
                     // remaining."
                     errorMessage = $"Incorrect code. {result.RemainingAttempts} attempt(s) remaining.";
@@ -105,7 +105,7 @@ public class OtpController(IOtpService otpService, ILogger<OtpController> logger
                     errorMessage = "The code has expired.";
                     break;
 
-                case OtpVerificationStatus.FailedAttemptsExceeded:
+                case OtpVerificationStatus.TooManyAttempts:
                     errorMessage = "Too many failed attempts.";
                     break;
             }

@@ -35,7 +35,7 @@ public class ReportsController : ControllerBase
         this.logger = logger;
     }
 
-    [Authorize(Roles = Role.Viewer)]
+    [Authorize(Roles = nameof(Role.Viewer))]
     [HttpGet("[action]")]
     [ProducesResponseType(200, Type = typeof(IEnumerable<Report>))]
     public async Task<ActionResult> GetReports([FromRoute] string appId)
@@ -64,7 +64,7 @@ public class ReportsController : ControllerBase
         }
     }
 
-    [Authorize(Roles = Role.Viewer)]
+    [Authorize(Roles = nameof(Role.Viewer))]
     [HttpGet("[action]")]
     [ProducesResponseType(200, Type = typeof(Report))]
     public async Task<ActionResult> GetReport([FromRoute] string appId, string name)
@@ -88,7 +88,7 @@ public class ReportsController : ControllerBase
         }
     }
 
-    [Authorize(Roles = Role.Builder)]
+    [Authorize(Roles = nameof(Role.Builder))]
     [HttpPost("[action]")]
     public async Task<ActionResult> CreateReport([FromRoute] string appId, [FromBody] Report report)
     {
@@ -108,7 +108,7 @@ public class ReportsController : ControllerBase
         }
     }
 
-    [Authorize(Roles = Role.Builder)]
+    [Authorize(Roles = nameof(Role.Builder))]
     [HttpPost("[action]")]
     public async Task<ActionResult> UpdateReport([FromRoute] string appId, [FromBody] Report report)
     {
@@ -161,7 +161,7 @@ public class ReportsController : ControllerBase
         throw new Exception("Failed to update or create report.");
     }
 
-    [Authorize(Roles = Role.Builder)]
+    [Authorize(Roles = nameof(Role.Builder))]
     [HttpPost("[action]")]
     public async Task<ActionResult> RenameReport([FromRoute] string appId, string oldName, string newName)
     {
@@ -195,7 +195,7 @@ public class ReportsController : ControllerBase
         }
     }
 
-    [Authorize(Roles = Role.Builder)]
+    [Authorize(Roles = nameof(Role.Builder))]
     [HttpDelete("[action]")]
     public async Task<ActionResult> DeleteReport([FromRoute] string appId, string reportName)
     {

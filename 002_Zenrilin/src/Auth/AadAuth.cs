@@ -5,6 +5,7 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http;
@@ -206,6 +207,24 @@ namespace Zenrilin.Auth
 		public static readonly string EmailClaim = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress";
 		public static readonly string ObjectIdClaim = "http://schemas.microsoft.com/identity/claims/objectidentifier";
 		public static readonly string TenantIdClaim = "http://schemas.microsoft.com/identity/claims/tenantid";
+
+		public static readonly string UnverifiedEmailMessage = "Unable to sign you in because your organization has not verified your email address. Use another sign in method.";
+
+		/// <summary>
+		/// True when the tenant vouches for the email: a personal Microsoft account (consumer
+		/// tenant), the domain-owner-verified claim xms_edov, or the email listed among the
+		/// verified primary or secondary emails.
+		/// </summary>
+		public static bool IsEmailVerifiedByTenant(ClaimsPrincipal principal, string email)
+		{
+			if (principal.FindFirst(TenantIdClaim)?.Value == AadAuthConfig.ConsumerTenantId)
+				return true;
+			string edov = principal.FindFirst("xms_edov")?.Value;
+			if (edov == "1" || string.Equals(edov, "true", StringComparison.OrdinalIgnoreCase))
+				return true;
+			return principal.Claims.Any(c => (c.Type == "verified_primary_email" || c.Type == "verified_secondary_email")
+				&& string.Equals(c.Value, email, StringComparison.OrdinalIgnoreCase));
+		}
 
 		/// <summary>
 		/// Allows five minutes of clock difference when checking token lifetime.

@@ -17,7 +17,7 @@ namespace Zenrilin.Auth
 		/// <summary>
 		/// Tenant id compared against in GetLogoutUrl to choose the consumer logout endpoint.
 		/// </summary>
-		private const string ConsumerTenantId = "9188040d-6c67-4c5b-b112-36a304b66dad";
+		internal const string ConsumerTenantId = "9188040d-6c67-4c5b-b112-36a304b66dad";
 		public const string ConsumerLogoutUrlTemplate = "https://login.live.com/oauth20_logout.srf?client_id={0}&redirect_uri={1}";
 
 		public const string OrganizationsLogoutUrlTemplate = "https://login.windows.net/{0}/oauth2/logout?post_logout_redirect_uri={1}";

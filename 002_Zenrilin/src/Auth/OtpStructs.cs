@@ -19,3 +19,12 @@ public enum OtpVerificationStatus
 	Expired,
 	TooManyAttempts
 }
+
+/// <summary>
+/// A verified code either signs the user in or, for a new user, asks for their profile first.
+/// </summary>
+public enum OtpLoginStatus
+{
+	NeedProfileInfo,
+	LoginSuccessful
+}

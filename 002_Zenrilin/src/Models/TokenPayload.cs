@@ -69,7 +69,7 @@ namespace Zenrilin.Models
 		private static readonly TimeSpan TokenRenewalWindow = new TimeSpan( hours: 1, minutes: 0, seconds: 0 );
 		private static readonly TimeSpan MaxTimeSpan = new TimeSpan( hours: 12, minutes: 0, seconds: 0 );
 
-		public void SetTokenCookie(HttpContext httpContext, TokenGenerator tokenGenerator, DateTime? originalCreationTime)
+		public void SetTokenCookie(HttpContext httpContext, TokenGenerator tokenGenerator, DateTime? originalCreationTime = null)
 		{
 			DateTime creationTime;
 			TimeSpan tokenDuration;
