@@ -2,7 +2,6 @@
 # Redis (cache, one-time codes) and Azurite (Azure Table and Blob storage, accounts kamari and
 # pyrgos), then creates the tables and containers the storage code uses. Sourced by start.sh,
 # test.sh and .ci/run after scripts/env.sh.
-ZENRILIN_RUN_DIR="${ZENRILIN_RUN_DIR:-$(pwd)/.run}"
 
 apt_install() {
   local missing=()
@@ -43,6 +42,14 @@ start_azurite() {
   NODE_PATH="$ZENRILIN_RUN_DIR/node_modules" node scripts/provision-storage.js
 }
 
+start_standins() {
+  if ! (echo > /dev/tcp/127.0.0.1/5090) 2>/dev/null; then
+    dotnet build -v q -nologo stubs/StandIns >/dev/null || return 1
+    nohup dotnet run --no-build --project stubs/StandIns --urls "$ZENRILIN_STANDINS_URL" > "$ZENRILIN_RUN_DIR/standins.log" 2>&1 &
+  fi
+  wait_for_port 5090
+}
+
 start_services() {
-  start_redis && start_azurite
+  start_redis && start_azurite && start_standins
 }

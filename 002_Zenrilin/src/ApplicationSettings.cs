@@ -86,6 +86,17 @@ public class ApplicationSettings
     public static string HostingServiceUrl => ReadVariable("ZENRILIN_HOSTING_URL") ?? "https://app.hosting.example";
 
     /// <summary>
+    /// The outside services the program calls, each a setting whose default is the service's own
+    /// address; the start script points them at the local stand-ins.
+    /// </summary>
+    public static string MicrosoftLoginUrl => ReadVariable("ZENRILIN_MICROSOFT_LOGIN_URL") ?? "https://login.microsoftonline.com";
+    public static string MicrosoftLiveLoginUrl => ReadVariable("ZENRILIN_MICROSOFT_LIVE_LOGIN_URL") ?? "https://login.live.com";
+    public static string MicrosoftWindowsLoginUrl => ReadVariable("ZENRILIN_MICROSOFT_WINDOWS_LOGIN_URL") ?? "https://login.windows.net";
+    public static string MicrosoftGraphUrl => ReadVariable("ZENRILIN_MICROSOFT_GRAPH_URL") ?? "https://graph.microsoft.com";
+    public static string GoogleAccountsUrl => ReadVariable("ZENRILIN_GOOGLE_ACCOUNTS_URL") ?? "https://accounts.google.com";
+    public static string GoogleApisUrl => ReadVariable("ZENRILIN_GOOGLE_APIS_URL") ?? "https://www.googleapis.com";
+
+    /// <summary>
     /// Self-hosted skips the key vault. In SaaS a vault failure is only logged, so EncryptionKey
     /// later falls back to VDB_ENCRYPTION_KEY and throws if that is missing too.
     /// </summary>

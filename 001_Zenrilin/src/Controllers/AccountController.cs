@@ -403,7 +403,7 @@ namespace Zenrilin.Controllers
                     // a self-hosted site redirects to the hosting server, which acts as a branded redirect
                     // (because AAD can only redirect to a given domain, the way it is set up).
                     // The hosting server then signs the user out of AAD.
-                    var redirectUrl= "https://app.hosting.example/account/SignoutFromAAD?tenantId=" + tokenPayload.TenantId;
+                    var redirectUrl= ApplicationSettings.HostingServiceUrl + "/account/SignoutFromAAD?tenantId=" + tokenPayload.TenantId;
                     this.HttpContext.Response.Redirect(redirectUrl);
                     return;
                 }

@@ -18,9 +18,9 @@ namespace Zenrilin.Auth
 		/// Tenant id compared against in GetLogoutUrl to choose the consumer logout endpoint.
 		/// </summary>
 		internal const string ConsumerTenantId = "9188040d-6c67-4c5b-b112-36a304b66dad";
-		public const string ConsumerLogoutUrlTemplate = "https://login.live.com/oauth20_logout.srf?client_id={0}&redirect_uri={1}";
+		public static readonly string ConsumerLogoutUrlTemplate = ApplicationSettings.MicrosoftLiveLoginUrl + "/oauth20_logout.srf?client_id={0}&redirect_uri={1}";
 
-		public const string OrganizationsLogoutUrlTemplate = "https://login.windows.net/{0}/oauth2/logout?post_logout_redirect_uri={1}";
+		public static readonly string OrganizationsLogoutUrlTemplate = ApplicationSettings.MicrosoftWindowsLoginUrl + "/{0}/oauth2/logout?post_logout_redirect_uri={1}";
 
 		/// <summary>
 		/// Shared by all instances and loaded on first use. Concurrent first calls may each fetch
@@ -32,9 +32,9 @@ namespace Zenrilin.Auth
 		// Download the AAD OpenID config to get the public keys url
 		// https://login.microsoftonline.com/common/.well-known/openid-configuration
 		//============================
-		public readonly string AuthorizationUrl = "https://login.microsoftonline.com/common/oauth2/v2.0/authorize";
+		public readonly string AuthorizationUrl = ApplicationSettings.MicrosoftLoginUrl + "/common/oauth2/v2.0/authorize";
 
-		private static readonly string AadOpenIdConfigUrl = "https://login.microsoftonline.com/common/v2.0/.well-known/openid-configuration";
+		private static readonly string AadOpenIdConfigUrl = ApplicationSettings.MicrosoftLoginUrl + "/common/v2.0/.well-known/openid-configuration";
 		
 		public AadAuthConfig()
 		{

@@ -49,7 +49,7 @@ namespace Zenrilin.Auth
                 ["nonce"] = nonce,
             };
 
-            var url = QueryHelpers.AddQueryString("https://accounts.google.com/o/oauth2/v2/auth", dictionary);
+            var url = QueryHelpers.AddQueryString(ApplicationSettings.GoogleAccountsUrl + "/o/oauth2/v2/auth", dictionary);
             response.Redirect(url);
         }
 
@@ -93,7 +93,7 @@ namespace Zenrilin.Auth
 
             using (var client = new System.Net.Http.HttpClient())
             {
-                var url = "https://www.googleapis.com/oauth2/v4/token";
+                var url = ApplicationSettings.GoogleApisUrl + "/oauth2/v4/token";
                 var content = new System.Net.Http.StringContent(postData, Encoding.UTF8, "application/x-www-form-urlencoded");
 
                 var response = await client.PostAsync(url, content).ConfigureAwait(false);
@@ -212,7 +212,7 @@ namespace Zenrilin.Auth
 
         public static void RedirectToLogout(HttpContext httpContext)
         {
-            var logoutUri = "https://accounts.google.com/logout";
+            var logoutUri = ApplicationSettings.GoogleAccountsUrl + "/logout";
             httpContext.Response.Redirect(logoutUri);
         }
     }
@@ -232,7 +232,7 @@ namespace Zenrilin.Auth
     public class GoogleAuthConfig
     {
         private const string GooglePublicKeysCacheKey = "GoogleOpenIdKeys";
-        private static readonly string OpenIdConfigUrl = "https://accounts.google.com/.well-known/openid-configuration";
+        private static readonly string OpenIdConfigUrl = ApplicationSettings.GoogleAccountsUrl + "/.well-known/openid-configuration";
 
         private static OpenIdConfig? openIdConfig;
 

@@ -48,7 +48,7 @@ namespace Zenrilin.Auth
             {
                 try
                 {
-                    var fetchedData = await AjaxUtils.AjaxGetBytes("https://graph.microsoft.com/v1.0/me/photo/$value", graphAccessToken);
+                    var fetchedData = await AjaxUtils.AjaxGetBytes(ApplicationSettings.MicrosoftGraphUrl + "/v1.0/me/photo/$value", graphAccessToken);
                     await AzureBlobStorage.GetPublicStorage().UploadFile("cache", userId, new BinaryData(fetchedData.Data), fetchedData.ContentType);
                 }
                 catch (Exception ex)

@@ -1,0 +1,6 @@
+// Stand-in program for the outside services the program calls, on one loopback address
+// (http://127.0.0.1:5090 from the scripts). Each service is in its own file.
+var builder = WebApplication.CreateBuilder(args);
+var app = builder.Build();
+SignIn.Map(app);
+app.Run();
