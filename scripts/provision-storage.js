@@ -5,7 +5,7 @@ const { BlobServiceClient, StorageSharedKeyCredential } = require("@azure/storag
 
 const tables = ["connections", "queries", "sheets", "reports", "forms", "dashboards", "authorizations",
   "hosts", "hostapps", "hostowners", "databases", "appproperties", "org", "orgmembers", "orghosts",
-  "subscriptions", "payments", "userprofiles"];
+  "subscriptions", "payments", "userprofiles", "semanticlayers"];
 const privateContainers = ["specs", "temp", "attachments", "files"];
 const publicContainers = ["cache", "bgimages"];
 

@@ -97,6 +97,16 @@ public class ApplicationSettings
     public static string GoogleApisUrl => ReadVariable("ZENRILIN_GOOGLE_APIS_URL") ?? "https://www.googleapis.com";
 
     /// <summary>
+    /// The hosted-database service (VDB_NEON_ORG_ID, VDB_NEON_KEY) that makes claimable databases.
+    /// </summary>
+    public static string NeonUrl => ReadVariable("ZENRILIN_NEON_URL") ?? "https://console.neon.tech";
+
+    /// <summary>
+    /// The service that answers with the address this server's requests come from.
+    /// </summary>
+    public static string ServerIpUrl => ReadVariable("ZENRILIN_SERVER_IP_URL") ?? "https://api.ipify.org?format=text";
+
+    /// <summary>
     /// Self-hosted skips the key vault. In SaaS a vault failure is only logged, so EncryptionKey
     /// later falls back to VDB_ENCRYPTION_KEY and throws if that is missing too.
     /// </summary>

@@ -42,7 +42,7 @@ namespace Zenrilin.Controllers
                 string? ipAddress = await cache.Get(key);
                 if (ipAddress == null)
                 {
-                    ipAddress = await AjaxUtils.AjaxGet("https://api.ipify.org?format=text");
+                    ipAddress = await AjaxUtils.AjaxGet(ApplicationSettings.ServerIpUrl);
                     await cache.Set(key, ipAddress, 86400);
                 }
                 return Ok(ipAddress);

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
-using Zenrilin.Extensions;
 using Zenrilin.Models;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Mvc;

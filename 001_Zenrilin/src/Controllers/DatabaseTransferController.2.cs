@@ -8,9 +8,9 @@ namespace Zenrilin.Controllers
     public class DatabaseTransferController : Controller
     {
         private readonly IStorage storage;
-        private readonly ILogger<FormController> logger;
+        private readonly ILogger<DatabaseTransferController> logger;
 
-        public DatabaseTransferController(IStorage storage, ILogger<FormController> logger)
+        public DatabaseTransferController(IStorage storage, ILogger<DatabaseTransferController> logger)
         {
             this.storage = storage;
             this.logger = logger;

@@ -82,7 +82,7 @@ namespace Zenrilin.Controllers
 				string? password = connection.Password;
 				if (password == DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
 				{
-					Connection? savedConnection = await storage.GetConnection(appId, connection.ConnectionName);
+					Connection? savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
 					if (savedConnection != null && string.Equals(savedConnection.ConnectionString, connection.ConnectionString, StringComparison.Ordinal))
 						password = savedConnection.Password;
 				}

@@ -1168,7 +1168,7 @@ public abstract class DataProvider : IEscapeIdentifier
 
         switch (dataType)
         {
-            case DataType.String:
+            case DataType.Text:
                 // strings are passed through unchanged
                 return value.ToString();
             case var _ when Zenrilin.Models.Utils.IsDateDataType(dataType):
@@ -1180,7 +1180,7 @@ public abstract class DataProvider : IEscapeIdentifier
 
                 return ConvertDateValue(value, dataType, tableColumn);
 
-            case DataType.Boolean:
+            case DataType.Bool:
                 // if value is a native C# bool, won't need parsing.
                 if (value is bool)
                 {
@@ -1198,7 +1198,7 @@ public abstract class DataProvider : IEscapeIdentifier
                     // as false, not rejected.
                     return ConvertBoolValue(FieldTypeDetector.trueValues.Contains(sBoolValue));
                 }
-            case DataType.Integer or DataType.Decimal:
+            case DataType.Integer or DataType.Real:
                 if (string.IsNullOrWhiteSpace(value.ToString()))
                 {
                     return DBNull.Value;
@@ -1216,7 +1216,7 @@ public abstract class DataProvider : IEscapeIdentifier
                     return Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 }
 
-            case DataType.UUID:
+            case DataType.Uuid:
                 var stringValue = value.ToString();
                 if (string.IsNullOrWhiteSpace(stringValue))
                 {
@@ -1226,7 +1226,7 @@ public abstract class DataProvider : IEscapeIdentifier
                 // Malformed UUID text throws FormatException.
                 return Guid.Parse(stringValue);
 
-            case DataType.Binary:
+            case DataType.Unknown:
                 var base64Value = value.ToString();
                 if (string.IsNullOrWhiteSpace(base64Value))
                 {
@@ -1364,7 +1364,7 @@ public abstract class DataProvider : IEscapeIdentifier
                     // Only String fields get the empty-string treatment. The predicate then
                     // accepts either null or '' as the stored value, instead of comparing through
                     // a parameter.
-                    oldIsEmptyString[i] = (updateFields[i].DataType == DataType.String
+                    oldIsEmptyString[i] = (updateFields[i].DataType == DataType.Text
                                               && parameterValue is string parameterString
                                               && parameterString == "");
 
@@ -1435,7 +1435,7 @@ public abstract class DataProvider : IEscapeIdentifier
             {
                 sql.Append(GetDateParameterSql("field" + i));
             }
-            else if (updateFields[i].DataType == DataType.Boolean)
+            else if (updateFields[i].DataType == DataType.Bool)
             {
                 sql.Append(GetBooleanParameterSql("field" + i));
             }
@@ -1585,7 +1585,7 @@ public abstract class DataProvider : IEscapeIdentifier
                     {
                         sql.Append(GetDateParameterSql(fieldName));
                     }
-                    else if (fields[fieldIndex].DataType == DataType.Boolean)
+                    else if (fields[fieldIndex].DataType == DataType.Bool)
                     {
                         sql.Append(GetBooleanParameterSql(fieldName));
                     }

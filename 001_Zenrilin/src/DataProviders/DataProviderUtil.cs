@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.Common;
 using System.Threading.Tasks;
 using Zenrilin.Models;
-using Zenrilin.Models.Formula;
 using Zenrilin.Specification;
 
 namespace Zenrilin.DataProviders
@@ -19,21 +18,21 @@ namespace Zenrilin.DataProviders
             if (type == typeof(DateTime) || type == typeof(TimeSpan))
                 return DataType.DateTime;
             if (type == typeof(DateTimeOffset))
-                return DataType.DateTimeOffset;
+                return DataType.DateTimeTZ;
             // Only integer types that fit in int map to Int. uint, long and ulong map to Float
             // because they can exceed int; uint alone reaches 4294967295, against int's
             // 2147483647.
             if (type == typeof(byte) || type == typeof(sbyte) || type == typeof(short) || type == typeof(ushort) || type == typeof(int))
-                return DataType.Int;
+                return DataType.Integer;
             if (type == typeof(uint) || type == typeof(long) || type == typeof(ulong) || type == typeof(float) ||
                 type == typeof(double) || type == typeof(decimal))
-                return DataType.Float;
+                return DataType.Real;
             if (type == typeof(bool))
-                return DataType.Boolean;
+                return DataType.Bool;
             if (type == typeof(string))
-                return DataType.String;
+                return DataType.Text;
             if (type == typeof(Guid))
-                return DataType.String;
+                return DataType.Text;
             // Columns of Unknown type are returned as null by ReadRows, so unmapped types never
             // reach the client.
             return DataType.Unknown;

@@ -108,15 +108,15 @@ namespace Zenrilin.DataProviders
             // DateTimeOffset and Unknown fall through to object.
             switch (fields[ordinal].DataType)
             {
-                case DataType.Boolean:
+                case DataType.Bool:
                     return typeof(bool);
                 case DataType.DateTime:
                     return typeof(DateTime);
-                case DataType.Int:
+                case DataType.Integer:
                     return typeof(int);
-                case DataType.Float:
+                case DataType.Real:
                     return typeof(float);
-                case DataType.String:
+                case DataType.Text:
                     return typeof(string);
                 default:
                     return typeof(object);

@@ -78,6 +78,11 @@ namespace Zenrilin.DataProviders
         bool SupportsSchemaOnly { get; }
 
         /// <summary>
+        /// Wraps the SQL so that running it returns the columns but no rows.
+        /// </summary>
+        string BuildSchemaOnlyQuery(string sql);
+
+        /// <summary>
         /// When false, callers should not expect UpdateRecord to find conflicting changes by
         /// comparing oldValues.
         /// </summary>

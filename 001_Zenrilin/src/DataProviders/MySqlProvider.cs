@@ -198,13 +198,13 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 				case DataType.Integer:
 					dbType = MySqlDbType.Int64;
 					break;
-				case DataType.Decimal:
+				case DataType.Real:
 					dbType = MySqlDbType.Double;
 					break;
-				case DataType.Boolean:
+				case DataType.Bool:
 					dbType = MySqlDbType.Bool;
 					break;
-				case DataType.String:
+				case DataType.Text:
 					dbType = MySqlDbType.String;
 					break;
 				case DataType.Unknown:
@@ -241,7 +241,7 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 			{
 				case CriterionFunction.None:
 					return fieldAlias;
-				case CriterionFunction.DateOnly:
+				case CriterionFunction.Date:
 					return "date(" + fieldAlias + ")";
 				case CriterionFunction.Month:
 					return "month(" + fieldAlias + ")";
@@ -518,7 +518,7 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 				case "bit":
 				case "bool":
 				case "boolean":
-					ret = DataType.Boolean;
+					ret = DataType.Bool;
 					break;
 				case "date":
 					ret = DataType.Date;
@@ -532,7 +532,7 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 					// shows the width. Any other tinyint spelling, such as tinyint(4), maps to
 					// Integer.
 					if (columnType == "tinyint(1)")
-						ret = DataType.Boolean;
+						ret = DataType.Bool;
 					else
 						ret = DataType.Integer;
 					break;
@@ -549,10 +549,10 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 				case "double":
 				case "float":
 				case "double_precision":
-					ret = DataType.Decimal;
+					ret = DataType.Real;
 					break;
 				default:
-					ret = DataType.String;
+					ret = DataType.Text;
 					break;
 			}
 			return ret;
@@ -562,16 +562,16 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 		{
 			switch (dataType)
 			{
-				case DataType.Boolean:
+				case DataType.Bool:
 					return "bit";
 				case DataType.Date:
 					return "datetime";
 				case DataType.Integer:
 					return "int";
-				case DataType.Decimal:
+				case DataType.Real:
 					// The declared precision and scale are passed straight through into the type.
 					return $"decimal({precision}, {scale})";
-				case DataType.String:
+				case DataType.Text:
 				default:
 					return $"nvarchar({maxLength})";
 			}

@@ -9,7 +9,7 @@ using Zenrilin.Specification;
 
 namespace Zenrilin.DataProviders
 {
-	public class PostgresProvider : DataProvider
+	public class PostgresProvider : DataProvider, IDataProvider
 	{
 		private string m_connectionString;
 		private Dictionary<string, List<string>> m_enums;
@@ -238,17 +238,17 @@ order by idx.relname, k.ord";
 			// must infer it.
 			var npgsqlDbType = dataType switch
 			{
-				DataType.Boolean => NpgsqlDbType.Boolean,
+				DataType.Bool => NpgsqlDbType.Boolean,
 				DataType.Date => NpgsqlDbType.Date,
 				DataType.DateTime => NpgsqlDbType.Timestamp,
-				DataType.DateTimeOffset => NpgsqlDbType.TimestampTz,
+				DataType.DateTimeTZ => NpgsqlDbType.TimestampTz,
 				DataType.Integer => NpgsqlDbType.Integer,
-				DataType.Decimal => NpgsqlDbType.Numeric,
-				DataType.String => NpgsqlDbType.Text,
-				DataType.Guid => NpgsqlDbType.Uuid,
+				DataType.Real => NpgsqlDbType.Numeric,
+				DataType.Text => NpgsqlDbType.Text,
+				DataType.Uuid => NpgsqlDbType.Uuid,
 				DataType.Json => NpgsqlDbType.Jsonb,
 				DataType.Enum => NpgsqlDbType.Unknown,
-				DataType.Undefined => NpgsqlDbType.Unknown,
+				DataType.Unknown => NpgsqlDbType.Unknown,
 				_ => NpgsqlDbType.Unknown
 			};
 			// The name goes through GetParameterSql and so carries the '@' prefix. CreateParameter
@@ -628,22 +628,22 @@ order by idx.relname, k.ord";
 			// and map to Undefined.
 			return dataTypeStr switch
 			{
-				"bool" or "boolean" => DataType.Boolean,
+				"bool" or "boolean" => DataType.Bool,
 				"date" => DataType.Date,
 				"timestamp" or "timestamp without time zone" => DataType.DateTime,
-				"timestamptz" or "timestamp with time zone" => DataType.DateTimeOffset,
-				"time with time zone" or "time without time zone" => DataType.Undefined,
+				"timestamptz" or "timestamp with time zone" => DataType.DateTimeTZ,
+				"time with time zone" or "time without time zone" => DataType.Unknown,
 				"int" or "integer" or "smallint" or "bigint" or "serial" or "bigserial" or "smallserial" or "int4" => DataType.Integer,
-				"decimal" or "numeric" or "real" or "double" or "double precision" or "float4" or "float8" or "money" => DataType.Decimal,
-				"char" or "varchar" or "character" or "character varying" or "text" => DataType.String,
+				"decimal" or "numeric" or "real" or "double" or "double precision" or "float4" or "float8" or "money" => DataType.Real,
+				"char" or "varchar" or "character" or "character varying" or "text" => DataType.Text,
 
 				// citext & enum
-				"USER-DEFINED" => udtName == "citext" ? DataType.String : m_enums.ContainsKey(udtName) ? DataType.Enum : DataType.Undefined,
+				"USER-DEFINED" => udtName == "citext" ? DataType.Text : m_enums.ContainsKey(udtName) ? DataType.Enum : DataType.Unknown,
 
-				"uuid" => DataType.Guid,
+				"uuid" => DataType.Uuid,
 				"jsonb" => DataType.Json,
 
-				_ => DataType.Undefined
+				_ => DataType.Unknown
 			};
 		}
 
@@ -652,10 +652,10 @@ order by idx.relname, k.ord";
 			// PostgreSQL native type mapping (not emulation of SQL Server)
 			return dataType switch
 			{
-				DataType.Boolean => "boolean",
+				DataType.Bool => "boolean",
 				DataType.Date => "date",
 				DataType.Integer => "int",
-				DataType.Decimal => $"decimal({precision}, {scale})",
+				DataType.Real => $"decimal({precision}, {scale})",
 				DataType.Json => "jsonb",
 				_ => "text",
 			};

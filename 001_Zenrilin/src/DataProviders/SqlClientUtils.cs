@@ -16,16 +16,16 @@ namespace Zenrilin.DataProviders
                 case DataType.Date:
                     return SqlDbType.DateTime;
 
-                case DataType.Number:
+                case DataType.Real:
                     return SqlDbType.Float;
 
                 case DataType.Integer:
                     return SqlDbType.Int;
 
-                case DataType.Boolean:
+                case DataType.Bool:
                     return SqlDbType.Bit;
 
-                case DataType.UniqueIdentifier:
+                case DataType.Uuid:
                     return SqlDbType.UniqueIdentifier;
 
                 default:

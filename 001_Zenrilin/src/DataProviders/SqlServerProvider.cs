@@ -7,8 +7,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Zenrilin.Source;
-using Zenrilin.Destination;
 using Zenrilin.Specification;
 
 namespace Zenrilin.DataProviders
@@ -17,7 +15,7 @@ namespace Zenrilin.DataProviders
 	/// SQL Server implementation of DataProvider. It keeps one connection, opens it on first use in
 	/// MakeConnection and reuses it for every later call.
 	/// </summary>
-	public class SqlServerProvider : DataProvider
+	public class SqlServerProvider : DataProvider, IDataProvider
 	{
 		private string m_connectionString;
 
@@ -419,13 +417,13 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 			DbType dbType = DbType.String;
 			switch (dataType)
 			{
-				case DataType.Boolean:
+				case DataType.Bool:
 					dbType = DbType.Boolean;
 					break;
-				case DataType.Numeric:
+				case DataType.Integer:
 					dbType = DbType.Int64;
 					break;
-				case DataType.Float:
+				case DataType.Real:
 					dbType = DbType.Double;
 					break;
 				case DataType.Date:
@@ -434,7 +432,7 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 				case DataType.DateTime:
 					dbType = DbType.String;
 					break;
-				case DataType.String:
+				case DataType.Text:
 					dbType = DbType.String;
 					break;
 			}
@@ -564,7 +562,7 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 				case CriterionFunction.None:
 					return fieldAlias;
 
-				case CriterionFunction.StripTime:
+				case CriterionFunction.Date:
 					// Counts whole days from day 0 and adds them back to day 0, which gives
 					// midnight of the same day.
 					return "dateadd(day, datediff(day, 0, " + fieldAlias + "), 0)";
@@ -654,7 +652,7 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 				}
 			}
 
-			if (dataType == DataType.DateTimeOffset)
+			if (dataType == DataType.DateTimeTZ)
 			{
 				DateTimeOffset dateTimeOffset;
 				if (value is DateTimeOffset)
@@ -703,16 +701,16 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 					dataType = DataType.DateTime;
 					break;
 				case "datetimeoffset":
-					dataType = DataType.DateTimeOffset;
+					dataType = DataType.DateTimeTZ;
 					break;
 				case "bit":
-					dataType = DataType.Boolean;
+					dataType = DataType.Bool;
 					break;
 				case "smallint":
 				case "int":
 				case "bigint":
 				case "tinyint":
-					dataType = DataType.Numeric;
+					dataType = DataType.Integer;
 					break;
 				case "real":
 				case "numeric":
@@ -720,12 +718,12 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 				case "smallmoney":
 				case "money":
 				case "float":
-					dataType = DataType.Float;
+					dataType = DataType.Real;
 					break;
 				case "varchar":
 				case "nvarchar":
 				default:
-					dataType = DataType.String;
+					dataType = DataType.Text;
 					break;
 			}
 
@@ -741,21 +739,21 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 		{
 			switch (dataType)
 			{
-				case DataType.Boolean:
+				case DataType.Bool:
 					return "bit";
 
 				case DataType.Date:
 					return "datetime";
 
-				case DataType.Numeric:
+				case DataType.Integer:
 					return "int";
 
-				case DataType.Float:
+				case DataType.Real:
 					return $"decimal({precision}, {scale})";
 
 				case DataType.DateTime:
-				case DataType.DateTimeOffset:
-				case DataType.String:
+				case DataType.DateTimeTZ:
+				case DataType.Text:
 				default:
 					return $"nvarchar({maxLength})";
 			}

@@ -13,7 +13,7 @@ namespace Zenrilin.DataProviders
 	/// SQLite backend for DataProvider. Everything is reported under the single schema name main,
 	/// and connections open only on self-hosted installations.
 	/// </summary>
-	public class SqliteProvider : DataProvider
+	public class SqliteProvider : DataProvider, IDataProvider
 	{
 		private string m_connectionString;
 	
@@ -175,14 +175,14 @@ ORDER BY
 			DbType type = DbType.String;
 			switch (dataType)
 			{
-				case Zenrilin.Specification.DataType.Boolean: type = DbType.Boolean; break;
+				case Zenrilin.Specification.DataType.Bool: type = DbType.Boolean; break;
 				case Zenrilin.Specification.DataType.Integer: type = DbType.Int64; break;
-				case Zenrilin.Specification.DataType.Float: type = DbType.Double; break;
+				case Zenrilin.Specification.DataType.Real: type = DbType.Double; break;
 				case Zenrilin.Specification.DataType.Date: type = DbType.DateTime; break;
 				case Zenrilin.Specification.DataType.Text: type = DbType.String; break;
 				// Binary is sent as a string, matching ReverseMapDataType, which stores Binary as
 				// TEXT.
-				case Zenrilin.Specification.DataType.Binary: type = DbType.String; break;
+				case Zenrilin.Specification.DataType.Unknown: type = DbType.String; break;
 				default: type = DbType.String; break;
 			}
 	
@@ -516,25 +516,25 @@ ORDER BY
 			string dt = dataTypeStr.ToUpper();
 			if (dt.Contains("INT")) return Zenrilin.Specification.DataType.Integer;
 			if (dt.Contains("CHAR") || dt.Contains("CLOB") || dt.Contains("TEXT")) return Zenrilin.Specification.DataType.Text;
-			if (dt.Contains("BLOB")) return Zenrilin.Specification.DataType.Binary;
-			if (dt.Contains("REAL") || dt.Contains("FLOA") || dt.Contains("DOUB") || dt.Contains("DEC")) return Zenrilin.Specification.DataType.Float;
+			if (dt.Contains("BLOB")) return Zenrilin.Specification.DataType.Unknown;
+			if (dt.Contains("REAL") || dt.Contains("FLOA") || dt.Contains("DOUB") || dt.Contains("DEC")) return Zenrilin.Specification.DataType.Real;
 			if (dt == "DATETIME") return Zenrilin.Specification.DataType.DateTime;
 			if (dt == "DATE") return Zenrilin.Specification.DataType.Date;
-			if (dt.Contains("BOOL")) return Zenrilin.Specification.DataType.Boolean;
-			if (dt.Contains("NUM")) return Zenrilin.Specification.DataType.Float;
+			if (dt.Contains("BOOL")) return Zenrilin.Specification.DataType.Bool;
+			if (dt.Contains("NUM")) return Zenrilin.Specification.DataType.Real;
 	
-			return Zenrilin.Specification.DataType.Binary; // Fallback
+			return Zenrilin.Specification.DataType.Unknown; // Fallback
 		}
 	
 		protected override string ReverseMapDataType(Zenrilin.Specification.DataType dataType, long maxLength, int precision, int scale)
 		{
 			switch (dataType)
 			{
-				case Zenrilin.Specification.DataType.Boolean: return "BOOLEAN";
+				case Zenrilin.Specification.DataType.Bool: return "BOOLEAN";
 				case Zenrilin.Specification.DataType.Date: return "DATE";
 				case Zenrilin.Specification.DataType.DateTime: return "DATETIME";
 				case Zenrilin.Specification.DataType.Integer: return "INTEGER";
-				case Zenrilin.Specification.DataType.Float: return "REAL";
+				case Zenrilin.Specification.DataType.Real: return "REAL";
 				case Zenrilin.Specification.DataType.Text: return "TEXT";
 				default: // Binary
 					return "TEXT";

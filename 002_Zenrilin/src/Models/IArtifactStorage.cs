@@ -78,6 +78,13 @@ public interface IArtifactStorage
     Task UpdateDashboardSettings(string applicationId, string dashboardName, DashboardSettings dashboardSettings);
     Task DeleteDashboard(string applicationId, string dashboardName);
 
+    Task CreateSemanticLayer(string applicationId, SemanticLayerEntity semanticLayer);
+    Task UpdateSemanticLayer(string applicationId, SemanticLayerEntity semanticLayer);
+    Task<IEnumerable<SemanticLayerEntity>> GetSemanticLayers(string applicationId);
+    Task<SemanticLayerEntity> GetSemanticLayer(string applicationId, string semanticLayerName);
+    Task RenameSemanticLayer(string applicationId, string oldName, string newName);
+    Task DeleteSemanticLayer(string applicationId, string semanticLayerName);
+
     Task CreateUserProfile(UserProfileEntity profile);
     /// <summary>
     /// May return null, so callers must handle an email with no profile.

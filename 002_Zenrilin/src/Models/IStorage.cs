@@ -167,6 +167,15 @@ public interface IStorage
     Task DeleteDashboard(string applicationId, string dashboardName);
 
     #endregion
+    #region Semantic layer
+    Task CreateSemanticLayer(string applicationId, Zenrilin.Specification.SemanticLayer semanticLayer);
+    Task UpdateSemanticLayer(string applicationId, Zenrilin.Specification.SemanticLayer semanticLayer);
+    Task<IEnumerable<Zenrilin.Specification.SemanticLayer>> GetSemanticLayers(string applicationId);
+    Task<Zenrilin.Specification.SemanticLayer> GetSemanticLayer(string applicationId, string semanticLayerName);
+    Task RenameSemanticLayer(string applicationId, string oldName, string newName);
+    Task DeleteSemanticLayer(string applicationId, string semanticLayerName);
+    #endregion
+
     #region OTP
     /// <summary>
     /// First step of one-time-code sign-in: send the code, then VerifyOtpCode checks it, then

@@ -1206,5 +1206,107 @@ namespace Zenrilin.Models {
         private static string GetUserProfileKey(string email) {
             return $"UserProfile:{email.Trim().ToLowerInvariant()}";
         }
+
+        #region Semantic Layers
+
+        public async Task CreateSemanticLayer(string applicationId, SemanticLayer semanticLayer)
+        {
+            if (!IsValidName(semanticLayer.SemanticLayerName))
+                throw new ApplicationException("Semantic layer name is not valid.");
+
+            var entity = new SemanticLayerEntity
+            {
+                Name = semanticLayer.SemanticLayerName,
+                Connection = semanticLayer.ConnectionName,
+                Specification = JsonConvert.SerializeObject(semanticLayer, SpecificationSerializer.serializerSettings)
+            };
+
+            await artifactStorage.CreateSemanticLayer(applicationId, entity);
+            await cache.Remove(GetSemanticLayerListKey(applicationId));
+        }
+
+        public async Task UpdateSemanticLayer(string applicationId, SemanticLayer semanticLayer)
+        {
+            var entity = new SemanticLayerEntity
+            {
+                Name = semanticLayer.SemanticLayerName,
+                Connection = semanticLayer.ConnectionName,
+                Specification = JsonConvert.SerializeObject(semanticLayer, SpecificationSerializer.serializerSettings)
+            };
+
+            await artifactStorage.UpdateSemanticLayer(applicationId, entity);
+            await cache.Remove(GetSemanticLayerKey(applicationId, semanticLayer.SemanticLayerName));
+            await cache.Remove(GetSemanticLayerListKey(applicationId));
+        }
+
+        public async Task<IEnumerable<SemanticLayer>> GetSemanticLayers(string applicationId)
+        {
+            return JsonConvert.DeserializeObject<IEnumerable<SemanticLayerEntity>>(
+                await FetchThroughCache(
+                    GetSemanticLayerListKey(applicationId),
+                    async () =>
+                    {
+                        var semanticLayers = await artifactStorage.GetSemanticLayers(applicationId);
+                        return JsonConvert.SerializeObject(semanticLayers);
+                    }
+                )
+            ).Select((c) =>
+            {
+                return new SemanticLayer
+                {
+                    SemanticLayerName = c.Name,
+                    ConnectionName = c.Connection
+                };
+            });
+        }
+
+        public async Task<SemanticLayer> GetSemanticLayer(string applicationId, string semanticLayerName)
+        {
+            string semanticLayerKey = GetSemanticLayerKey(applicationId, semanticLayerName);
+
+            var c = JsonConvert.DeserializeObject<SemanticLayerEntity>(
+                await FetchThroughCache(
+                    semanticLayerKey,
+                    async () =>
+                    {
+                        var semanticLayer = await artifactStorage.GetSemanticLayer(applicationId, semanticLayerName);
+                        return JsonConvert.SerializeObject(semanticLayer);
+                    }
+                )
+            );
+
+            return JsonConvert.DeserializeObject<SemanticLayer>(c.Specification, SpecificationSerializer.serializerSettings)!;
+        }
+
+        public async Task RenameSemanticLayer(string applicationId, string oldName, string newName)
+        {
+            if (!IsValidName(newName))
+                throw new ApplicationException("Semantic layer name is not valid.");
+
+            await artifactStorage.RenameSemanticLayer(applicationId, oldName, newName);
+
+            await cache.Remove(GetSemanticLayerKey(applicationId, oldName));
+            await cache.Remove(GetSemanticLayerListKey(applicationId));
+        }
+
+        public async Task DeleteSemanticLayer(string applicationId, string semanticLayerName)
+        {
+            await artifactStorage.DeleteSemanticLayer(applicationId, semanticLayerName);
+
+            await cache.Remove(GetSemanticLayerKey(applicationId, semanticLayerName));
+            await cache.Remove(GetSemanticLayerListKey(applicationId));
+        }
+
+        private static string GetSemanticLayerKey(string applicationId, string semanticLayerName)
+        {
+            return $"SemanticLayer:{applicationId}:{semanticLayerName}";
+        }
+
+        private static string GetSemanticLayerListKey(string applicationId)
+        {
+            return $"SemanticLayers:{applicationId}";
+        }
+
+        #endregion
     }
 }

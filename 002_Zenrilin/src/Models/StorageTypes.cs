@@ -233,17 +233,6 @@ namespace Zenrilin.Models
         public string Specification { get; set; }
     }
 
-    public class SemanticLayerEntity
-    {
-        public string Id { get; set; }
-
-        public string Name { get; set; }
-
-        public string Connection { get; set; }
-
-        public string Specification { get; set; }
-    }
-
     public class SheetEntity
     {
         public string Id { get; set; }

@@ -11,6 +11,10 @@ namespace Zenrilin.Specification
         public string ForeignSchema { get; set; }
         public string ForeignTable { get; set; }
         public string ForeignColumn { get; set; }
+        /// <summary>
+        /// A relationship that a semantic layer declares but the database does not enforce.
+        /// </summary>
+        public bool IsSemantic { get; set; }
 
         /// <summary>
         /// Leaves IsUnique false; callers must set it separately after construction.

@@ -7,7 +7,7 @@ using Zenrilin.Models;
 
 namespace Zenrilin.Storage;
 
-    public class AzureTableStorage : IArtifactStorage
+    public partial class AzureTableStorage : IArtifactStorage
     {
         private const string JsonContentType = "application/json";
 
