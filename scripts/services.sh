@@ -42,6 +42,30 @@ start_azurite() {
   NODE_PATH="$ZENRILIN_RUN_DIR/node_modules" node scripts/provision-storage.js
 }
 
+# The databases that apps connect to: MariaDB (the MySQL provider) and PostgreSQL, each with the
+# user ZENRILIN_DB_USER / ZENRILIN_DB_PASSWORD, allowed to create databases.
+start_mariadb() {
+  apt_install mariadb-server || return 1
+  if ! (echo > /dev/tcp/127.0.0.1/3306) 2>/dev/null; then
+    mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
+    nohup mysqld_safe --bind-address=127.0.0.1 --port=3306 > "$ZENRILIN_RUN_DIR/mariadb.log" 2>&1 &
+  fi
+  wait_for_port 3306 || return 1
+  mariadb -uroot -e "CREATE USER IF NOT EXISTS '$ZENRILIN_DB_USER'@'%' IDENTIFIED BY '$ZENRILIN_DB_PASSWORD';
+    GRANT ALL PRIVILEGES ON *.* TO '$ZENRILIN_DB_USER'@'%' WITH GRANT OPTION;"
+}
+
+start_postgres() {
+  apt_install postgresql || return 1
+  local version; version=$(ls /usr/lib/postgresql | sort -n | tail -1)
+  if ! (echo > /dev/tcp/127.0.0.1/5432) 2>/dev/null; then
+    pg_ctlcluster "$version" main start || return 1
+  fi
+  wait_for_port 5432 || return 1
+  su postgres -c "psql -q -c \"DO \\\$\\\$ BEGIN IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = '$ZENRILIN_DB_USER') THEN
+    CREATE ROLE \\\"$ZENRILIN_DB_USER\\\" LOGIN SUPERUSER PASSWORD '$ZENRILIN_DB_PASSWORD'; END IF; END \\\$\\\$;\"" >/dev/null
+}
+
 start_standins() {
   if ! (echo > /dev/tcp/127.0.0.1/5090) 2>/dev/null; then
     dotnet build -v q -nologo stubs/StandIns >/dev/null || return 1
@@ -51,5 +75,5 @@ start_standins() {
 }
 
 start_services() {
-  start_redis && start_azurite && start_standins
+  start_redis && start_azurite && start_mariadb && start_postgres && start_standins
 }

@@ -3,4 +3,6 @@
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 SignIn.Map(app);
+HostedDatabase.Map(app);
+ServerIp.Map(app);
 app.Run();
