@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
-using Zenrilin.Extensions;
 using Zenrilin.Models;
 using Zenrilin.Specification;
 using Zenrilin.Storage;

@@ -6,7 +6,6 @@ using Zenrilin.Specification;
 using Zenrilin.Storage;
 using System.Security.Claims;
 using System.Web;
-using Zenrilin.Controllers.ValidationAttributes;
 using Microsoft.Data.SqlClient;
 using Zenrilin.DataProviders;
 using Serilog;
