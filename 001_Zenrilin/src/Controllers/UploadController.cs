@@ -118,7 +118,7 @@ namespace Zenrilin.Controllers
 				TokenPayload? payload = UserUtils.GetLoggedInUser(HttpContext);
 				if (payload == null) return Unauthorized();
 
-				Specification.Connection? connection = await storage.GetConnection(appId, connectionName);
+				Specification.Connection? connection = await StorageUtils.GetConnection(storage, appId, connectionName);
 				DataFileTools.ImportDataIntoTable(appId, payload.UserId, key, connection, null, tableName, primaryKeyColumnName, columns, firstRecordIsFieldNames, culture, cache);
 
 				return Ok();

@@ -137,7 +137,7 @@ namespace Zenrilin.Models
             columns[iColumn].MaxLength = len;
             break;
 
-          case DataType.Decimal:
+          case DataType.Real:
             detector.GetValueRange(iColumn, out double min, out double max);
             columns[iColumn].Precision = 19;
             columns[iColumn].Scale = 6;
