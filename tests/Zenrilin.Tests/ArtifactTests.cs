@@ -3,6 +3,8 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 
+using static Zenrilin.Tests.Api;
+
 namespace Zenrilin.Tests;
 
 /// <summary>
@@ -10,15 +12,6 @@ namespace Zenrilin.Tests;
 /// </summary>
 public class ArtifactTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactory>
 {
-    private static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");
-
-    private static async Task<JToken> Read(HttpResponseMessage response)
-    {
-        string body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
-        return body.Length == 0 ? JValue.CreateNull() : response.Content.Headers.ContentType?.MediaType == "text/plain" ? new JValue(body) : JToken.Parse(body);
-    }
-
     /// <summary>An app with a PostgreSQL connection "Pg" and a table of its own in the postgres database.</summary>
     public static async Task<(HttpClient Owner, string AppId, string Table)> AppWithTable(ZenrilinFactory factory)
     {
@@ -29,7 +22,7 @@ public class ArtifactTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFact
             await db.OpenAsync();
             await new NpgsqlCommand($"create table public.{table} (id serial primary key, name varchar(50) not null, price numeric(10,2), added date); insert into public.{table} (name, price, added) values ('Pen', 1.50, '2026-01-02'), ('Ink', 7.25, null)", db).ExecuteNonQueryAsync();
         }
-        await Read(await owner.PostAsync($"/api/Apps/{appId}/Connections/PostConnection", ConnectionTests.Json(ConnectionTests.Postgres("Pg"))));
+        await Read(await owner.PostAsync($"/api/Apps/{appId}/Connections/PostConnection", Json(ConnectionTests.Postgres("Pg"))));
         return (owner, appId, table);
     }
 

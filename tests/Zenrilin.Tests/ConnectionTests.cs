@@ -3,6 +3,8 @@ using System.Text;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Newtonsoft.Json.Linq;
 
+using static Zenrilin.Tests.Api;
+
 namespace Zenrilin.Tests;
 
 /// <summary>
@@ -13,17 +15,8 @@ public class ConnectionTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFa
     public static readonly string DbUser = Environment.GetEnvironmentVariable("ZENRILIN_DB_USER")!;
     public static readonly string DbPassword = Environment.GetEnvironmentVariable("ZENRILIN_DB_PASSWORD")!;
 
-    public static StringContent Json(object value) => new(Newtonsoft.Json.JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
-
     public static object MariaDb(string name, string database = "mysql") => new { connectionName = name, providerName = "MYSQL", connectionString = $"Server=127.0.0.1;Port=3306;Database={database}", userName = DbUser, password = DbPassword };
     public static object Postgres(string name, string database = "postgres") => new { connectionName = name, providerName = "POSTGRES", connectionString = $"Host=127.0.0.1;Port=5432;Database={database}", userName = DbUser, password = DbPassword };
-
-    private static async Task<JToken> Read(HttpResponseMessage response)
-    {
-        string body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
-        return body.Length == 0 ? JValue.CreateNull() : response.Content.Headers.ContentType?.MediaType == "text/plain" ? new JValue(body) : JToken.Parse(body);
-    }
 
     [Fact]
     public async Task ConnectionsAreCreatedListedRenamedUpdatedAndDeleted()

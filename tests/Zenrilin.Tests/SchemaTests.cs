@@ -5,6 +5,8 @@ using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 
+using static Zenrilin.Tests.Api;
+
 namespace Zenrilin.Tests;
 
 /// <summary>
@@ -12,15 +14,6 @@ namespace Zenrilin.Tests;
 /// </summary>
 public class SchemaTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactory>
 {
-    private static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");
-
-    private static async Task<JToken> Read(HttpResponseMessage response)
-    {
-        string body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
-        return body.Length == 0 ? JValue.CreateNull() : response.Content.Headers.ContentType?.MediaType is "text/plain" or "text/csv" ? new JValue(body) : JToken.Parse(body);
-    }
-
     /// <summary>A new empty database on the engine; answers the connection and the schema its tables go in.</summary>
     public static async Task<(object Connection, string Schema)> NewDatabase(string engine)
     {
@@ -47,7 +40,7 @@ public class SchemaTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactor
     {
         var (owner, appId) = await factory.CreateApp();
         var (connection, schema) = await NewDatabase(engine);
-        await Read(await owner.PostAsync($"/api/Apps/{appId}/Connections/PostConnection", ConnectionTests.Json(connection)));
+        await Read(await owner.PostAsync($"/api/Apps/{appId}/Connections/PostConnection", Json(connection)));
         string api = $"/api/Apps/{appId}/Schema";
         string columns = """[{"name":"id","dataType":"Integer","isPrimaryKey":true,"isIdentity":true},{"name":"name","dataType":"Text","maxLength":40,"isNullable":false},{"name":"price","dataType":"Real","precision":10,"scale":2,"isNullable":true}]""";
         await Read(await owner.PostAsync($"{api}/CreateTable?connectionName=Db&tableName=product", Json(columns)));
@@ -79,7 +72,7 @@ public class SchemaTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactor
     {
         var (owner, appId) = await factory.CreateApp();
         var (connection, schema) = await NewDatabase(engine);
-        await Read(await owner.PostAsync($"/api/Apps/{appId}/Connections/PostConnection", ConnectionTests.Json(connection)));
+        await Read(await owner.PostAsync($"/api/Apps/{appId}/Connections/PostConnection", Json(connection)));
         string api = $"/api/Apps/{appId}/Upload";
 
         var form = new MultipartFormDataContent();

@@ -2,6 +2,8 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
 
+using static Zenrilin.Tests.Api;
+
 namespace Zenrilin.Tests;
 
 /// <summary>
@@ -9,15 +11,6 @@ namespace Zenrilin.Tests;
 /// </summary>
 public class StorageTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactory>
 {
-    private static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");
-
-    private static async Task<JToken> Read(HttpResponseMessage response)
-    {
-        string body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
-        return JToken.Parse(body);
-    }
-
     [Fact]
     public async Task CreatedAppIsListed()
     {
