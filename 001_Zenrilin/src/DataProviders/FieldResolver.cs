@@ -115,7 +115,7 @@ namespace Zenrilin.DataProviders
                 case DataType.Integer:
                     return typeof(int);
                 case DataType.Real:
-                    return typeof(float);
+                    return typeof(double);
                 case DataType.Text:
                     return typeof(string);
                 default:

@@ -7,15 +7,6 @@ using VB = Microsoft.VisualBasic;
 
 namespace FormulaParser
 {
-	/// <summary>
-	/// Delegate used to verify functions argumetns. Throw an exception if arguments are invalid.
-	/// </summary>
-	public delegate void ArgumentVerifier(List<Node> args);
-
-	/// <summary>
-	/// Inference delegate that infers the return type of a function at compile time.
-	/// </summary>
-	public delegate Type ReturnTypeInferer(IResolver resolver, List<Node> args);
 
 	/// <summary>
 	/// FunctionData instances can hold the argument verifier, inliner and

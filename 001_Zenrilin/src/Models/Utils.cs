@@ -1,4 +1,6 @@
 using System.Globalization;
+using FormulaParser;
+using Zenrilin.DataProviders;
 using Newtonsoft.Json;
 using Zenrilin.Specification;
 
@@ -41,6 +43,34 @@ namespace Zenrilin.Models
         default:
           return false;
       }
+    }
+  
+    /// <summary>
+    /// Checks a calculated field's formula against the query's fields and answers its type. A
+    /// syntax error, an unknown field or function and a type mismatch throw ParserException.
+    /// </summary>
+    public static DataType CheckFormula(Query query, string formula)
+    {
+      var fields = query.Fields ?? new List<Field>();
+      var ordinals = new Dictionary<string, int>();
+      for (int i = 0; i < fields.Count; i++)
+        ordinals[fields[i].FieldName.ToLowerInvariant()] = i;
+
+      var resolver = new JSFieldResolver(fields, ordinals, FormulaFlavor.Sheet);
+      Node node = Parser.Parse(formula);
+      node.Validate(resolver);
+      Type type = node.GetResultType(resolver);
+      if (type == typeof(string))
+        return DataType.Text;
+      if (type == typeof(int) || type == typeof(long))
+        return DataType.Integer;
+      if (type == typeof(double) || type == typeof(float) || type == typeof(decimal))
+        return DataType.Real;
+      if (type == typeof(bool))
+        return DataType.Bool;
+      if (type == typeof(DateTime))
+        return DataType.DateTime;
+      return DataType.Unknown;
     }
   }
 }
