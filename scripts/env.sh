@@ -8,13 +8,13 @@
 : "${REPORTR_AAD_APPLICATION_ID:=local-aad-app}"
 : "${REPORTR_AAD_APPLICATION_SECRET:=local-aad-secret}"
 : "${ZENRILIN_PRIVATE_STORAGE_TABLE_URL:=http://127.0.0.1:10002/kamari}"
-: "${ZENRILIN_PRIVATE_STORAGE_BLOB_URL:=http://127.0.0.1:10000/kamari}"
+: "${ZENRILIN_PRIVATE_STORAGE_BLOB_URL:=http://127.0.0.1:10500/kamari}"
 # No key vault runs here: an http address makes the read fail at once, and VDB_ENCRYPTION_KEY is used.
 : "${ZENRILIN_KEY_VAULT_URL:=http://127.0.0.1:1/}"
 : "${ZENRILIN_EMAIL_ENDPOINT:=http://127.0.0.1/}"
 # Mail is written as files into this folder (stubs/Azure.Communication.Email).
 : "${ZENRILIN_MAIL_FOLDER:=$(pwd)/.run/mail}"
-: "${ZENRILIN_PUBLIC_BLOB_STORAGE_URL:=http://127.0.0.1:10000/pyrgos}"
+: "${ZENRILIN_PUBLIC_BLOB_STORAGE_URL:=http://127.0.0.1:10500/pyrgos}"
 : "${ZENRILIN_REDIS:=127.0.0.1:6379}"
 : "${ZENRILIN_SECRET_KEY_FOR_NONCE_VALUE:=bm9uY2UtdmFsdWUtc2VjcmV0LTAxMjM0NTY3ODlhYmNkZWY=}"
 : "${ZENRILIN_SECRET_KEY_FOR_NONCE_NAME:=bm9uY2UtbmFtZS1zZWNyZXQtMDEyMzQ1Njc4OWFiY2RlZmdo}"
@@ -22,7 +22,7 @@
 : "${ZENRILIN_PRIVATE_STORAGE_ACCOUNT_KEY:=a2FtYXJpLWxvY2FsLWtleS0wMTIzNDU2Nzg5YWJjZGVm}"
 : "${ZENRILIN_PUBLIC_BLOB_ACCOUNT_KEY:=cHlyZ29zLWxvY2FsLWtleS0wMTIzNDU2Nzg5YWJjZGVm}"
 : "${VDB_ATTACHMENTS_BLOB_ACCOUNT_KEY:=$ZENRILIN_PRIVATE_STORAGE_ACCOUNT_KEY}"
-: "${VDB_ATTACHMENTS_BLOB_STORAGE_URL:=http://127.0.0.1:10000/kamari}"
+: "${VDB_ATTACHMENTS_BLOB_STORAGE_URL:=http://kamari.blob.storage.test:10500}"
 : "${VDB_EMAIL_ACCESS_KEY:=local-email-key}"
 # Base64url of 32 bytes: the AES key of stored connection passwords.
 : "${VDB_ENCRYPTION_KEY:=emVucmlsaW4tbG9jYWwtZW5jcnlwdGlvbi1rZXktMzI}"

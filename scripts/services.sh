@@ -28,17 +28,21 @@ start_redis() {
 }
 
 start_azurite() {
+  # The attachment storage names its account by the first label of its host, as in production. The
+  # blob port is not one of the emulator's usual ports, which the storage client would read as a
+  # path-style address.
+  grep -q "kamari.blob.storage.test" /etc/hosts || echo "127.0.0.1 kamari.blob.storage.test" >> /etc/hosts
   mkdir -p "$ZENRILIN_RUN_DIR/azurite-data"
   if [ ! -x "$ZENRILIN_RUN_DIR/node_modules/.bin/azurite" ]; then
     npm install --silent --no-audit --no-fund --prefix "$ZENRILIN_RUN_DIR" azurite@3 @azure/data-tables@13 @azure/storage-blob@12 >/dev/null || return 1
   fi
   if ! (echo > /dev/tcp/127.0.0.1/10002) 2>/dev/null; then
     AZURITE_ACCOUNTS="kamari:$ZENRILIN_PRIVATE_STORAGE_ACCOUNT_KEY;pyrgos:$ZENRILIN_PUBLIC_BLOB_ACCOUNT_KEY" \
-      nohup "$ZENRILIN_RUN_DIR/node_modules/.bin/azurite" --silent --loose --skipApiVersionCheck --disableProductStyleUrl \
-      --location "$ZENRILIN_RUN_DIR/azurite-data" --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1 \
+      nohup "$ZENRILIN_RUN_DIR/node_modules/.bin/azurite" --silent --loose --skipApiVersionCheck \
+      --location "$ZENRILIN_RUN_DIR/azurite-data" --blobHost 127.0.0.1 --blobPort 10500 --queueHost 127.0.0.1 --tableHost 127.0.0.1 \
       > "$ZENRILIN_RUN_DIR/azurite.log" 2>&1 &
   fi
-  wait_for_port 10000 && wait_for_port 10002 || return 1
+  wait_for_port 10500 && wait_for_port 10002 || return 1
   NODE_PATH="$ZENRILIN_RUN_DIR/node_modules" node scripts/provision-storage.js
 }
 

@@ -17,6 +17,6 @@ public static class Api
     {
         string body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
-        return body.Length == 0 ? JValue.CreateNull() : response.Content.Headers.ContentType?.MediaType is "text/plain" or "text/csv" ? new JValue(body) : JToken.Parse(body);
+        return body.Length == 0 ? JValue.CreateNull() : response.Content.Headers.ContentType?.MediaType is "text/plain" or "text/csv" or "application/javascript" ? new JValue(body) : JToken.Parse(body);
     }
 }

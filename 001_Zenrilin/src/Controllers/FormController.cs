@@ -55,7 +55,7 @@ public class FormController : ControllerBase
 
 			// Writes always target the first table of the form's query.
 			DatabaseTable table = querySpec.QueryBuilderData.Tables[0];
-			string identityColumn = table.GetIdentityColumnName();
+			string identityColumn = DataUtils.GetIdentityColumnName(table);
 
 			MasterDetailResult result;
 
@@ -107,7 +107,7 @@ public class FormController : ControllerBase
 		{
 			// IsUserError sets errorMessage in both branches, and that message is what the 500
 			// response carries.
-			if (exception.IsUserError(out string errorMessage))
+			if (ExceptionUtils.IsUserError(exception, out string errorMessage))
 				logger.LogWarning("[{Operation}] failed for {UserEmail}: {ErrorMessage}", nameof(CreateRecord), UserEmail, errorMessage);
 			else
 				logger.LogError(exception, "[{Operation}] failed for {UserEmail}", nameof(CreateRecord), UserEmail);
@@ -184,7 +184,7 @@ public class FormController : ControllerBase
 		}
 		catch (Exception exception)
 		{
-			if (exception.IsUserError(out string errorMessage))
+			if (ExceptionUtils.IsUserError(exception, out string errorMessage))
 				logger.LogWarning("[{Operation}] Error processing request for {UserEmail}: {ErrorMessage}", nameof(UpdateRecord), UserEmail, errorMessage);
 			else
 				logger.LogError(exception, "[{Operation}] Error processing request for {UserEmail}", nameof(UpdateRecord), UserEmail);
@@ -370,7 +370,7 @@ public class FormController : ControllerBase
 
 			QueryResult queryResult = await QueryExecutor.ReadAllValues(
 				UserEmail, formSpec.RowLevelSecurityEnabled, connectionSpec, querySpec,
-				parameterValues, includeTotalRowCount: false, rowCountLimit: 1001);
+				parameterValues, execFormulas: false, maxRows: 1001);
 
 			// ReadAllValues is asked for 1001 rows, one more than allowed, so that anything over
 			// 1000 shows up here without counting every row. If exactly 1000 rows come back, that

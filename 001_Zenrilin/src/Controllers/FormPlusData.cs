@@ -19,4 +19,5 @@ public class ReportPlusData
     public Query? Query { get; set; }
     public Query[] OrderedQueries { get; set; }
     public Report? Spec { get; set; }
+    public List<string>? Errors { get; set; }
 }

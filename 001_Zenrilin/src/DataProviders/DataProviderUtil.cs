@@ -271,7 +271,7 @@ namespace Zenrilin.DataProviders
             return await command.ExecuteReaderAsync(behavior);
         }
 
-        private static async Task<QueryResult> ReadRows(int maxRows, DbDataReader reader)
+        internal static async Task<QueryResult> ReadRows(int maxRows, DbDataReader reader)
         {
             Field[] fields = GetFields(reader);
 
