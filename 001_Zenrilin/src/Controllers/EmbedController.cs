@@ -59,7 +59,7 @@ public class EmbedController : Controller
         {
             return this.BadRequest();
         }
-        if (!Validations.IsValidArtifactName(formName))
+        if (!Zenrilin.Models.Storage.IsValidName(formName))
         {
             return this.BadRequest();
         }
@@ -147,7 +147,7 @@ public class EmbedController : Controller
         {
             return this.BadRequest();
         }
-        if (!Validations.IsValidArtifactName(creationData.FormName))
+        if (!Zenrilin.Models.Storage.IsValidName(creationData.FormName))
         {
             return this.BadRequest();
         }

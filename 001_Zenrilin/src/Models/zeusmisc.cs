@@ -39,7 +39,7 @@ namespace Zenrilin.Models
         public ArtifactType ArtifactType { get; set; }
         public string Specification { get; set; }
 
-        static private readonly string EncryptionKey = "<encryption-key>";
+        static private readonly string EncryptionKey = Environment.GetEnvironmentVariable("ZENRILIN_ARTIFACT_ENCRYPTION_KEY") ?? "<encryption-key>";
 
         public Artifact(string name, ArtifactType artifactType, string plainTextSpecification)
         {
