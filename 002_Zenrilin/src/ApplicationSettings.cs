@@ -107,6 +107,15 @@ public class ApplicationSettings
     public static string ServerIpUrl => ReadVariable("ZENRILIN_SERVER_IP_URL") ?? "https://api.ipify.org?format=text";
 
     /// <summary>
+    /// Docker Hub, which lists the tags of the self-hosted images; Paddle's billing API (live and
+    /// sandbox) and the secret its webhooks are signed with.
+    /// </summary>
+    public static string DockerHubUrl => ReadVariable("ZENRILIN_DOCKER_HUB_URL") ?? "https://hub.docker.com";
+    public static string PaddleApiUrl => ReadVariable("ZENRILIN_PADDLE_API_URL") ?? "https://api.paddle.com";
+    public static string PaddleSandboxApiUrl => ReadVariable("ZENRILIN_PADDLE_SANDBOX_API_URL") ?? "https://sandbox-api.paddle.com";
+    public static string? PaddleWebhookSecret => ReadVariable("ZENRILIN_PADDLE_WEBHOOK_SECRET");
+
+    /// <summary>
     /// Self-hosted skips the key vault. In SaaS a vault failure is only logged, so EncryptionKey
     /// later falls back to VDB_ENCRYPTION_KEY and throws if that is missing too.
     /// </summary>
@@ -436,7 +445,7 @@ public class ApplicationSettings
         }
     }
 
-    public static string DemoSourceAppid => "qLUEtX0C";
+    public static string DemoSourceAppid => ReadVariable("ZENRILIN_DEMO_SOURCE_APP_ID") ?? "qLUEtX0C";
     /// <summary>
     /// Null when self-hosted; otherwise the demo app id and Chinook joined by a comma.
     /// </summary>

@@ -5,4 +5,5 @@ var app = builder.Build();
 SignIn.Map(app);
 HostedDatabase.Map(app);
 ServerIp.Map(app);
+Billing.Map(app);
 app.Run();

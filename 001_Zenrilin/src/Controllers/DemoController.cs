@@ -95,7 +95,7 @@ public class DemoController : ControllerBase
                 // Run the script
                 string script = await LoadSqlScript();
                 Stopwatch scriptStopwatch = Stopwatch.StartNew();
-                await dataProvider.RunScript(script, commandTimeoutInSeconds: 300);
+                await dataProvider.RunScript(script, timeoutSeconds: 300);
                 long scriptElapsedTime = scriptStopwatch.ElapsedMilliseconds / 1000;
                 logger.LogInformation("[{Operation}] database script ran in {ScriptElapsedTime} seconds", "ProvisionDemoApp", scriptElapsedTime);
 

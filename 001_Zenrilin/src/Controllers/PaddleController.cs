@@ -30,6 +30,11 @@ namespace Zenrilin.Controllers
                 rawBody = await reader.ReadToEndAsync();
             }
             string? _signature = Request.Headers["Paddle-Signature"];
+            if (!PaddleSignature.IsValid(_signature, rawBody))
+            {
+                logger.LogWarning("[{Operation}] refused a webhook without a valid signature", nameof(PaddleWebhook));
+                return Unauthorized();
+            }
 
             logger.LogInformation("[{Operation}] {RawBody}", nameof(PaddleWebhook), rawBody);
 

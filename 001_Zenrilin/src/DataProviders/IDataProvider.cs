@@ -83,6 +83,16 @@ namespace Zenrilin.DataProviders
         string BuildSchemaOnlyQuery(string sql);
 
         /// <summary>
+        /// Runs a script of several statements, such as the demo database's.
+        /// </summary>
+        Task RunScript(string script, int timeoutSeconds);
+
+        /// <summary>
+        /// The DDL of a semantic layer's tables, with their business names and descriptions.
+        /// </summary>
+        string BuildSemanticLayerDDL(List<SemanticTable> tables, List<ForeignKey> foreignKeys);
+
+        /// <summary>
         /// When false, callers should not expect UpdateRecord to find conflicting changes by
         /// comparing oldValues.
         /// </summary>

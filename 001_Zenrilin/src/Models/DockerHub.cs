@@ -7,8 +7,8 @@ namespace Zenrilin.Models
 {
   public class DockerHub
   {
-    private static readonly string x64Url = "https://hub.docker.com/v2/namespaces/zentetia/repositories/zentetia-x64/tags";
-    private static readonly string armUrl = "https://hub.docker.com/v2/namespaces/zentetia/repositories/zentetia-arm64/tags";
+    private static readonly string x64Url = ApplicationSettings.DockerHubUrl + "/v2/namespaces/zentetia/repositories/zentetia-x64/tags";
+    private static readonly string armUrl = ApplicationSettings.DockerHubUrl + "/v2/namespaces/zentetia/repositories/zentetia-arm64/tags";
 
     public static async Task<string> GetCurrentTag(bool arm)
     {

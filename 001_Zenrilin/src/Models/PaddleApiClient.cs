@@ -27,12 +27,12 @@ namespace Zenrilin.Models
         {
             if (IsLive)
             {
-                baseUrl = "https://api.paddle.com";
+                baseUrl = ApplicationSettings.PaddleApiUrl;
                 apiKey = Zenrilin.ApplicationSettings.PaddleApiKeyLive;
             }
             else
             {
-                baseUrl = "https://sandbox-api.paddle.com";
+                baseUrl = ApplicationSettings.PaddleSandboxApiUrl;
                 apiKey = Zenrilin.ApplicationSettings.PaddleApiKeySandbox;
             }
         }

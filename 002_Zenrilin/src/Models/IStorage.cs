@@ -176,6 +176,11 @@ public interface IStorage
     Task DeleteSemanticLayer(string applicationId, string semanticLayerName);
     #endregion
 
+    /// <summary>
+    /// Adds the demo app's artifacts (self-hosted sites get them from the hosted service).
+    /// </summary>
+    Task SetupDemoArtifacts(string appId, bool isReportr);
+
     #region OTP
     /// <summary>
     /// First step of one-time-code sign-in: send the code, then VerifyOtpCode checks it, then

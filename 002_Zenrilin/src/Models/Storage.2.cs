@@ -1308,5 +1308,10 @@ namespace Zenrilin.Models {
         }
 
         #endregion
+
+        public Task SetupDemoArtifacts(string appId, bool isReportr)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -497,11 +497,6 @@ namespace Zenrilin.Models
             throw new NotSupportedException();
         }
 
-        public Task SetupDemoArtifacts(string appId, bool isReportr)
-        {
-            throw new NotSupportedException();
-        }
-
         #region Dashboards
 
         public async Task CreateDashboard(string applicationId, Dashboard dashboard)
