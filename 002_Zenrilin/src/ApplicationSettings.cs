@@ -110,6 +110,7 @@ public class ApplicationSettings
     /// Docker Hub, which lists the tags of the self-hosted images; Paddle's billing API (live and
     /// sandbox) and the secret its webhooks are signed with.
     /// </summary>
+    public static string OpenAIUrl => ReadVariable("ZENRILIN_OPENAI_URL") ?? "https://api.openai.com";
     public static string DockerHubUrl => ReadVariable("ZENRILIN_DOCKER_HUB_URL") ?? "https://hub.docker.com";
     public static string PaddleApiUrl => ReadVariable("ZENRILIN_PADDLE_API_URL") ?? "https://api.paddle.com";
     public static string PaddleSandboxApiUrl => ReadVariable("ZENRILIN_PADDLE_SANDBOX_API_URL") ?? "https://sandbox-api.paddle.com";

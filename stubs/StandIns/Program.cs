@@ -6,4 +6,5 @@ SignIn.Map(app);
 HostedDatabase.Map(app);
 ServerIp.Map(app);
 Billing.Map(app);
+ModelApis.Map(app);
 app.Run();

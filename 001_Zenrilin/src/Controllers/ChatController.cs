@@ -451,7 +451,7 @@ public class ChatController : Controller
             Alias = "default",
             ApiCompatibility = ModelApiCompatibility.OpenAI,
             ApiKey = ApplicationSettings.OpenAIKey,
-            Endpoint = "https://api.openai.com/v1/responses",
+            Endpoint = ApplicationSettings.OpenAIUrl + "/v1/responses",
             ModelName = "gpt-6-luna",
         };
     }

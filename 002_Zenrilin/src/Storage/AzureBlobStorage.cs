@@ -91,6 +91,11 @@ public class AzureBlobStorage
         await blobClient.DeleteIfExistsAsync();
     }
     
+    public async Task<bool> Exists(string containerName, string blobName)
+    {
+        return await GetContainerClient(containerName).GetBlobClient(blobName).ExistsAsync();
+    }
+
     public async Task DeleteBlobsWithPrefix(string containerName, string prefix) {
         BlobContainerClient containerClient = GetContainerClient(containerName);
         var deleteTasks = new List<Task>();

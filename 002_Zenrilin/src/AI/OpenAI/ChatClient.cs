@@ -2,7 +2,7 @@ namespace Zenrilin.AI.OpenAI;
 
 public class ChatClient
 {
-	static readonly string Endpoint = "https://api.openai.com/v1/chat/completions";
+	static readonly string Endpoint = ApplicationSettings.OpenAIUrl + "/v1/chat/completions";
 	static readonly string Model = "gpt-4o";
 	private const int MaxOutputTokens = 8192;
 
