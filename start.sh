@@ -1,8 +1,10 @@
 #!/usr/bin/env bash
-# Starts the program in the hosted mode with its services, on http://127.0.0.1:5080.
+# Starts the program in the hosted mode with its services, on http://127.0.0.1:5080;
+# "./start.sh self" starts it in the self-hosted mode instead.
 set -euo pipefail
 cd "$(dirname "$0")"
 . ./scripts/env.sh
 . ./scripts/services.sh
 start_services
+if [ "${1:-}" = self ]; then unset ZENRILIN_SAAS_MODE; fi
 exec dotnet run --project 001_Zenrilin/src --urls "${ZENRILIN_URLS:-http://127.0.0.1:5080}"

@@ -5,4 +5,6 @@ cd "$(dirname "$0")"
 . ./scripts/env.sh
 . ./scripts/services.sh
 start_services
-dotnet test tests/Zenrilin.Tests "$@"
+dotnet test tests/Zenrilin.Tests --filter "Category!=SelfHosted" "$@"
+# The self-hosted mode is chosen by ZENRILIN_SAAS_MODE being unset, so its tests run in a process of their own.
+env -u ZENRILIN_SAAS_MODE dotnet test tests/Zenrilin.Tests --no-build --filter "Category=SelfHosted" "$@"

@@ -7,4 +7,5 @@ HostedDatabase.Map(app);
 ServerIp.Map(app);
 Billing.Map(app);
 ModelApis.Map(app);
+HostedService.Map(app);
 app.Run();

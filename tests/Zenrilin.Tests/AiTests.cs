@@ -33,7 +33,8 @@ public class AiTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactory>
     [InlineData(0, "/v1/responses", "VDB_OPENAI_KEY")]
     public async Task AChatRunsTheModelsQueryAndStreamsItsRows(int compatibility, string path, string keyVariable)
     {
-        var (owner, appId, table) = await ArtifactTests.AppWithTable(factory);
+        // A database of its own, so its table is the only one the model is shown.
+        var (owner, appId, table) = await ArtifactTests.AppWithTable(factory, "chat_" + Guid.NewGuid().ToString("N")[..8]);
         string api = $"/api/Apps/{appId}/Chat";
         var config = new { models = new[] { new { alias = "Local", endpoint = StandIns + path, modelName = "m", apiKey = Environment.GetEnvironmentVariable(keyVariable), apiCompatibility = compatibility } } };
         await Read(await owner.PutAsync($"{api}/SaveModelConfig", Json(config)));

@@ -96,8 +96,8 @@ namespace Zenrilin.Controllers
                 // server can recompute the HMAC with the secret named by secretId.
                 var hostSecret = await this.EnsureHostSecret();
                 var hmacValue = Uri.EscapeDataString(AuthUtils.ComputeHash(tokenUrl, hostSecret.Key));
-                var productId = ApplicationSettings.IsReportr ? AppConstants.ReportrProductId : AppConstants.ZenteTiaProductId;
-                var hostingServer = ApplicationSettings.IsReportr ? "https://app.reports.example" : "https://app.hosting.example";
+                var productId = ApplicationSettings.IsReportr ? AppConstants.ReportrProductId : AppConstants.VisualDBProductId;
+                var hostingServer = ApplicationSettings.HostingServiceUrl;
                 
                 var signinUri =
     $"{hostingServer}/hosting/account/signin" +
@@ -212,7 +212,7 @@ namespace Zenrilin.Controllers
             // This runs on every Signin. The server receives the current secret ID and returns
             // either that one or a new one.
             var newHostSecretJson =
-                await AjaxUtils.AjaxGet($"https://app.hosting.example/api/hosts/v1/{hostId}/secret/GetSecret?oldSecretId={oldId}", headers);
+                await AjaxUtils.AjaxGet($"{ApplicationSettings.HostingServiceUrl}/api/hosts/v1/{hostId}/secret/GetSecret?oldSecretId={oldId}", headers);
             var hostSecret = Newtonsoft.Json.JsonConvert.DeserializeObject<HostSecret>(newHostSecretJson);
             // The cache is written only when the ID changed. Otherwise the cached copy is
             // returned.

@@ -15,12 +15,12 @@ namespace Zenrilin.Models
     /// fresh data. Host, database and user-profile operations are not available here and throw
     /// NotSupportedException.
     /// </summary>
-    public class RemoteStorage : IStorage
+    public partial class RemoteStorage : IStorage
     {
         /// <summary>
         /// Every request is built on this root, with the host id as the next path segment.
         /// </summary>
-        private readonly string baseUrl = "https://app.hosting.example";
+        private readonly string baseUrl = ApplicationSettings.HostingServiceUrl;
         private readonly string hostId;
         private readonly Dictionary<string, string> authHeader;
         private readonly CacheWrapper cache;
@@ -567,7 +567,7 @@ namespace Zenrilin.Models
             // The product id sent with the request depends on which product this build runs as.
             string productId = ApplicationSettings.IsReportr
                 ? AppConstants.ReportrProductId
-                : AppConstants.ZenteTiaProductId;
+                : AppConstants.VisualDBProductId;
             string url = $"{this.baseUrl}/api/hosts/v1/{this.hostId}/otp/SendOtpEmail?email={Uri.EscapeDataString(email)}&productId={productId}";
             try
             {

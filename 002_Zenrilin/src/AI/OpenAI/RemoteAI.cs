@@ -17,7 +17,7 @@ public class RemoteAI
 	/// </summary>
 	static RemoteAI()
 	{
-		baseUrl = "https://app.hosted-service.example";
+		baseUrl = ApplicationSettings.HostingServiceUrl;
 		hostId = ApplicationSettings.SelfHostingHostId;
 		authHeader = new Dictionary<string, string>
 		{

@@ -1,0 +1,75 @@
+using System.Net;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Caching.Memory;
+using Zenrilin.Models;
+using Zenrilin.Specification;
+
+using static Zenrilin.Tests.Api;
+
+namespace Zenrilin.Tests;
+
+/// <summary>
+/// The self-hosted mode (ZENRILIN_SAAS_MODE unset; test.sh runs these in a process of their own):
+/// sign-in, apps and artifacts through the hosting service.
+/// </summary>
+[Trait("Category", "SelfHosted")]
+public class SelfHostedTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactory>
+{
+    /// <summary>Signs in through the hosting service's page; returns the client and the id_token it was given.</summary>
+    private async Task<(HttpClient Client, string Callback)> SignIn(string email)
+    {
+        var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var toHosting = (await client.GetAsync("/accountself/Signin?provider=Google")).Headers.Location!;
+        using var hosting = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var back = (await hosting.GetAsync($"{toHosting}&email={Uri.EscapeDataString(email)}&name=Someone")).Headers.Location!;
+        return (client, back.PathAndQuery);
+    }
+
+    [Fact]
+    public async Task TheHostOwnerSignsInAndBuildsAnAppOnTheHostingService()
+    {
+        var (owner, callback) = await SignIn(Environment.GetEnvironmentVariable("ZENRILIN_HOST_OWNER")!);
+        Assert.Contains("\"success\":true", await (await owner.GetAsync(callback)).Content.ReadAsStringAsync());
+        string appId = (string)(await Read(await owner.PostAsync("/api/Apps/CreateApp?appName=Local&description=d&icon=i&color=c", null)))!;
+        string api = $"/api/Apps/{appId}";
+        await Read(await owner.PostAsync($"{api}/Connections/PostConnection", Json(ConnectionTests.Postgres("Pg"))));
+        await Read(await owner.PostAsync($"{api}/Queries/CreateQuery", Json("""{"queryName":"One","connectionName":"Pg","isCustomQuery":true,"statement":"select 1 as n"}""")));
+        Assert.Equal("select 1 as n", (string?)(await Read(await owner.GetAsync($"{api}/Queries/GetQuery?name=One")))["statement"]);
+
+        // A token is good once, and only the host's owners create apps.
+        var (again, _) = await SignIn("someone@example.com");
+        Assert.Contains("\"success\":false", await (await again.GetAsync(callback)).Content.ReadAsStringAsync());
+        var (other, otherCallback) = await SignIn("someone@example.com");
+        await other.GetAsync(otherCallback);
+        Assert.Equal(HttpStatusCode.BadRequest, (await other.PostAsync("/api/Apps/CreateApp?appName=X&description=d&icon=i&color=c", null)).StatusCode);
+        Assert.False((await other.GetAsync($"{api}/Queries/GetQueries")).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task AnEmailCodeFromTheHostingServiceSignsANewUserIn()
+    {
+        var client = factory.CreateClient();
+        string email = ZenrilinFactory.NewEmail();
+        await Read(await client.PostAsync($"/api/Otp/SendOtpEmail?email={email}", null));
+        string mail = await File.ReadAllTextAsync(Path.Combine(Environment.GetEnvironmentVariable("ZENRILIN_RUN_DIR")!, "hosting-mail.log"));
+        string code = System.Text.RegularExpressions.Regex.Match(mail[mail.LastIndexOf($"To: {email}")..], @"code is (\d{6})").Groups[1].Value;
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/Otp/LoginUsingOtpCode?email={email}&otpCode={(code == "000000" ? "000001" : "000000")}", null)).StatusCode);
+        var login = await Read(await client.PostAsync($"/api/Otp/LoginUsingOtpCode?email={email}&otpCode={code}", null));
+        await Read(await client.PostAsync($"/api/Otp/LoginUsingProfileToken?profileToken={login["profileToken"]}", Json("""{"fullName":"New User"}""")));
+        Assert.Empty(await Read(await client.GetAsync("/api/Apps/GetAuthorizedApps")));
+    }
+
+    [Fact]
+    public async Task AChangeDropsTheCachedRead()
+    {
+        var storage = new RemoteStorage(new MemoryCache(new MemoryCacheOptions()));
+        string appId = await storage.CreateApp(new AuthorizationEntity { AppName = "Cache", EmailOrDomain = ZenrilinFactory.NewEmail(), UserRoles = "Owner" });
+        Assert.Null(await storage.GetQuery(appId, "Q"));
+        await storage.CreateQuery(appId, new Query { QueryName = "Q", ConnectionName = "Pg", Statement = "select 1" });
+        Assert.Single(await storage.GetQueries(appId));
+        await storage.UpdateQuery(appId, new Query { QueryName = "Q", ConnectionName = "Pg", Statement = "select 2" });
+        Assert.Equal("select 2", (await storage.GetQuery(appId, "Q")).Statement);
+        await storage.RenameQuery(appId, "Q", "R");
+        Assert.Equal("R", (await storage.GetQueries(appId)).Single().QueryName);
+    }
+}
