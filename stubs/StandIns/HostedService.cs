@@ -1,5 +1,5 @@
 // Stand-in for the hosting service a self-hosted site calls (/api/hosts/v1/{hostId}/...): apps,
-// authorizations, artifacts, app properties, host owners, the host secret, sign-in and email codes.
+// authorizations, artifacts, app properties, host owners, the host secret, sign-in, email codes and AI.
 // It serves the one host named by VDB_HOST_ID / VDB_API_KEY, owned by ZENRILIN_HOST_OWNER, and
 // keeps everything in memory.
 // Sign-in asks for the user's email and name in a form; email codes are written to
@@ -193,6 +193,13 @@ public static class HostedService
                 return Results.Json(new { tokenPayload = Payload(email, (string?)profile["fullName"] ?? email) });
             }
         });
+        // The hosting service's AI, answered as the model stand-in (ModelApis.cs) answers.
+        api.MapPost("/ai/TranslateNaturalLanguage", async (HttpRequest r) =>
+            Results.Json(new { sql = $"select * from {ModelApis.FirstTable((string?)(await Body(r))["Ddl"] ?? "")}" }));
+        api.MapPost("/ai/GenerateTableSchema", async (HttpRequest r) =>
+            Results.Content(ModelApis.Answer("relational table schema", (string?)(await Body(r))["NaturalLanguageDescription"] ?? "", false), "application/json"));
+        api.MapPost("/ai/LayoutForm", async (HttpRequest r) =>
+            Results.Content(ModelApis.Answer("", "fields to arrange " + await new StreamReader(r.Body).ReadToEndAsync(), false), "application/json"));
         api.MapPost("/mail/EmailSupport", async (string userEmail, HttpRequest r) =>
             File.AppendAllText(MailLog, $"To: support\nFrom: {userEmail}\n{await new StreamReader(r.Body).ReadToEndAsync()}\n\n"));
 
@@ -211,6 +218,7 @@ public static class HostedService
             string hash = Base64Url(HMACSHA256.HashData(FromBase64Url(SecretKey), Encoding.UTF8.GetBytes($"{encoded}${created}${expires}")));
             return Results.Redirect($"{tokenUrl}?id_token={Uri.EscapeDataString($"{encoded}${created}${expires}${hash}")}");
         });
+        app.MapGet("/account/SignoutFromAAD", () => Results.Content("<!DOCTYPE html><html><body><p>You are signed out.</p></body></html>", "text/html"));
     }
 
     private static string MailLog => Path.Combine(Environment.GetEnvironmentVariable("ZENRILIN_RUN_DIR") ?? Path.GetTempPath(), "hosting-mail.log");

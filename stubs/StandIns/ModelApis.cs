@@ -80,13 +80,13 @@ public static class ModelApis
     private static string Text(JsonNode? node) => node is JsonValue ? (string?)node ?? "" : node?.ToJsonString() ?? "";
 
     /// <summary>The first table the schema in the prompt creates, as written there.</summary>
-    private static string FirstTable(string prompt) =>
+    internal static string FirstTable(string prompt) =>
         Regex.Match(prompt, @"create\s+table\s+(?:if\s+not\s+exists\s+)?([^\s(]+)", RegexOptions.IgnoreCase) is { Success: true } m ? m.Groups[1].Value : "information_schema.tables";
 
     private static string QueryArguments(string system) =>
         new JsonObject { ["sql"] = $"select * from {FirstTable(system)}", ["title"] = "Rows of " + FirstTable(system) }.ToJsonString();
 
-    private static string Answer(string system, string user, bool toolAnswered)
+    internal static string Answer(string system, string user, bool toolAnswered)
     {
         if (toolAnswered)
             return "Here are the rows you asked about.";

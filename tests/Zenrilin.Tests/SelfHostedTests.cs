@@ -1,5 +1,6 @@
 using System.Net;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Caching.Memory;
 using Zenrilin.Models;
 using Zenrilin.Specification;
@@ -29,12 +30,24 @@ public class SelfHostedTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFa
     public async Task TheHostOwnerSignsInAndBuildsAnAppOnTheHostingService()
     {
         var (owner, callback) = await SignIn(Environment.GetEnvironmentVariable("ZENRILIN_HOST_OWNER")!);
+        string forged = callback[..(callback.LastIndexOf("%24") + 3)] + "Zm9yZ2Vk";
+        Assert.Contains("\"success\":false", await (await owner.GetAsync(forged)).Content.ReadAsStringAsync());
         Assert.Contains("\"success\":true", await (await owner.GetAsync(callback)).Content.ReadAsStringAsync());
         string appId = (string)(await Read(await owner.PostAsync("/api/Apps/CreateApp?appName=Local&description=d&icon=i&color=c", null)))!;
         string api = $"/api/Apps/{appId}";
-        await Read(await owner.PostAsync($"{api}/Connections/PostConnection", Json(ConnectionTests.Postgres("Pg"))));
-        await Read(await owner.PostAsync($"{api}/Queries/CreateQuery", Json("""{"queryName":"One","connectionName":"Pg","isCustomQuery":true,"statement":"select 1 as n"}""")));
-        Assert.Equal("select 1 as n", (string?)(await Read(await owner.GetAsync($"{api}/Queries/GetQuery?name=One")))["statement"]);
+
+        string file = Path.Combine(Path.GetTempPath(), $"zenrilin-{Guid.NewGuid():N}.db");
+        await using (var db = new SqliteConnection($"Data Source={file}"))
+        {
+            await db.OpenAsync();
+            await new SqliteCommand("create table items (id integer primary key, name text); insert into items (name) values ('Pen'), ('Ink')", db).ExecuteNonQueryAsync();
+        }
+        await Read(await owner.PostAsync($"{api}/Connections/PostConnection", Json(new { connectionName = "Local", providerName = "SQLITE", connectionString = $"Data Source={file}" })));
+        await Read(await owner.PostAsync($"{api}/Queries/CreateQuery", Json("""{"queryName":"Items","connectionName":"Local","isCustomQuery":true,"statement":"select * from items"}""")));
+        await Read(await owner.PostAsync($"{api}/Forms/CreateForm", Json("""{"formName":"Item form","queryName":"Items"}""")));
+        Assert.Equal(2, (await Read(await owner.GetAsync($"{api}/Data/GetForm?formName=Item%20form&includeData=true")))["data"]!.Count());
+        var sql = await Read(await owner.PostAsync($"{api}/AI/TranslateNaturalLanguage?connectionName=Local", Json(new { naturalLanguage = "all items", isQuery = true })));
+        Assert.Equal("select * from \"main\".\"items\"", (string?)sql["sql"]);
 
         // A token is good once, and only the host's owners create apps.
         var (again, _) = await SignIn("someone@example.com");
