@@ -3,7 +3,8 @@
 // It serves the one host named by VDB_HOST_ID / VDB_API_KEY, owned by ZENRILIN_HOST_OWNER, and
 // keeps everything in memory.
 // Sign-in asks for the user's email and name in a form; email codes are written to
-// ZENRILIN_RUN_DIR/hosting-mail.log instead of being sent.
+// hosting-mail.log in the machine's temp folder (zenrilin-standins, shared by every checkout's run, like
+// this program) instead of being sent.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -221,7 +222,7 @@ public static class HostedService
         app.MapGet("/account/SignoutFromAAD", () => Results.Content("<!DOCTYPE html><html><body><p>You are signed out.</p></body></html>", "text/html"));
     }
 
-    private static string MailLog => Path.Combine(Environment.GetEnvironmentVariable("ZENRILIN_RUN_DIR") ?? Path.GetTempPath(), "hosting-mail.log");
+    private static string MailLog => Path.Combine(Path.GetTempPath(), "zenrilin-standins", "hosting-mail.log");
 
     // The user identity the site keeps in its cookie: Base64Url of camel-cased JSON.
     private static string Payload(string email, string name)

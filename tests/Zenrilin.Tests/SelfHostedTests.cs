@@ -64,7 +64,7 @@ public class SelfHostedTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFa
         var client = factory.CreateClient();
         string email = ZenrilinFactory.NewEmail();
         await Read(await client.PostAsync($"/api/Otp/SendOtpEmail?email={email}", null));
-        string mail = await File.ReadAllTextAsync(Path.Combine(Environment.GetEnvironmentVariable("ZENRILIN_RUN_DIR")!, "hosting-mail.log"));
+        string mail = await File.ReadAllTextAsync(Path.Combine(Path.GetTempPath(), "zenrilin-standins", "hosting-mail.log"));
         string code = System.Text.RegularExpressions.Regex.Match(mail[mail.LastIndexOf($"To: {email}")..], @"code is (\d{6})").Groups[1].Value;
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/Otp/LoginUsingOtpCode?email={email}&otpCode={(code == "000000" ? "000001" : "000000")}", null)).StatusCode);
         var login = await Read(await client.PostAsync($"/api/Otp/LoginUsingOtpCode?email={email}&otpCode={code}", null));
