@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static SignIn;
 
 public static class HostedService
 {
@@ -23,7 +24,8 @@ public static class HostedService
     private static readonly Dictionary<string, string> ProfileTokens = new(); // token -> email
     private static readonly Dictionary<string, string> UserIds = new(); // email -> id
     private static readonly string SecretId = Guid.NewGuid().ToString("N");
-    private static readonly string SecretKey = Base64Url(RandomNumberGenerator.GetBytes(32));
+    private static readonly byte[] SecretKeyBytes = RandomNumberGenerator.GetBytes(32);
+    private static readonly string SecretKey = Base64Url(SecretKeyBytes);
 
     // Artifact kind -> the name field of its items and query string.
     private static readonly Dictionary<string, string> NameFields = new()
@@ -206,20 +208,18 @@ public static class HostedService
 
         // The sign-in page the site redirects to: checks the site's HMAC of tokenUrl, asks for the
         // user, and sends a token signed with the host secret back to tokenUrl.
-        app.MapGet("/hosting/account/signin", (string secretId, string tokenUrl, string hmac, string? email, string? name) =>
+        app.MapGet("/hosting/account/signin", (string secretId, string tokenUrl, string hmac, string? email, string? name, HttpRequest r) =>
         {
-            if (secretId != SecretId || hmac != Base64Url(HMACSHA256.HashData(FromBase64Url(SecretKey), Encoding.UTF8.GetBytes(tokenUrl))))
+            if (secretId != SecretId || hmac != Base64Url(HMACSHA256.HashData(SecretKeyBytes, Encoding.UTF8.GetBytes(tokenUrl))))
                 return Results.Redirect($"{tokenUrl}?error=invalid_request&error_description={Uri.EscapeDataString("The sign-in request could not be verified.")}");
             if (string.IsNullOrEmpty(email))
-                return Results.Content("<!DOCTYPE html><html><body><form method=\"get\">" +
-                    string.Concat(new[] { ("secretId", secretId), ("tokenUrl", tokenUrl), ("hmac", hmac) }.Select(p => $"<input type=\"hidden\" name=\"{p.Item1}\" value=\"{System.Net.WebUtility.HtmlEncode(p.Item2)}\">")) +
-                    "<label>Email <input name=\"email\"></label> <label>Name <input name=\"name\"></label> <button>Sign in</button></form></body></html>", "text/html");
+                return UserForm(r.Query, "email");
             string encoded = Uri.EscapeDataString(Payload(email, name ?? email));
             string created = DateTime.UtcNow.ToString("o"), expires = DateTime.UtcNow.AddMinutes(5).ToString("o");
-            string hash = Base64Url(HMACSHA256.HashData(FromBase64Url(SecretKey), Encoding.UTF8.GetBytes($"{encoded}${created}${expires}")));
+            string hash = Base64Url(HMACSHA256.HashData(SecretKeyBytes, Encoding.UTF8.GetBytes($"{encoded}${created}${expires}")));
             return Results.Redirect($"{tokenUrl}?id_token={Uri.EscapeDataString($"{encoded}${created}${expires}${hash}")}");
         });
-        app.MapGet("/account/SignoutFromAAD", () => Results.Content("<!DOCTYPE html><html><body><p>You are signed out.</p></body></html>", "text/html"));
+        app.MapGet("/account/SignoutFromAAD", () => SignedOut());
     }
 
     private static string MailLog => Path.Combine(Path.GetTempPath(), "zenrilin-standins", "hosting-mail.log");
@@ -246,6 +246,4 @@ public static class HostedService
 
     private static async Task<JsonObject> Body(HttpRequest r) => (JsonObject)(await JsonNode.ParseAsync(r.Body))!;
     private static IResult Json(object? value) => Results.Content(JsonSerializer.Serialize(value), "application/json");
-    private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-    private static byte[] FromBase64Url(string s) => Convert.FromBase64String(s.Replace('-', '+').Replace('_', '/').PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
 }

@@ -56,7 +56,7 @@ namespace Zenrilin.Models
         public async Task SetupDemoArtifacts(string appId, bool isReportr)
         {
             await AjaxUtils.AjaxCreateOrModify(AjaxMethod.POST, $"{baseUrl}/api/hosts/v1/{hostId}/apps/{appId}/SetupDemoArtifacts?isReportr={isReportr}", null, authHeader);
-            await cache.Remove($"Queries:{appId}");
+            await cache.Remove(GetQueryListKey(appId));
         }
 
         private static string GetSemanticLayerKey(string appId, string name) => $"SemanticLayer:{appId}:{name}";
