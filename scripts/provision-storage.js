@@ -1,5 +1,6 @@
 // Creates in Azure storage (Azurite here) the tables and blob containers the program's storage
-// code reads and writes; those that exist are left as they are.
+// code reads and writes; those that exist are kept. The public account's containers are readable by
+// anyone (blob-level access), as the browser opens photos and backgrounds there without a key.
 const { TableClient, AzureNamedKeyCredential } = require("@azure/data-tables");
 const { BlobServiceClient, StorageSharedKeyCredential } = require("@azure/storage-blob");
 
@@ -17,13 +18,16 @@ async function main() {
     await client.createTable();
   }
   const accounts = [
-    [env.ZENRILIN_PRIVATE_STORAGE_BLOB_URL, "kamari", env.ZENRILIN_PRIVATE_STORAGE_ACCOUNT_KEY, privateContainers],
-    [env.ZENRILIN_PUBLIC_BLOB_STORAGE_URL, "pyrgos", env.ZENRILIN_PUBLIC_BLOB_ACCOUNT_KEY, publicContainers],
+    [env.ZENRILIN_PRIVATE_STORAGE_BLOB_URL, "kamari", env.ZENRILIN_PRIVATE_STORAGE_ACCOUNT_KEY, privateContainers, null],
+    [env.ZENRILIN_PUBLIC_BLOB_STORAGE_URL, "pyrgos", env.ZENRILIN_PUBLIC_BLOB_ACCOUNT_KEY, publicContainers, "blob"],
   ];
-  for (const [url, account, key, containers] of accounts) {
+  for (const [url, account, key, containers, access] of accounts) {
     const service = new BlobServiceClient(url, new StorageSharedKeyCredential(account, key));
-    for (const container of containers)
-      await service.getContainerClient(container).createIfNotExists();
+    for (const container of containers) {
+      const client = service.getContainerClient(container);
+      await client.createIfNotExists();
+      if (access) await client.setAccessPolicy(access);
+    }
   }
 }
 

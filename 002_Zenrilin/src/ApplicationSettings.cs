@@ -63,8 +63,8 @@ public class ApplicationSettings
     public static readonly string AzurePublicBlobAccountName = "pyrgos";
     public static readonly string AzurePrivateStorageAccountName = "kamari";
     public static readonly string AzurePublicBlobStorageUrl = Environment.GetEnvironmentVariable("ZENRILIN_PUBLIC_BLOB_STORAGE_URL") ?? "https://publicstorage.example";
-    public static readonly string BackgroundImageUrlPrefix = "https://publicstorage.example/bgimages";
-    public static readonly string ProfilePicUrlPrefix = "https://publicstorage.example/cache";
+    public static readonly string BackgroundImageUrlPrefix = AzurePublicBlobStorageUrl + "/bgimages";
+    public static readonly string ProfilePicUrlPrefix = AzurePublicBlobStorageUrl + "/cache";
     private static string? siteUrl;
     private static string? tokenSecret;
     private static string? secretKeyForNonceValue;

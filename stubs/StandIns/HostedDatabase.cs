@@ -20,10 +20,7 @@ public static class HostedDatabase
             if (body.RootElement.GetProperty("project").GetProperty("org_id").GetString() != Environment.GetEnvironmentVariable("VDB_NEON_ORG_ID"))
                 return Results.Json(new { message = "unknown organization" }, statusCode: 403);
 
-            string id = "zdb_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant();
-            string password = Convert.ToHexString(RandomNumberGenerator.GetBytes(12));
-            await Execute($"CREATE ROLE {id} LOGIN PASSWORD '{password}'");
-            await Execute($"CREATE DATABASE {id} OWNER {id}");
+            var (id, password) = await CreateProject();
             return Results.Json(new
             {
                 project = new { id, created_at = DateTime.UtcNow.ToString("o") },
@@ -50,8 +47,7 @@ public static class HostedDatabase
                 return Results.Unauthorized();
             if (await State(id) != "ours")
                 return Results.NotFound();
-            await Execute($"DROP DATABASE {id} WITH (FORCE)");
-            await Execute($"DROP ROLE {id}");
+            await DropProject(id);
             return Results.Ok();
         });
 
@@ -63,6 +59,22 @@ public static class HostedDatabase
             await Execute($"COMMENT ON DATABASE {p} IS 'claimed'");
             return ru == null ? Results.Content("Claimed.") : Results.Redirect(ru);
         });
+    }
+
+    /// <summary>A new database and its owner role, both named by the project id.</summary>
+    public static async Task<(string Id, string Password)> CreateProject()
+    {
+        string id = "zdb_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant();
+        string password = Convert.ToHexString(RandomNumberGenerator.GetBytes(12));
+        await Execute($"CREATE ROLE {id} LOGIN PASSWORD '{password}'");
+        await Execute($"CREATE DATABASE {id} OWNER {id}");
+        return (id, password);
+    }
+
+    public static async Task DropProject(string id)
+    {
+        await Execute($"DROP DATABASE {id} WITH (FORCE)");
+        await Execute($"DROP ROLE {id}");
     }
 
     private static bool Authorized(HttpRequest request) => request.Headers.Authorization == "Bearer " + Environment.GetEnvironmentVariable("VDB_NEON_KEY");

@@ -1,5 +1,6 @@
 // Stand-in for the hosting service a self-hosted site calls (/api/hosts/v1/{hostId}/...): apps,
-// authorizations, artifacts, app properties, host owners, the host secret, sign-in, email codes and AI.
+// authorizations, artifacts, app properties, host owners, the host secret, sign-in, email codes, AI,
+// hosted databases and the site message.
 // It serves the one host named by VDB_HOST_ID / VDB_API_KEY, owned by ZENRILIN_HOST_OWNER, and
 // keeps everything in memory.
 // Sign-in asks for the user's email and name in a form; email codes are written to
@@ -18,6 +19,8 @@ public static class HostedService
     private static readonly Dictionary<string, Dictionary<string, JsonObject>> Artifacts = new(); // appId|kind -> name -> item
     private static readonly Dictionary<string, string> Properties = new(); // appId|name
     private static readonly Dictionary<string, string> ApiKeys = new(); // appId
+    private static readonly Dictionary<string, string> Databases = new(); // appId|connectionName -> database id
+    private static string SiteMessage = "";
     // The host's first owner is the user who registered the host: ZENRILIN_HOST_OWNER.
     private static readonly HashSet<string> Owners = new(new[] { Environment.GetEnvironmentVariable("ZENRILIN_HOST_OWNER") ?? "" }, StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, (string Code, int Attempts)> Codes = new();
@@ -154,11 +157,32 @@ public static class HostedService
             return Results.Ok();
         });
 
+        // The hosted database: a real database on the local PostgreSQL, made as HostedDatabase makes its projects.
+        api.MapPost("/apps/{appId}/database/CanCreateDatabase", () => Json(true));
+        api.MapPost("/apps/{appId}/database/CreateDatabase", async (string appId, string connectionName) =>
+        {
+            var (id, password) = await HostedDatabase.CreateProject();
+            lock (Lock) Databases[$"{appId}|{connectionName}"] = id;
+            return Json(new { connectionString = $"Host=127.0.0.1;Database={id}", userName = id, password, databaseId = id, createdAt = DateTime.UtcNow.ToString("o") });
+        });
+        api.MapPost("/apps/{appId}/database/StartTransfer", (string appId, string connectionName, HttpRequest r) =>
+        {
+            lock (Lock) return Json(Databases.TryGetValue($"{appId}|{connectionName}", out var id) ? $"{r.Scheme}://{r.Host}/app/claim?p={id}&tr={Guid.NewGuid()}" : null);
+        });
+        api.MapPost("/apps/{appId}/database/DeleteDatabase", async (string appId, string connectionName) =>
+        {
+            string? id;
+            lock (Lock) Databases.Remove($"{appId}|{connectionName}", out id);
+            if (id != null) await HostedDatabase.DropProject(id);
+        });
+
         api.MapGet("/owners/IsHostOwner", (string owner) => { lock (Lock) return Json(Owners.Contains(owner)); });
         api.MapPut("/owners/AddHostOwner", (string owner) => { lock (Lock) Owners.Add(owner); });
         api.MapDelete("/owners/DeleteHostOwner", (string owner) => { lock (Lock) Owners.Remove(owner); });
         api.MapGet("/owners/GetHostOwners", () => { lock (Lock) return Json(Owners.ToList()); });
-        api.MapGet("/site/GetMessage", () => Results.Content(""));
+        api.MapGet("/site/GetMessage", () => Results.Content(SiteMessage, "application/json"));
+        // The site message (SiteMessage JSON) is "" until a test sets it.
+        app.MapPost("/standin/hosting/site-message", async (HttpRequest r) => SiteMessage = await new StreamReader(r.Body).ReadToEndAsync());
         api.MapPost("/site/RegisterSite", () => Results.Ok());
         api.MapGet("/secret/GetSecret", () => Results.Json(new { id = SecretId, key = SecretKey, expirationDateTime = DateTime.UtcNow.AddDays(1).ToString("o") }));
 

@@ -63,6 +63,7 @@ public class AccountTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
 
         Assert.Contains("/oauth2/logout", (await app.GetAsync("/account/SignoutFromAAD?tenantId=t1")).Headers.Location!.ToString());
         Assert.Equal("/goodbye", (await app.GetAsync("/account/LogoutCallback")).Headers.Location!.ToString());
+        Assert.Contains("You have signed out.", await (await app.GetAsync("/goodbye")).Content.ReadAsStringAsync());
     }
 
     [Fact]

@@ -89,13 +89,19 @@ public class ConnectionTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFa
         await Read(await owner.PostAsync($"{api}/Database/CreateDatabase?connectionName=Hosted", null));
         Assert.Contains("PostgreSQL", (string?)(await Read(await owner.GetAsync($"{api}/Connections/GetRdbmsInfo?connectionName=Hosted")))["versionInfo"]);
 
+        // A tag made by hand, naming a database the connection does not hold, is refused.
+        var anonymous = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        string forged = Zenrilin.Auth.KeyUtils.Base64UrlEncode(Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new[] { "x@y.test", appId, "Hosted", "zdb_000000000000" })));
+        Assert.DoesNotContain("Database transferred", await (await anonymous.GetAsync($"/DatabaseTransfer?tag={forged}")).Content.ReadAsStringAsync());
+
         string claimUrl = (string)(await Read(await owner.PostAsync($"{api}/Database/StartTransfer?connectionName=Hosted", null)))!;
+        Assert.NotEmpty(claimUrl);
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var claimed = await browser.GetAsync(claimUrl);
         var back = claimed.Headers.Location!;
         Assert.Equal("/DatabaseTransfer", back.AbsolutePath);
 
-        var page = await factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false }).GetAsync(back.PathAndQuery);
+        var page = await anonymous.GetAsync(back.PathAndQuery);
         Assert.Contains("Database transferred", await page.Content.ReadAsStringAsync());
         // The connection no longer owns the database: deleting it leaves the database alone.
         await Read(await owner.DeleteAsync($"{api}/Connections/DeleteConnection?connectionName=Hosted"));

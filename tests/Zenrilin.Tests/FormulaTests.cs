@@ -21,6 +21,7 @@ public class FormulaTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
 
         Assert.Equal("Real", (string?)await Read(await owner.PostAsync($"{api}/FormulaBuilder/CheckFormula?queryName=Items", Json("\"price * 2\""))));
         Assert.Equal("Text", (string?)await Read(await owner.PostAsync($"{api}/FormulaBuilder/CheckFormula?queryName=Items", Json("\"IF(price > 5, name & \\\" dear\\\", \\\"cheap\\\")\""))));
+        Assert.NotNull((string?)await Read(await owner.PostAsync($"{api}/FormulaBuilder/CheckFormula?queryName=Items", Json("\"YEAR(added) * 100 + MONTH(added)\""))));
         var syntax = JObject.Parse(await (await owner.PostAsync($"{api}/FormulaBuilder/CheckFormula?queryName=Items", Json("\"price *\""))).Content.ReadAsStringAsync());
         Assert.Equal(7, (int)syntax["sourceIndex"]!);
         var unknown = await owner.PostAsync($"{api}/FormulaBuilder/CheckFormula?queryName=Items", Json("\"cost + 1\""));

@@ -103,6 +103,8 @@ public class SchemaTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactor
 
         var data = await Read(await owner.PostAsync($"/api/Apps/{appId}/Schema/GetTableData?connectionName=Db&maxRows=10", Json($$"""{"schema":"{{schema}}","objectName":"items"}""")));
         Assert.Equal(["Pen, blue", "Ink", "Paper"], data["data"]!.Select(r => (string)r[0]!));
+        var firstTwo = await Read(await owner.PostAsync($"/api/Apps/{appId}/Schema/GetTableData?connectionName=Db&maxRows=2", Json($$"""{"schema":"{{schema}}","objectName":"items"}""")));
+        Assert.Equal((2, false, true), (firstTwo["data"]!.Count(), (bool)data["hasMoreRows"]!, (bool)firstTwo["hasMoreRows"]!));
         string download = (string)(await Read(await owner.GetAsync($"/api/Apps/{appId}/Schema/DownloadTable?connection=Db&schema={schema}&table=items&file=items.csv&max=10")))!;
         Assert.StartsWith("Name,Price,Added,id\r\n\"Pen, blue\",1.5", download);
 

@@ -20,7 +20,8 @@ public class HostSetupController: Controller {
     private readonly string DefaultImageTag = "v250";
     private string UserEmail => User.FindFirstValue(ClaimTypes.Email);
 
-    public HostSetupController(IArtifactStorage artifactStorage, Microsoft.Extensions.Caching.Distributed.IDistributedCache distributedCache, ILogger<FormController> logger) {
+    // A self-hosted site registers no IArtifactStorage: it creates no further hosts (CreateHost answers 400).
+    public HostSetupController(Microsoft.Extensions.Caching.Distributed.IDistributedCache distributedCache, ILogger<FormController> logger, IArtifactStorage artifactStorage = null) {
         this.logger = logger;            
         this.artifactStorage = artifactStorage;
         this.cache = new CacheWrapper(distributedCache);            

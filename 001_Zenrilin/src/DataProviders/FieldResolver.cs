@@ -110,6 +110,7 @@ namespace Zenrilin.DataProviders
             {
                 case DataType.Bool:
                     return typeof(bool);
+                case DataType.Date:
                 case DataType.DateTime:
                     return typeof(DateTime);
                 case DataType.Integer:

@@ -54,7 +54,7 @@ namespace Zenrilin.DataProviders
             var columns = new List<string> { table.ValueField };
             if (!string.IsNullOrEmpty(table.LabelField) && table.LabelField != table.ValueField)
                 columns.Add(table.LabelField);
-            string sql = dataProvider.BuildTableQuery(table.Schema, table.Table, columns, true, maxRows);
+            string sql = dataProvider.BuildTableQuery(table.Schema, table.Table, columns, true, maxRows + 1);
             return await DataProviderUtil.ExecuteQuery(dataProvider, sql, null, false, maxRows);
         }
 

@@ -20,7 +20,8 @@ namespace Zenrilin.DataProviders
         public static async Task<QueryResult> ReadTable(Connection connection, string schema, string table, int maxRows)
         {
             using var dataProvider = ProviderConfig.CreateDataProvider(connection);
-            string sql = dataProvider.BuildTableQuery(schema, table, null, false, maxRows);
+            // One row more than is read, so ReadRows can tell there are more (-1, no limit, gives 0, no limit).
+            string sql = dataProvider.BuildTableQuery(schema, table, null, false, maxRows + 1);
             return await DataProviderUtil.ExecuteQuery(dataProvider, sql, null, false, maxRows).ConfigureAwait(false);
         }
 

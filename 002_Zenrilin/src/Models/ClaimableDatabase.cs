@@ -75,6 +75,8 @@ public static class ClaimableDatabase
     {
         string[] t = ReadTag(tag);
         string userEmail = t[0], appId = t[1], connectionName = t[2], databaseId = t[3];
+        if ((await storage.GetConnection(appId, connectionName))?.DatabaseId != databaseId)
+            throw new ApplicationException("The connection does not hold this database.");
         try
         {
             await AjaxUtils.AjaxGet($"{ApiUrl}/projects/{databaseId}", Headers);
