@@ -47,7 +47,8 @@ public static class HostedService
         api.MapPost("/home/CreateApp", async (HttpRequest r) =>
         {
             var auth = await Body(r);
-            string appId = Guid.NewGuid().ToString("N");
+            // 8 letters or digits, the form the program's IdUtils makes and checks.
+            string appId = RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 8);
             auth["appId"] = appId;
             lock (Lock) Authorizations[$"{appId}|{auth["emailOrDomain"]}"] = auth;
             return Results.Json(new { appId });
@@ -143,10 +144,12 @@ public static class HostedService
                     if (action == "UpdateDashboardSettings") item["description"] = body["description"]?.DeepClone();
                     else items[name] = body;
                 }
-                else if (action.StartsWith("Rename") && items.Remove(name, out var renamed))
+                else if (action.StartsWith("Rename") && items.ContainsKey(name))
                 {
                     string newName = r.Query["newName"].ToString();
-                    renamed[nameField] = newName;
+                    if (items.ContainsKey(newName)) return Results.Conflict();
+                    items.Remove(name, out var renamed);
+                    renamed![nameField] = newName;
                     items[newName] = renamed;
                 }
                 else if (action.StartsWith("Delete")) items.Remove(name);
@@ -246,7 +249,8 @@ public static class HostedService
         app.MapGet("/account/SignoutFromAAD", () => SignedOut());
     }
 
-    private static string MailLog => Path.Combine(Path.GetTempPath(), "zenrilin-standins", "hosting-mail.log");
+    // The folder is made here too: a code may be sent before any sign-in has made it (SignIn.LoadKey).
+    private static string MailLog => Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenrilin-standins")).FullName, "hosting-mail.log");
 
     // The user identity the site keeps in its cookie: Base64Url of camel-cased JSON.
     private static string Payload(string email, string name)

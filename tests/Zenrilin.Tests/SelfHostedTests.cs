@@ -48,6 +48,9 @@ public class SelfHostedTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFa
         Assert.Equal(2, (await Read(await owner.GetAsync($"{api}/Data/GetForm?formName=Item%20form&includeData=true")))["data"]!.Count());
         var sql = await Read(await owner.PostAsync($"{api}/AI/TranslateNaturalLanguage?connectionName=Local", Json(new { naturalLanguage = "all items", isQuery = true })));
         Assert.Equal("select * from \"main\".\"items\"", (string?)sql["sql"]);
+        var upload = new MultipartFormDataContent { { new StringContent("local attachment"), "file", "note.txt" } };
+        string attachmentId = (string)(await Read(await owner.PostAsync($"{api}/Attachment/UploadAttachment", upload)))["id"]!;
+        Assert.Equal("local attachment", await (await owner.GetAsync($"{api}/Attachment/DownloadAttachment?attachmentId={attachmentId}&fileName=note.txt&mimeType=text/plain")).Content.ReadAsStringAsync());
 
         // A token is good once, and only the host's owners create apps.
         var (again, _) = await SignIn("someone@example.com");
