@@ -144,12 +144,12 @@ public static class HostedService
                     if (action == "UpdateDashboardSettings") item["description"] = body["description"]?.DeepClone();
                     else items[name] = body;
                 }
-                else if (action.StartsWith("Rename") && items.ContainsKey(name))
+                else if (action.StartsWith("Rename") && items.TryGetValue(name, out var renamed))
                 {
                     string newName = r.Query["newName"].ToString();
                     if (items.ContainsKey(newName)) return Results.Conflict();
-                    items.Remove(name, out var renamed);
-                    renamed![nameField] = newName;
+                    items.Remove(name);
+                    renamed[nameField] = newName;
                     items[newName] = renamed;
                 }
                 else if (action.StartsWith("Delete")) items.Remove(name);
@@ -249,8 +249,7 @@ public static class HostedService
         app.MapGet("/account/SignoutFromAAD", () => SignedOut());
     }
 
-    // The folder is made here too: a code may be sent before any sign-in has made it (SignIn.LoadKey).
-    private static string MailLog => Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenrilin-standins")).FullName, "hosting-mail.log");
+    private static string MailLog => Path.Combine(Folder, "hosting-mail.log");
 
     // The user identity the site keeps in its cookie: Base64Url of camel-cased JSON.
     private static string Payload(string email, string name)
