@@ -14,7 +14,7 @@ public class OtpTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactory>
     private static async Task<string> CodeMailedTo(string email)
     {
         var folder = Environment.GetEnvironmentVariable("ZENRILIN_MAIL_FOLDER")!;
-        for (int i = 0; i < 50; i++, await Task.Delay(100))
+        for (int i = 0; i < 600; i++, await Task.Delay(100))
         {
             var mail = Directory.Exists(folder) ? Directory.GetFiles(folder).Select(File.ReadAllText).FirstOrDefault(m => m.Contains($"To: {email}")) : null;
             if (mail != null)

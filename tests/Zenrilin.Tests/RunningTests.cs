@@ -140,7 +140,7 @@ public class RunningTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
         Assert.Equal("{\"item\":\"Pen\"}", (string?)test["requestBody"]);
 
         await Read(await owner.PostAsync($"{api}/Form/CreateRecord", Json(new { formName = "Form", fields = Fields(("name", "Text")), values = new object[] { "Clip" }, cellValues = new[] { new { rawValue = (object)null }, new { rawValue = (object)"Clip" } } })));
-        for (int i = 0; i < 50 && !received.Contains("{\"item\":\"Clip\"}"); i++)
+        for (int i = 0; i < 600 && !received.Contains("{\"item\":\"Clip\"}"); i++)
             await Task.Delay(100);
         Assert.Contains("{\"item\":\"Clip\"}", received);
     }

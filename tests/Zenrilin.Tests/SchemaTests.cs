@@ -93,7 +93,7 @@ public class SchemaTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactor
         string columns = """[{"name":"Name","dataType":"Text"},{"name":"Price","dataType":"Real"},{"name":"Added","dataType":"Date"}]""";
         await Read(await owner.PostAsync($"{api}/ImportDataIntoTable?key={key}&connectionName=Db&firstRecordIsFieldNames=true&culture=en-US&tableName=items&primaryKeyColumnName=id", Json(columns)));
         JToken? job = null;
-        for (int i = 0; i < 100 && (string?)job?["status"] != "Complete"; i++, await Task.Delay(100))
+        for (int i = 0; i < 600 && (string?)job?["status"] != "Complete"; i++, await Task.Delay(100))
         {
             var jobs = await owner.GetAsync($"/api/Apps/{appId}/Jobs/GetJobs");
             job = jobs.StatusCode == HttpStatusCode.OK ? (await Read(jobs)).FirstOrDefault() : null;

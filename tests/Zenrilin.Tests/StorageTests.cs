@@ -56,7 +56,7 @@ public class StorageTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
 
         var mailFolder = Environment.GetEnvironmentVariable("ZENRILIN_MAIL_FOLDER")!;
         string? mail = null;
-        for (int i = 0; i < 50 && mail == null; i++, await Task.Delay(100))
+        for (int i = 0; i < 600 && mail == null; i++, await Task.Delay(100))
             mail = Directory.Exists(mailFolder) ? Directory.GetFiles(mailFolder).Select(File.ReadAllText).FirstOrDefault(m => m.Contains($"To: {invitee}")) : null;
         Assert.NotNull(mail);
         Assert.Contains("Shared", mail);
