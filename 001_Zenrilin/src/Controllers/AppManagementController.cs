@@ -150,6 +150,9 @@ namespace Zenrilin.Controllers
             if ((await storage.GetReports(appId)).Any())
                return BadRequest(new ErrorResult(errorMsg));
 
+            if (ApplicationSettings.IsReportr && (await storage.GetDashboards(appId)).Any())
+               return BadRequest(new ErrorResult(errorMsg));
+
             // The storage record is deleted before the attachment folder. If DeleteApp throws, the
             // attachments are left in place.
             await storage.DeleteApp(appId);
