@@ -223,7 +223,15 @@ namespace Zenrilin.Controllers
                 logger.LogError(ex, "[{Operation}] failed for {UserEmail} in app {AppId}",
                     nameof(DeleteAuthorization), UserEmail, appId);
 
-                var message = JsonConvert.DeserializeObject<ErrorResult>(ex.Message);
+                ErrorResult? message;
+                try
+                {
+                    message = JsonConvert.DeserializeObject<ErrorResult>(ex.Message);
+                }
+                catch (JsonException)
+                {
+                    message = new ErrorResult(ex);
+                }
                 return BadRequest(message);
             }
         }
