@@ -36,7 +36,17 @@ namespace Zenrilin.Controllers
             {
                 using DataProviders.ClickHouseProvider clickHouse = new DataProviders.ClickHouseProvider();
                 clickHouse.ConnectionString = connection.ConnectionString;
-                clickHouse.Credentials = new DataProviders.Credentials(connection.UserName, connection.Password);
+                string password = connection.Password;
+                if (password == ConnectionsController.DummyPassword)
+                {
+                    if(!string.IsNullOrEmpty(connection.ConnectionName))
+                    {
+                        Connection? c = await StorageUtils.GetConnection(this.storage, appId, connection.ConnectionName);
+                        if (c != null && c.ConnectionString == connection.ConnectionString)
+                            password = c.Password;
+                    }
+                }
+                clickHouse.Credentials = new DataProviders.Credentials(connection.UserName, password);
                 var databases = await clickHouse.GetDatabaseNames().ConfigureAwait(false);
                 return Ok(databases);
             }
@@ -61,7 +71,7 @@ namespace Zenrilin.Controllers
                     if(!string.IsNullOrEmpty(connection.ConnectionName))
                     {
                         Connection? c = await StorageUtils.GetConnection(this.storage, appId, connection.ConnectionName);
-                        if (c != null)
+                        if (c != null && c.ConnectionString == connection.ConnectionString)
                             password = c.Password;
                     }
                 }
