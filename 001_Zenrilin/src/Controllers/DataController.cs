@@ -817,7 +817,7 @@ namespace Zenrilin.Controllers
             }
         }
 
-        [Authorize(Roles = nameof(Role.User))]
+        [Authorize(Roles = nameof(Role.Builder))]
         [HttpPost("[action]")]
         [ProducesResponseType(200, Type = typeof(QuerySchema))]
         public async Task<ActionResult> GetQuerySchema(
