@@ -78,13 +78,19 @@ namespace Zenrilin.Controllers
 					errors.Add(ex.Message);
 				}
 
+				Form publicSpec = JsonConvert.DeserializeObject<Form>(
+					JsonConvert.SerializeObject(formSpec, Zenrilin.Models.SpecificationSerializer.serializerSettings),
+					Zenrilin.Models.SpecificationSerializer.serializerSettings);
+				publicSpec.EmbedToken = null;
+				publicSpec.Webhooks = null;
+
 				string formDataJson = JsonConvert.SerializeObject(
 					new FormPlusData
 					{
 						Data = new List<object[]>(), // Default to no data
 						Query = querySpec,
 						OrderedQueries = new Query[] { }, // Default to no queries
-						Spec = formSpec,
+						Spec = publicSpec,
 						Errors = errors,
 						AvailableValuesResults = availableValuesResults
 					},
