@@ -37,7 +37,7 @@ public class OracleController : ControllerBase
             if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
             {
                 var cx = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (cx != null)
+                if (cx != null && cx.ConnectionString == connection.ConnectionString)
                 {
                     password = cx.Password;
                 }
