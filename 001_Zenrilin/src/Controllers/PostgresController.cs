@@ -82,7 +82,7 @@ namespace Zenrilin.Controllers
                 if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
                 {
                     Connection? c = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                    if (c != null)
+                    if (c != null && c.ConnectionString == connection.ConnectionString)
                     {
                         password = c.Password;
                     }
