@@ -117,7 +117,7 @@ namespace Zenrilin.Controllers
                 await storage.UpdateSheet(appId, sheet, UserId);
                 return Ok();
             }
-            catch (ItemNotFoundException)
+            catch (ItemNotFoundException) when (!User.IsInRole("User"))
             {
                 try
                 {
