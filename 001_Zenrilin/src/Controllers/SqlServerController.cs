@@ -35,8 +35,16 @@ namespace Zenrilin.Controllers
 			{
 				using (SqlServerProvider sqlServer = new SqlServerProvider())
 				{
+					string? password = connection.Password;
+					if (password == DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
+					{
+						Connection? savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
+						if (savedConnection != null && string.Equals(savedConnection.ConnectionString, connection.ConnectionString, StringComparison.Ordinal))
+							password = savedConnection.Password;
+					}
+
 					sqlServer.ConnectionString = connection.ConnectionString;
-					sqlServer.Credentials = new Credentials(connection.UserName, connection.Password);
+					sqlServer.Credentials = new Credentials(connection.UserName, password);
 
 					List<string> databases = await sqlServer.GetDatabaseNames().ConfigureAwait(false);
 					return Ok(databases);
