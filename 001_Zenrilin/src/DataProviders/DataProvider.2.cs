@@ -672,9 +672,8 @@ namespace Zenrilin.DataProviders
                 if (tableAndColumns.ContainsKey(key))
                 {
                     var columns = tableAndColumns[key];
-                    if (tableAndPrimaryKeys.ContainsKey(key))
                     {
-                        var primaryKeyColumns = tableAndPrimaryKeys[key];
+                        tableAndPrimaryKeys.TryGetValue(key, out var primaryKeyColumns);
                         var tableDdl = ConstructTableDDL(t.Schema, t.ObjectName, columns.ToArray(), primaryKeyColumns);
                         sb.Append(tableDdl);
                         sb.Append(";\n\n");
@@ -824,6 +823,10 @@ namespace Zenrilin.DataProviders
                                     }
                                 }
                             }
+                            else if ((fields[i].DataType == DataType.Integer || fields[i].DataType == DataType.Real) && !string.IsNullOrWhiteSpace(record[i]))
+                            {
+                                valueToUse = fields[i].DataType == DataType.Integer ? (object)Convert.ToInt64(record[i], cultureInfo) : Convert.ToDouble(record[i], cultureInfo);
+                            }
                             else
                             {
                                 valueToUse = ConvertValue(record[i], fields[i].DataType, null);
@@ -900,7 +903,7 @@ namespace Zenrilin.DataProviders
                 return ConvertBoolValue(FieldTypeDetector.trueValues.Contains(parsedValue));
             }
 
-            if (dataType == DataType.Integer || dataType == DataType.Number)
+            if (dataType == DataType.Integer || dataType == DataType.Real)
             {
                 if (string.IsNullOrWhiteSpace(value.ToString()))
                 {
