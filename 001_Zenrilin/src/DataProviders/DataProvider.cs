@@ -838,10 +838,10 @@ public abstract class DataProvider : IEscapeIdentifier
     public string ConstructDDL(List<SchemaObject> tables, Dictionary<string, List<Column>> allTableColumns,
         Dictionary<string, List<string>> allPrimaryKeyColumns, List<ForeignKey> foreignKeys)
     {
-        // A table is written only when both dictionaries hold an entry under "schema.name".
-        // GetAllTablesDDL takes keys from GetAllPrimaryKeyColumns, which leaves out tables without
-        // a primary key. BuildSemanticLayerDDL gives every table an entry, so all its tables are
-        // written.
+        // A table is written when allTableColumns holds an entry under "schema.name". A table with
+        // no entry in allPrimaryKeyColumns, such as one without a primary key in GetAllTablesDDL,
+        // is written without a primary key clause. BuildSemanticLayerDDL gives every table an
+        // entry, so all its tables are written.
         var sb = new StringBuilder();
         foreach (SchemaObject table in tables)
         {
@@ -849,9 +849,8 @@ public abstract class DataProvider : IEscapeIdentifier
             if (allTableColumns.ContainsKey(key))
             {
                 var columns = allTableColumns[key];
-                if (allPrimaryKeyColumns.ContainsKey(key))
                 {
-                    var primaryKeyColumns = allPrimaryKeyColumns[key];
+                    allPrimaryKeyColumns.TryGetValue(key, out var primaryKeyColumns);
 
                     string tableDDL = ConstructTableDDL(table.Schema, table.ObjectName, columns.ToArray(),
                         primaryKeyColumns, table.BusinessName, table.Description);
@@ -1843,7 +1842,8 @@ public abstract class DataProvider : IEscapeIdentifier
                     {
                         // Names are passed with the prefix exactly as written into the SQL, one
                         // parameter per value, in the same order as the placeholders.
-                        command.Parameters.Add(CreateParameter(uniqueQueryParameterNames[j], parameterInfo.Values[j]));
+                        if (!command.Parameters.Contains(uniqueQueryParameterNames[j]))
+                            command.Parameters.Add(CreateParameter(uniqueQueryParameterNames[j], parameterInfo.Values[j]));
                     }
                 }
             } //else if the parameter value was not specified, leave the sql unmodified and let the DBMS return an error.
