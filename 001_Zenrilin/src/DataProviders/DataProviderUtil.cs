@@ -264,7 +264,8 @@ namespace Zenrilin.DataProviders
             if (parameters != null && parameters.Count > 0)
             {
                 for (int i = 0; i < parameters.Count; i++)
-                    command.Parameters.Add(dataProvider.CreateQueryParameter(parameters[i].Name, parameters[i].Value));
+                    if (!parameters[i].IsMultivalued || parameters[i].Values.Count == 0)
+                        command.Parameters.Add(dataProvider.CreateQueryParameter(parameters[i].Name, parameters[i].Value));
             }
 
             // The caller owns the returned reader and must dispose it before the command.
