@@ -146,9 +146,18 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 			// the client machine.
 			cnString.AllowLoadLocalInfile = false;
 
-			m_connection = new MySqlConnection();
-			m_connection.ConnectionString = cnString.ConnectionString;
-			m_connection.Open();
+			var connection = new MySqlConnection();
+			connection.ConnectionString = cnString.ConnectionString;
+			try
+			{
+				connection.Open();
+			}
+			catch
+			{
+				connection.Dispose();
+				throw;
+			}
+			m_connection = connection;
 			string version = m_connection.ServerVersion;
 		}
 
@@ -565,6 +574,7 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 				case DataType.Bool:
 					return "bit";
 				case DataType.Date:
+				case DataType.DateTime:
 					return "datetime";
 				case DataType.Integer:
 					return "int";
