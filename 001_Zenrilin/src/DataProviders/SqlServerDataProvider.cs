@@ -43,7 +43,9 @@ namespace Zenrilin.DataProviders
 
         public override object CreateQueryParameter(string name, object value)
         {
-            return SqlClientUtils.CreateTypedParameter(name, DataType.Text);
+            var parameter = SqlClientUtils.CreateTypedParameter(name, DataType.Text);
+            parameter.Value = value;
+            return parameter;
         }
 
         public override DbParameter CreateTypedParameter(string name, DataType dataType)
@@ -122,7 +124,7 @@ namespace Zenrilin.DataProviders
 		{
 			string sql =   "SELECT \n" +
 						   "    SCHEMA_NAME(tab.schema_id) AS [schema_name],OBJECT_NAME(c.[object_id]) AS [table_name],c.[name] AS [column_name],tp.[name] AS[system_type_name], \n" +
-						   "    c.[max_length],CONVERT(sysname,ISNULL(DATABASEPROPERTYEX(DB_NAME(),'IsAnsiNullDefault'),0)) AS [is_nullable],c.[is_identity],c.[precision], c.[scale] \n" +
+						   "    c.[max_length],CONVERT(sysname,c.[is_nullable]) AS [is_nullable],c.[is_identity],c.[precision], c.[scale] \n" +
                            "FROM \n" +
 						   "    sys.columns c \n"+
 						   "    INNER JOIN sys.types tp ON c.system_type_id = tp.system_type_id \n"+
@@ -131,7 +133,7 @@ namespace Zenrilin.DataProviders
 						   "union all \n"+
 						   "SELECT \n"+
 						   "    SCHEMA_NAME(tab.schema_id) AS [schema_name],OBJECT_NAME(c.[object_id]) AS [table_name],c.[name] AS [column_name],tp.[name] AS[system_type_name], \n"+
-						   "    c.[max_length],CONVERT(sysname,ISNULL(DATABASEPROPERTYEX(DB_NAME(),'IsAnsiNullDefault'),0)) AS [is_nullable],c.[is_identity],c.[precision], c.[scale] \n"+
+						   "    c.[max_length],CONVERT(sysname,c.[is_nullable]) AS [is_nullable],c.[is_identity],c.[precision], c.[scale] \n"+
 						   "FROM \n"+
 						   "    sys.columns c \n"+
 						   "    INNER JOIN sys.types tp ON c.system_type_id = tp.system_type_id \n"+
@@ -157,7 +159,7 @@ namespace Zenrilin.DataProviders
 						{
                             tableColumns[tableKey] = new List<Specification.Column>();
 						}                       
-                        tableColumns[tableKey].Add(new Specification.Column(column, dataType, reader.GetInt16(4), reader.GetInt32(7), reader.GetInt32(8), isNullable, reader.GetBoolean(6)));
+                        tableColumns[tableKey].Add(new Specification.Column(column, dataType, reader.GetInt16(4), reader.GetByte(7), reader.GetByte(8), isNullable, reader.GetBoolean(6)));
                     }
                     await reader.CloseAsync().ConfigureAwait(false);
                 }
