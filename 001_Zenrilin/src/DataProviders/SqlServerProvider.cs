@@ -83,9 +83,10 @@ namespace Zenrilin.DataProviders
 				}
 			}
 
-			m_connection = new SqlConnection();
-			m_connection.ConnectionString = builder.ConnectionString;
-			m_connection.Open();
+			var connection = new SqlConnection();
+			connection.ConnectionString = builder.ConnectionString;
+			connection.Open();
+			m_connection = connection;
 			var serverVersion = m_connection.ServerVersion; // examples: "8.00.2039", "8.50.1600", "9.00.5000.00", "10.50.2500"
 		}
 
@@ -287,7 +288,7 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 						int scale = (int)reader.GetByte(5);
 						bool isIdentity = reader.GetBoolean(6);
 						// e.g. nvarchar(50) reports max_length 100, which is stored here as 50.
-						if (dataTypeStr == "nchar" || dataTypeStr == "nvarchar")
+						if ((dataTypeStr == "nchar" || dataTypeStr == "nvarchar") && maxLengthBytes > 0)
 						{
 							// convert number of bytes to number of characters for Unicode types
 							maxLengthBytes /= 2;
@@ -345,7 +346,7 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 						int precision = (int)reader.GetByte(4);
 						int scale = (int)reader.GetByte(5);
 						bool isIdentity = reader.GetBoolean(6);
-						if (dataTypeStr == "nchar" || dataTypeStr == "nvarchar")
+						if ((dataTypeStr == "nchar" || dataTypeStr == "nvarchar") && maxLengthBytes > 0)
 						{
 							// convert number of bytes to number of characters for Unicode types
 							maxLengthBytes /= 2;
@@ -463,8 +464,7 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 		public async Task<List<string>> GetDatabaseNames()
 		{
 			string sql =
-				"use master " +
-				"select name from sysdatabases";
+				"select name from master..sysdatabases";
 			List<string> collection = await ExecuteStringCollectionQuery(sql).ConfigureAwait(false);
 			return collection;
 		}
