@@ -138,9 +138,18 @@ ORDER BY
 			// Parsing through the builder makes a malformed connection string throw before a
 			// connection is created.
 			SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder(m_connectionString);
-			m_connection = new SqliteConnection();
-			m_connection.ConnectionString = builder.ConnectionString;
-			m_connection.Open();
+			SqliteConnection connection = new SqliteConnection();
+			connection.ConnectionString = builder.ConnectionString;
+			try
+			{
+				connection.Open();
+			}
+			catch
+			{
+				connection.Dispose();
+				throw;
+			}
+			m_connection = connection;
 			var version = m_connection.ServerVersion;
 		}
 	
