@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using System.Text.Encodings.Web;
 
@@ -452,10 +453,10 @@ namespace FormulaParser
         {
             StringBuilder sb = new StringBuilder();
 
-            sb.Append("(").Append(left.ToJavaScript(resolver)).Append(")");
+            sb.Append("\"\" + (").Append(left.ToJavaScript(resolver)).Append(")");
             sb.Append(" + ");
-            // This emits JavaScript +, the same operator as addition, so the generated script does
-            // not mark it as concatenation.
+            // This emits JavaScript +, and the leading empty string makes it concatenate text
+            // rather than add numbers.
             sb.Append("(").Append(right.ToJavaScript(resolver)).Append(")");
 
             return sb.ToString();
@@ -1298,8 +1299,8 @@ namespace FormulaParser
                     sb.Append(value.Value.ToString().ToLowerInvariant());
                     break;
                 default:
-                    // Integers and doubles are emitted using their own ToString text.
-                    sb.Append(value.Value.ToString());
+                    // Integers and doubles are emitted using their invariant-culture text.
+                    sb.Append(Convert.ToString(value.Value, CultureInfo.InvariantCulture));
                     break;
             }
 
