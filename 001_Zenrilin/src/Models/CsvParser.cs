@@ -52,7 +52,7 @@ namespace Zenrilin.Models
       while (index < csv.Length)
       {
         string[] record = ParseRecord(csv, ref index);
-        if (record.Length > 0)
+        if (record.Length > 0 && !(record.Length == 1 && record[0].Length == 0))
         {
           records.Add(record);
           lineNumbers.Add(lineNumber);
