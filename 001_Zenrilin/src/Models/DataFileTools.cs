@@ -150,7 +150,7 @@ namespace Zenrilin.Models
               }
               else if (Math.Abs(max) >= 100000000)
               {
-                columns[iColumn].Precision = 14;
+                columns[iColumn].Precision = 19;
                 columns[iColumn].Scale = 2;
               }
             }
