@@ -67,11 +67,15 @@ namespace Zenrilin.AI.OpenAI
             // Handle Markdown in the OpenAI reply.
             string markdownStart = "```sql";
             string markdownEnd = "```";
-            // A reply fenced with a bare ``` and no language tag keeps the opening fence, since
-            // only the exact "```sql" prefix is removed.
+            // A reply fenced with a bare ``` and no language tag has that bare opening fence
+            // removed instead of the exact "```sql" prefix.
             if (sql.StartsWith(markdownStart))
             {
                 sql = sql.Substring(markdownStart.Length);
+            }
+            else if (sql.StartsWith(markdownEnd))
+            {
+                sql = sql.Substring(markdownEnd.Length);
             }
             // Only the first closing fence is kept, so any text after it, including a second code
             // block, is dropped.
