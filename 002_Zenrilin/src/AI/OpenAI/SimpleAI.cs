@@ -73,9 +73,13 @@ public class NaturalLanguageQueryAI
 		string jsonEnd = "```";
 		// This must run before the end-fence search, which would otherwise match the opening fence
 		// at position 0.
-		if (queryJson.StartsWith(jsonStart))
+		if (queryJson.StartsWith(jsonStart, StringComparison.OrdinalIgnoreCase))
 		{
 			queryJson = queryJson.Substring(jsonStart.Length);
+		}
+		else if (queryJson.StartsWith(jsonEnd))
+		{
+			queryJson = queryJson.Substring(jsonEnd.Length);
 		}
 		int endPosition = queryJson.IndexOf(jsonEnd);
 		if (endPosition != -1)
