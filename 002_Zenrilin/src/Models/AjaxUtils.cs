@@ -30,7 +30,7 @@ public class AjaxUtils
 
 	/// <summary>
 	/// Creates an HttpClient instance with custom SSL validation to handle PartialChain certificate errors.
-	/// Certificates whose only chain errors are PartialChain are accepted; all other errors are rejected.
+	/// Certificates with PartialChain errors or any other errors are rejected.
 	/// </summary>
 	private static System.Net.Http.HttpClient CreateHttpClient()
 	{
@@ -63,10 +63,10 @@ public class AjaxUtils
 							return false;
 						}
 					}
-					// Only PartialChain errors found - accept it
-					Console.WriteLine($"WARNING: Only PartialChain errors found - accepting certificate for {host}");
+					// Only PartialChain errors found - the chain has no trusted root, reject it
+					Console.WriteLine($"WARNING: Only PartialChain errors found - rejecting certificate for {host}");
 					Console.WriteLine("WARNING: Update Visual DB Docker image to the latest version.");
-					return true;
+					return false;
 				}
 
 				// For other SSL errors (NameMismatch, non-trusted cert, etc.), reject
