@@ -68,6 +68,8 @@ public class LocalAttachmentStorage : IAttachmentStorage
 
     public Task DeleteAppFolder(string appId)
     {
+        if(!IdUtils.IsValidAppId(appId))
+            throw new SecurityException("Invalid app id");
         string folderPath = Path.Combine(this.root, "attachments", appId);
 
         return Task.Run(() =>
