@@ -245,8 +245,9 @@ namespace Zenrilin.Models
             string url = $"{baseUrl}/api/hosts/v1/{hostId}/apps/{appId}/connections/UpdateConnection?connectionName={encodedName}";
             string data = JsonConvert.SerializeObject(connection, SpecificationSerializer.serializerSettings);
             await AjaxUtils.AjaxCreateOrModify(AjaxMethod.PUT, url, data, authHeader);
-            // Only this connection's own entry is dropped here.
+            // This connection's own entry is dropped, and so is the list, which holds full connection data.
             await cache.Remove(GetConnectionKey(appId, connection.Name));
+            await cache.Remove(GetConnectionListKey(appId));
 
         }
 
