@@ -145,6 +145,7 @@ namespace Zenrilin.Models {
             var authorizations = await GetAuthorizedUsers(applicationId);
             await artifactStorage.DeleteApp(applicationId);
             await artifactStorage.DeleteAppProperties(applicationId);
+            await cache.Remove(GetAppPropertyKey(applicationId, HASHED_API_KEY_PROPERTY));
             foreach (var authorization in authorizations) {
                 await cache.Remove(GetAuthorizedAppsListKey(authorization.EmailOrDomain));
                 await cache.Remove(GetAuthorizationKey(applicationId, authorization.EmailOrDomain));
@@ -1031,8 +1032,8 @@ namespace Zenrilin.Models {
                 var privateViewsJson = JsonConvert.SerializeObject(privateViews, SpecificationSerializer.serializerSettings);
                 await artifactStorage.CreateOrUpdateSheetViews(applicationId, updatedSheet.Id, userId, privateViewsJson);
             }
-            // The key includes userId, so this clears only the calling user's cached sheet. Other
-            // users' cached copies of the shared part stay until they expire.
+            // The key is the same for every user, so this clears all cached copies of the shared
+            // part.
             await cache.Remove(GetSheetKey(applicationId, sheet.SheetName, userId)); // remove cache unilaterally to push the views out of sync
             if (userId != null) {
                 await cache.Remove(GetSheetViewsKey(applicationId, updatedSheet.Id, userId)); // same goes for the views cache
@@ -1053,7 +1054,7 @@ namespace Zenrilin.Models {
         }
 
         public async Task<Sheet> GetSheet(string applicationId, string sheetName, string? userId) {
-            // The sheet cache is per user. With a null userId the key ends in a bare colon, as in
+            // The shared sheet cache key is the same for every user and ends in a bare colon, as in
             // "Sheet:a1:Sales:".
             var cacheKey = GetSheetKey(applicationId, sheetName, userId);
             var json = await FetchThroughCache(cacheKey, async () => {
@@ -1115,7 +1116,7 @@ namespace Zenrilin.Models {
         }
 
         private static string GetSheetKey(string applicationId, string sheetName, string? userId) {
-            return $"Sheet:{applicationId}:{sheetName}:{userId}";
+            return $"Sheet:{applicationId}:{sheetName}:";
         }
 
         public static string GetSheetViewsKey(string applicationId, string sheetId, string userId) {
@@ -1177,6 +1178,9 @@ namespace Zenrilin.Models {
         /// </summary>
         public async Task<UserProfileEntity> GetOrCreateUserProfile(string email, string fullName, string identityProvider, string identityProviderUserId) {
             var cacheKey = GetUserProfileKey(email);
+            if (await cache.Get(cacheKey) == "null") {
+                await cache.Remove(cacheKey);
+            }
             var json = await FetchThroughCache(cacheKey, async () => {
                 return JsonConvert.SerializeObject(await artifactStorage.GetOrCreateUserProfile(email, fullName, identityProvider, identityProviderUserId));
             });
