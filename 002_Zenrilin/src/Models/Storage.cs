@@ -205,6 +205,7 @@ namespace Zenrilin.Models
             // write from re-populating stale data after we invalidate it.
             await artifactStorage.DeleteApp(applicationId);
             await artifactStorage.DeleteAppProperties(applicationId);
+            await cache.Remove(GetAppPropertyKey(applicationId, HASHED_API_KEY_PROPERTY));
 
             // Each user's app list and their authorization for this app are keyed by email or
             // domain, not by app id, so they have to be removed one user at a time.
@@ -1539,8 +1540,8 @@ namespace Zenrilin.Models
                 await artifactStorage.CreateOrUpdateSheetViews(applicationId, updatedSheetEntity.Id!, userId, privateViewsJson);
             }
 
-            // Only this user's sheet entry and views entry are removed. Entries cached under other
-            // user ids are left in place.
+            // The shared sheet entry and this user's views entry are removed. Views entries cached
+            // under other user ids are left in place.
             await cache.Remove(GetSheetKey(applicationId, sheet.SheetName, userId));
             
             if (userId != null) {
@@ -1661,7 +1662,7 @@ namespace Zenrilin.Models
 
         private static string GetSheetKey(string applicationId, string sheetName, string userId)
         {
-            return $"Sheet:{applicationId}:{sheetName}:{userId}";
+            return $"Sheet:{applicationId}:{sheetName}";
         }
 
         public static string GetSheetViewsKey(string applicationId, string sheetId, string userId)
@@ -1760,6 +1761,10 @@ namespace Zenrilin.Models
         public async Task<UserProfileEntity> GetOrCreateUserProfile(string email, string fullName, string identityProvider, string identityProviderUserId)
         {
             var key = GetUserProfileKey(email);
+            if (await cache.Get(key) == "null")
+            {
+                await cache.Remove(key);
+            }
 
             return JsonConvert.DeserializeObject<UserProfileEntity>(
                 await FetchThroughCache(
