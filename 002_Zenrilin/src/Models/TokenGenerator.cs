@@ -142,7 +142,7 @@ namespace Zenrilin.Models
 			var computedHashStr = ComputeHash(encodedPayload, creationTimeStr, expirationTimeStr);
 			// The hash is checked before the payload is decoded, so unsigned input is never
 			// unescaped.
-			if (computedHashStr != hashStr)
+			if (!SecurityUtils.FixedTimeEquals(computedHashStr, hashStr))
 			{
 				return false;
 			}
