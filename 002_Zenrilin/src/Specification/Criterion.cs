@@ -104,6 +104,8 @@ public class Criterion
     /// reference and does not add to ChildCriteria.
     /// </summary>
     [JsonIgnore]
+    [System.Text.Json.Serialization.JsonIgnore]
+    [XmlIgnore]
     public CompoundCriterion? Parent
     {
         get { return m_parent; }
