@@ -1103,7 +1103,7 @@ namespace Zenrilin.Storage;
             if (createdBy != null && createdBy.Contains('\'')) throw new ArgumentException($"{nameof(createdBy)} cannot contain a quote character.", nameof(createdBy));
 
             var query = $"CreatedBy eq '{createdBy}'";
-            var queryResults = this.hostsTableClient.QueryAsync<TableEntity>(query, select: hostColumns);
+            var queryResults = this.hostsTableClient.QueryAsync<TableEntity>(query, select: hostColumns.Prepend("PartitionKey"));
 
             var hosts = new List<HostEntity>();
             await foreach (var page in queryResults.AsPages())
