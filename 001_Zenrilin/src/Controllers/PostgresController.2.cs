@@ -34,9 +34,18 @@ public class PostgresController : ControllerBase
         logger.LogInformation("[{Operation}] {UserEmail} fetched PostgreSQL databases in app {AppId}", nameof(GetDatabases), UserEmail, appId);
         try
         {
+            var password = connection.Password;
+            if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
+            {
+                var cx = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
+                if (cx != null && cx.ConnectionString == connection.ConnectionString)
+                {
+                    password = cx.Password;
+                }
+            }
             using var postgres = new PostgresProvider();
             postgres.ConnectionString = connection.ConnectionString;
-            postgres.Credentials = new(connection.UserName, connection.Password);
+            postgres.Credentials = new(connection.UserName, password);
             var databases = await postgres.GetDatabaseNames().ConfigureAwait(false);
             return Ok(databases);
         }
@@ -78,7 +87,7 @@ public class PostgresController : ControllerBase
             if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
             {
                 var cx = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (cx != null)
+                if (cx != null && cx.ConnectionString == connection.ConnectionString)
                 {
                     password = cx.Password;
                 }
