@@ -38,11 +38,18 @@ public class MySqlController : ControllerBase
         try
         {
             // The provider is disposed when the action returns, on success or failure.
+            string connectionPassword = connection.Password;
+            if (connectionPassword == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
+            {
+                var dbConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
+                if (dbConnection is not null && string.Equals(dbConnection.ConnectionString, connection.ConnectionString, StringComparison.Ordinal))
+                    connectionPassword = dbConnection.Password;
+            }
+
             using var mySql = new MySqlProvider();
             
             mySql.ConnectionString = connection.ConnectionString;
-            // The password is used as sent; no DummyPassword substitution happens here.
-            mySql.Credentials = new Credentials(connection.UserName, connection.Password);
+            mySql.Credentials = new Credentials(connection.UserName, connectionPassword);
 
             var databaseNames = await mySql.GetDatabaseNames().ConfigureAwait(false);
 
