@@ -507,9 +507,10 @@ order by idx.relname, k.ord";
 			dataSourceBuilder.EnableUnmappedTypes();
 
 			var dataSource = dataSourceBuilder.Build();
-			m_connection = dataSource.CreateConnection();
-			m_connection.ConnectionString = builder.ConnectionString;
-			m_connection.Open();
+			var connection = dataSource.CreateConnection();
+			connection.ConnectionString = builder.ConnectionString;
+			connection.Open();
+			m_connection = connection;
 
 			_ = m_connection.ServerVersion;
 		}
@@ -654,6 +655,7 @@ order by idx.relname, k.ord";
 			{
 				DataType.Bool => "boolean",
 				DataType.Date => "date",
+				DataType.DateTime => "timestamp",
 				DataType.Integer => "int",
 				DataType.Real => $"decimal({precision}, {scale})",
 				DataType.Json => "jsonb",
