@@ -65,8 +65,9 @@ namespace Zenrilin.DataProviders
 				builder.UserID = m_credentials.UserName;
 				builder.Password = m_credentials.Password;
 			}
-			m_connection = new OracleConnection(builder.ConnectionString);
-			m_connection.Open();
+			var connection = new OracleConnection(builder.ConnectionString);
+			connection.Open();
+			m_connection = connection;
 		}
 
 		public override DbParameter CreateParameter(string name, object value) => new OracleParameter(name, value ?? DBNull.Value);
