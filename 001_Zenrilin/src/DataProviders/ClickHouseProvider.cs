@@ -50,8 +50,9 @@ namespace Zenrilin.DataProviders
 				builder["Username"] = m_credentials.UserName;
 				builder["Password"] = m_credentials.Password;
 			}
-			m_connection = new ClickHouseConnection(builder.ConnectionString);
-			m_connection.Open();
+			var connection = new ClickHouseConnection(builder.ConnectionString);
+			connection.Open();
+			m_connection = connection;
 		}
 
 		public override DbParameter CreateParameter(string name, object value) => new ClickHouseDbParameter { ParameterName = name, Value = value ?? DBNull.Value };
