@@ -69,7 +69,7 @@ namespace Zenrilin.AI.OpenAI
             string markdownEnd = "```";
             // A reply fenced with a bare ``` and no language tag has that bare opening fence
             // removed instead of the exact "```sql" prefix.
-            if (sql.StartsWith(markdownStart))
+            if (sql.StartsWith(markdownStart, StringComparison.OrdinalIgnoreCase))
             {
                 sql = sql.Substring(markdownStart.Length);
             }
