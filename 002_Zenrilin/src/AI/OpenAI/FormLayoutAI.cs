@@ -84,9 +84,13 @@ Your answer must be in the following JSON format, and should not have any other 
 		// The opening fence is only removed when it is the very first text. This step must run
 		// before the end search, or IndexOf would match the opening fence at position 0 and leave
 		// nothing. For example, "```json\n{...}\n```" becomes "\n{...}\n".
-		if (formLayoutData.StartsWith(jsonStart))
+		if (formLayoutData.StartsWith(jsonStart, StringComparison.OrdinalIgnoreCase))
 		{
 			formLayoutData = formLayoutData.Substring(jsonStart.Length);
+		}
+		else if (formLayoutData.StartsWith(jsonEnd))
+		{
+			formLayoutData = formLayoutData.Substring(jsonEnd.Length);
 		}
 		int endPosition = formLayoutData.IndexOf(jsonEnd);
 		if (endPosition != -1)
