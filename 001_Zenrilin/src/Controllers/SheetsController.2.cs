@@ -119,7 +119,7 @@ namespace Zenrilin.Controllers
                 await storage.UpdateSheet(appId, sheet, UserId);
                 return Ok();
             }
-            catch (ItemNotFoundException)
+            catch (ItemNotFoundException) when (!User.IsInRole("User"))
             {
                 // If error reason is that the sheet doesn't exist in Zenrilin we treat this as a sheet creation.
                 try
