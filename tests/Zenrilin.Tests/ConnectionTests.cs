@@ -78,6 +78,14 @@ public class ConnectionTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFa
         var refused = await owner.PostAsync($"{api}/TestConnectionString", new StringContent(wrong.ToString(), Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         Assert.Contains(engine == "MySql" ? "Access denied" : "password authentication failed", await refused.Content.ReadAsStringAsync());
+
+        // A saved connection's placeholder password stands for its stored one, only for its own connection string.
+        await Read(await owner.PostAsync($"/api/Apps/{appId}/Connections/PostConnection", Json(connection)));
+        var saved = JObject.FromObject(connection);
+        saved["password"] = "**************";
+        Assert.Contains(database, (await Read(await owner.PostAsync($"{api}/GetDatabases", new StringContent(saved.ToString(), Encoding.UTF8, "application/json")))).Select(d => (string)d!));
+        saved["connectionString"] += ";Timeout=5";
+        Assert.Equal(HttpStatusCode.BadRequest, (await owner.PostAsync($"{api}/TestConnectionString", new StringContent(saved.ToString(), Encoding.UTF8, "application/json"))).StatusCode);
     }
 
     [Fact]

@@ -26,6 +26,9 @@ public class DataFileRuleTests
         Assert.Equal(["3"], bad.Record);
         Assert.Equal(["a", "b"], bad.FieldNames);
         Assert.Throws<ApplicationException>(new CsvParser("").Validate);
+        var blankLine = new CsvParser("a,b\n1,2\n\n3,4\n");
+        Assert.Equal(3, blankLine.Parse().Count);
+        blankLine.Validate();
     }
 
     [Fact]

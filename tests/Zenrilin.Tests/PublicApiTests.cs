@@ -68,6 +68,8 @@ public class PublicApiTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFac
         Assert.Equal(HttpStatusCode.Unauthorized, (await WithKey(first).GetAsync($"/public/api/apps/{appId}/artifacts/queries")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await WithKey(second).GetAsync($"/public/api/apps/{otherAppId}/artifacts/queries")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await factory.CreateClient().GetAsync($"/public/api/apps/{appId}/artifacts/queries")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await owner.DeleteAsync($"/api/Apps/{appId}/AppManagement/DeleteApp")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await WithKey(second).GetAsync($"/public/api/apps/{appId}/artifacts/queries")).StatusCode);
     }
 
     [Fact]

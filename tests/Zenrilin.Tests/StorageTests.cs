@@ -93,6 +93,12 @@ public class StorageTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
         Assert.Equal(HttpStatusCode.Forbidden, (await stranger.GetAsync($"/api/Apps/{appId}/AppManagement/GetAppInfo")).StatusCode);
         var refused = await viewer.PostAsync($"/api/Apps/{appId}/AppManagement/ResetPublicApiKey", null);
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        string userEmail = ZenrilinFactory.NewEmail();
+        Assert.Equal(HttpStatusCode.OK, (await owner.PostAsync($"/api/Apps/{appId}/Authorizations/AuthorizeUsers?roles=User", Json($"\"{userEmail}\""))).StatusCode);
+        var user = factory.SignedIn(userEmail);
+        Assert.Equal(HttpStatusCode.BadRequest, (await user.PostAsync($"/api/Apps/{appId}/Sheets/UpdateSheet", Json("""{"sheetName":"Made","queryName":"Q","columns":[]}"""))).StatusCode);
+        Assert.Empty(await Read(await owner.GetAsync($"/api/Apps/{appId}/Sheets/GetSheets")));
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync($"/api/Apps/{appId}/Data/GetQuerySchema", Json("""{"connectionName":"Pg","statement":"select 1"}"""))).StatusCode);
 
         // The viewer's authorization was read (and cached) above; the change must be seen.
         Assert.Equal(HttpStatusCode.OK, (await owner.PostAsync($"/api/Apps/{appId}/Authorizations/UpdateUserRoles?emailOrDomain={viewerEmail}&roles=Owner", null)).StatusCode);
