@@ -7,4 +7,4 @@ cd "$(dirname "$0")"
 . ./scripts/services.sh
 start_services
 if [ "${1:-}" = self ]; then unset ZENRILIN_SAAS_MODE VDB_OPENAI_KEY; fi
-exec dotnet run --project 001_Zenrilin/src --urls "${ZENRILIN_URLS:-http://127.0.0.1:5080}"
+exec dotnet run --project src/Zenrilin --urls "${ZENRILIN_URLS:-http://127.0.0.1:5080}"
