@@ -336,14 +336,14 @@ namespace Zenrilin.DataProviders
                 {
                     while (await reader.ReadAsync())
                     {
-                        string schema = reader.GetString(0);
+                        string constraintName = reader.GetString(0);
                         string parentTableSchema = reader.GetString(1);
                         string table = reader.GetString(2);
                         string column = reader.GetString(3);
                         string referencedTableSchema = reader.GetString(4);
                         string referencedTable = reader.GetString(5);
                         string referencedColumn = reader.GetString(6);
-                        foreignKeys.Add(new ForeignKey(schema, parentTableSchema, table, column,
+                        foreignKeys.Add(new ForeignKey(constraintName, parentTableSchema, table, column,
                                                referencedTableSchema, referencedTable, referencedColumn));
                     }
 
@@ -700,10 +700,10 @@ namespace Zenrilin.DataProviders
                 List<ForeignKey> group = grouped[key];
                 var columns = new List<string>();
                 var foreignColumns = new List<string>();
-                foreach (var kv in group)
+                foreach (var foreignKey in group)
                 {
-                    columns.Add(kv.Column);
-                    foreignColumns.Add(kv.ForeignColumn);
+                    columns.Add(foreignKey.Column);
+                    foreignColumns.Add(foreignKey.ForeignColumn);
                 }
 
                 sb.Append("alter table ");
@@ -1163,12 +1163,12 @@ namespace Zenrilin.DataProviders
                 }
 
                 sql.Append('(');
-                bool first2 = true;
+                bool firstField = true;
                 for (int i = 0; i < fields.Length; i++)
                 {
                     if (fields[i].DataType != DataType.Unspecified)
                     {
-                        if (!first2)
+                        if (!firstField)
                         {
                             sql.Append(", ");
                         }
@@ -1188,7 +1188,7 @@ namespace Zenrilin.DataProviders
                             sql.Append(GetParameterSql(paramName));
                         }
 
-                        first2 = false;
+                        firstField = false;
                     }
                 }
                 sql.Append(')');

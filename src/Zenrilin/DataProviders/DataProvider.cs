@@ -339,8 +339,7 @@ public abstract class DataProvider : IEscapeIdentifier
         await using DbCommand command = connection.CreateCommand();
         command.CommandText = query;
         // ADO.NET returns null when there is no row and DBNull when the first value is null.
-        var result = await command.ExecuteScalarAsync();
-        return result;
+        return await command.ExecuteScalarAsync();
     }
 
     #region Get Database Information
@@ -380,17 +379,17 @@ public abstract class DataProvider : IEscapeIdentifier
                 while (await reader.ReadAsync())
                 {
                     // some databases return null sometimes
-                    string schema = reader.GetString(0);
-                    string tableName = reader.GetString(1);
-                    string columnName = reader.GetString(2);
-                    string constraintName = reader.GetString(3);
+                    string constraintName = reader.GetString(0);
+                    string schema = reader.GetString(1);
+                    string tableName = reader.GetString(2);
+                    string columnName = reader.GetString(3);
                     string foreignSchema = reader.GetString(4);
                     string foreignTable = reader.GetString(5);
                     // Only the referenced column may be null; a null in any of the first six
                     // columns throws from GetString.
                     string foreignColumn = reader.IsDBNull(6) ? null : reader.GetString(6);
 
-                    var fk = new ForeignKey(schema, tableName, columnName, constraintName,
+                    var fk = new ForeignKey(constraintName, schema, tableName, columnName,
                         foreignSchema, foreignTable, foreignColumn);
                     foreignKeys.Add(fk);
                 }
@@ -510,14 +509,14 @@ public abstract class DataProvider : IEscapeIdentifier
         var fkColumnNames = foreignKeysForConstraint.Select(fk => fk.Column).ToList();
 
         // Try to match all columns at once (covers both single and multi-column constraints)
-        var unmatchedConstraints = uniqueConstraints
+        var candidateConstraints = uniqueConstraints
             .Where(uc => string.Equals(uc.SchemaName, firstFk.Schema, StringComparison.OrdinalIgnoreCase) &&
                          string.Equals(uc.TableName, firstFk.Table, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         // Only unique constraints on the foreign key's own table are candidates, with schema and
         // table compared case-insensitively.
-        foreach (var uniqueConstraint in unmatchedConstraints)
+        foreach (var uniqueConstraint in candidateConstraints)
         {
             // Check if column counts match and all columns are present
             if (uniqueConstraint.ColumnNames.Count == fkColumnNames.Count)
@@ -602,8 +601,7 @@ public abstract class DataProvider : IEscapeIdentifier
             command.Parameters.Add(CreateParameter("batchTag", mapping.BatchTag));
         }
         
-        int rowCount = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
-        return rowCount;
+        return await command.ExecuteNonQueryAsync().ConfigureAwait(false);
     }
 
     // creates columns clause for CREATE TABLE and ALTER TABLE statements
@@ -1475,7 +1473,7 @@ public abstract class DataProvider : IEscapeIdentifier
                     
                     // Every compared column needs DbDataType set. After lower-casing, it decides
                     // whether the floating point tolerance applies.
-                    var left = tableColumn.DbDataType.ToLower();
+                    var dbDataType = tableColumn.DbDataType.ToLower();
 
                     // and add old value checking to the WHERE clause; e.g and Name = @old0
                     sql.Append(" and ");
@@ -1490,7 +1488,7 @@ public abstract class DataProvider : IEscapeIdentifier
                     {
                         sql.Append('(').Append(escapedColumn).Append(" is null or ").Append(escapedColumn).Append(" = '')");
                     }
-                    else if (floatingPointTypes.Contains(left))
+                    else if (floatingPointTypes.Contains(dbDataType))
                     {
                         // Floating point columns match when they differ by less than 0.001. A
                         // stored 2.0004 matches an old value of 2.0, while 2.002 does not.

@@ -44,20 +44,20 @@ namespace Zenrilin.DataProviders
         /// </summary>
         internal static async Task<QuerySchema> GetQuerySchema(Connection connection, Query query)
         {
-            using (IDataProvider connect = ProviderConfig.CreateDataProvider(connection))
+            using (IDataProvider dataProvider = ProviderConfig.CreateDataProvider(connection))
             {
-                using (DbCommand command = connect.CreateCommand())
+                using (DbCommand command = dataProvider.CreateCommand())
                 {
-                    command.CommandText = command.CommandText = connect.BuildSchemaOnlyQuery(query.Statement);
+                    command.CommandText = dataProvider.BuildSchemaOnlyQuery(query.Statement);
                     command.CommandType = query.IsStoredProcedure ? CommandType.StoredProcedure : CommandType.Text;
                     // Providers without schema-only support run the command with default behavior,
                     // and only the reader's column layout is used.
-                    CommandBehavior behavior = connect.SupportsSchemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default;
+                    CommandBehavior behavior = dataProvider.SupportsSchemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default;
 
                     // verify there are no two parameters with the same name
-                    List<string> parameterNames = new List<string>(connect.GetUniqueParameterNames(query.Statement));
+                    List<string> parameterNames = new List<string>(dataProvider.GetUniqueParameterNames(query.Statement));
                     foreach (string name in parameterNames)
-                        command.Parameters.Add(connect.CreateParameter(name, DBNull.Value));
+                        command.Parameters.Add(dataProvider.CreateParameter(name, DBNull.Value));
 
                     using (DbDataReader reader = await command.ExecuteReaderAsync(behavior))
                     {
@@ -137,7 +137,7 @@ namespace Zenrilin.DataProviders
             {
                 throw new ArgumentException("Query was not built using query builder.");
             }
-            using (IDataProvider connect = ProviderConfig.CreateDataProvider(connection))
+            using (IDataProvider dataProvider = ProviderConfig.CreateDataProvider(connection))
             {
                 // The same array is filled in place, so the values land in
                 // foreignTableValues.Data.
@@ -170,7 +170,7 @@ namespace Zenrilin.DataProviders
                         // A foreign table with no selected columns needs no query.
                         if ( foreignCols.Count > 0 ){
                             // fetch record from foreign table using foreign keys
-                            QueryResult rows = await FetchRecord(connect, foreignTable, foreignCols, foreignKeys);
+                            QueryResult rows = await FetchRecord(dataProvider, foreignTable, foreignCols, foreignKeys);
 
                             // Only the first matching row is used. With no match, the record keeps
                             // its existing values.
@@ -237,8 +237,7 @@ namespace Zenrilin.DataProviders
             {
                 using (DbDataReader reader = await BuildDataReader(command, dataProvider, query, parameters, isStoredProcedure))
                 {
-                    QueryResult result = await ReadRows(maxRows, reader);
-                    return result;
+                    return await ReadRows(maxRows, reader);
                 }
             }
         }

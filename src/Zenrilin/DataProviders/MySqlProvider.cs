@@ -158,7 +158,7 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 				throw;
 			}
 			m_connection = connection;
-			string version = m_connection.ServerVersion;
+			_ = m_connection.ServerVersion;
 		}
 
 		/// <summary>
@@ -454,8 +454,8 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 						// Non-character columns have no maximum length and get -1.
 						long maxLength = reader.IsDBNull(3) ? -1 : reader.GetInt64(3);
 						// Non-numeric columns have no precision or scale and get -1.
-						int precision = reader.IsDBNull(4) ? -1 : (int)reader.GetByte(4);
-						int scale = reader.IsDBNull(5) ? -1 : (int)reader.GetByte(5);
+						int precision = reader.IsDBNull(4) ? -1 : reader.GetByte(4);
+						int scale = reader.IsDBNull(5) ? -1 : reader.GetByte(5);
 						// The extra column can hold several flags, so the code looks for
 						// auto_increment anywhere in the text.
 						bool isIdentity = reader.GetString(6).IndexOf("auto_increment") != -1;
@@ -504,8 +504,8 @@ order by kcu.table_schema, kcu.table_name, tc.constraint_name, kcu.ordinal_posit
 						string dataTypeStr = reader.GetString(1);
 						bool isNullable = reader.GetString(2) == "YES";
 						long maxLength = reader.IsDBNull(3) ? -1 : reader.GetInt64(3);
-						int precision = reader.IsDBNull(4) ? -1 : (int)reader.GetByte(4);
-						int scale = reader.IsDBNull(5) ? -1 : (int)reader.GetByte(5);
+						int precision = reader.IsDBNull(4) ? -1 : reader.GetByte(4);
+						int scale = reader.IsDBNull(5) ? -1 : reader.GetByte(5);
 						bool isIdentity = reader.GetString(6).IndexOf("auto_increment") != -1;
 						string columnType = reader.GetString(7);
 

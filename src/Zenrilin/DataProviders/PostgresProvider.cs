@@ -204,11 +204,10 @@ order by idx.relname, k.ord";
 			// Every non-null value is sent as invariant text with type Unknown, so the server
 			// infers the type from where the parameter is used. DateTime.MaxValue becomes
 			// 'infinity'.
-			var p = new NpgsqlParameter(name, NpgsqlDbType.Unknown)
+			return new NpgsqlParameter(name, NpgsqlDbType.Unknown)
 			{
 				Value = (value != null) && (value != DBNull.Value) ? ToInvariantString(value) : DBNull.Value
 			};
-			return p;
 		}
 
 		/// <summary>
@@ -327,18 +326,16 @@ order by idx.relname, k.ord";
 		private async Task<List<string>> ExecuteStringCollectionQuery(string query)
 		{
 			MakeConnection();
-			List<string> result = await DataProvider.ExecuteStringCollectionQuery(m_connection, query)
+			return await DataProvider.ExecuteStringCollectionQuery(m_connection, query)
 				.ConfigureAwait(false);
-			return result;
 		}
 
 		public async Task<List<string>> GetDatabaseNames()
 		{
 			// Show everything except templates and the "postgres" db.
 			string query = @"SELECT datname FROM pg_database WHERE datistemplate = false and datname <> 'postgres'";
-			List<string> result = await ExecuteStringCollectionQuery(query)
+			return await ExecuteStringCollectionQuery(query)
 				.ConfigureAwait(false);
-			return result;
 		}
 
 		public async Task TestConnectionString()
@@ -348,8 +345,7 @@ order by idx.relname, k.ord";
 
 		public async override Task<List<ForeignKey>> GetForeignKeys()
 		{
-			var result = await GetForeignKeys(links_sql).ConfigureAwait(false);
-			return result;
+			return await GetForeignKeys(links_sql).ConfigureAwait(false);
 		}
 
 		protected override string GetRowLimitPostfixSql(int maxRows)
@@ -423,9 +419,8 @@ order by idx.relname, k.ord";
 		public async override Task<List<SchemaObject>> GetTables()
 		{
 			MakeConnection();
-			var result = await GetSchemaObjects(tables_sql, SchemaObjectType.Table)
+			return await GetSchemaObjects(tables_sql, SchemaObjectType.Table)
 				.ConfigureAwait(false);
-			return result;
 		}
 
 		/// <summary>
@@ -434,9 +429,8 @@ order by idx.relname, k.ord";
 		public async override Task<List<SchemaObject>> GetViews()
 		{
 			MakeConnection();
-			var result = await GetSchemaObjects(views_sql, SchemaObjectType.View)
+			return await GetSchemaObjects(views_sql, SchemaObjectType.View)
 				.ConfigureAwait(false);
-			return result;
 		}
 
 		private string GetAllColumnsSql()

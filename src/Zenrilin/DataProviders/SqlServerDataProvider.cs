@@ -61,15 +61,15 @@ namespace Zenrilin.DataProviders
         public override List<ParameterToken> GetParameterTokens(string sql)
         {
             var tokens = new List<ParameterToken>();
-            var p = 0;
-            var l = sql.Length;
-            while (p < l)
+            var position = 0;
+            var length = sql.Length;
+            while (position < length)
             {
-                var startIndex = sql.IndexOf('@', p);
+                var startIndex = sql.IndexOf('@', position);
                 if (startIndex >= 0)
                 {
                     var endIndex = startIndex + 1;
-                    while (endIndex < l)
+                    while (endIndex < length)
                     {
                         var ch = sql[endIndex];
                         if ((ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z') || ch == '_' || (ch >= '0' && ch <= '9') || ch == '$' || ch == '#')
@@ -83,7 +83,7 @@ namespace Zenrilin.DataProviders
                         var token = new ParameterToken(tokenString, startIndex);
                         tokens.Add(token);
                     }
-                    p = endIndex;
+                    position = endIndex;
                 }
                 else
                     break;

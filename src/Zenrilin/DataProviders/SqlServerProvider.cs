@@ -87,7 +87,7 @@ namespace Zenrilin.DataProviders
 			connection.ConnectionString = builder.ConnectionString;
 			connection.Open();
 			m_connection = connection;
-			var serverVersion = m_connection.ServerVersion; // examples: "8.00.2039", "8.50.1600", "9.00.5000.00", "10.50.2500"
+			_ = m_connection.ServerVersion; // examples: "8.00.2039", "8.50.1600", "9.00.5000.00", "10.50.2500"
 		}
 
 		public const string storedprocs_sql_2005 =
@@ -284,8 +284,8 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 						// max_length is smallint and precision/scale are tinyint, so these typed
 						// getters must match.
 						int maxLengthBytes = reader.GetInt16(3);
-						int precision = (int)reader.GetByte(4);
-						int scale = (int)reader.GetByte(5);
+						int precision = reader.GetByte(4);
+						int scale = reader.GetByte(5);
 						bool isIdentity = reader.GetBoolean(6);
 						// e.g. nvarchar(50) reports max_length 100, which is stored here as 50.
 						if ((dataTypeStr == "nchar" || dataTypeStr == "nvarchar") && maxLengthBytes > 0)
@@ -343,8 +343,8 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 						string dataTypeStr = reader.GetString(1);
 						bool isNullable = reader.GetBoolean(2);
 						int maxLengthBytes = reader.GetInt16(3);
-						int precision = (int)reader.GetByte(4);
-						int scale = (int)reader.GetByte(5);
+						int precision = reader.GetByte(4);
+						int scale = reader.GetByte(5);
 						bool isIdentity = reader.GetBoolean(6);
 						if ((dataTypeStr == "nchar" || dataTypeStr == "nvarchar") && maxLengthBytes > 0)
 						{
@@ -443,8 +443,7 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 		public override async Task<List<SchemaObject>> GetTables()
 		{
 			MakeConnection();
-			List<SchemaObject> tables = await GetSchemaObjects(tables_sql_2005, SchemaObjectType.Table).ConfigureAwait(false);
-			return tables;
+			return await GetSchemaObjects(tables_sql_2005, SchemaObjectType.Table).ConfigureAwait(false);
 		}
 
 		public override async Task<List<SchemaObject>> GetViews()
@@ -457,16 +456,14 @@ order by s.name, t.name, kc.name, ic.key_ordinal";
 
 		public override async Task<List<ForeignKey>> GetForeignKeys()
 		{
-			List<ForeignKey> links = await GetForeignKeys(links_sql_2005).ConfigureAwait(false);
-			return links;
+			return await GetForeignKeys(links_sql_2005).ConfigureAwait(false);
 		}
 
 		public async Task<List<string>> GetDatabaseNames()
 		{
 			string sql =
 				"select name from master..sysdatabases";
-			List<string> collection = await ExecuteStringCollectionQuery(sql).ConfigureAwait(false);
-			return collection;
+			return await ExecuteStringCollectionQuery(sql).ConfigureAwait(false);
 		}
 
 		public async Task TestConnectionString()

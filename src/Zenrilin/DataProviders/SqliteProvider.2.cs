@@ -458,7 +458,7 @@ public string GetFunctionSql(CriterionFunction function, string fieldAlias)
    var maxLength = (long)-1;
    var precision = -1;
    var scale = -1;
-   var isPrimaryKey = reader.GetInt32(3) > 0 && reader.GetString(1).Equals("INTEGER", StringComparison.OrdinalIgnoreCase);
+   var isIdentity = reader.GetInt32(3) > 0 && reader.GetString(1).Equals("INTEGER", StringComparison.OrdinalIgnoreCase);
    var table_name = reader.GetString(4);
    
    // The keys follow the "main.table" form, matching the constant schema the listing queries
@@ -474,7 +474,7 @@ public string GetFunctionSql(CriterionFunction function, string fieldAlias)
    
    tableColumns[key].Add(
     new Column(column_name, dataType, data_type, 
-      nullable, maxLength, precision, scale, isPrimaryKey));
+      nullable, maxLength, precision, scale, isIdentity));
   }
   
   await reader.CloseAsync().ConfigureAwait(false);
@@ -498,12 +498,12 @@ public string GetFunctionSql(CriterionFunction function, string fieldAlias)
    var maxLength = (long)-1;
    var precision = -1;
    var scale = -1;
-   var isPrimaryKey = reader.GetInt32(3) > 0 && reader.GetString(1).Equals("INTEGER", StringComparison.OrdinalIgnoreCase);
+   var isIdentity = reader.GetInt32(3) > 0 && reader.GetString(1).Equals("INTEGER", StringComparison.OrdinalIgnoreCase);
    
    var dataType = MapDataType(data_type);
    
    columns.Add(new Column(column_name, dataType, data_type, nullable, maxLength, 
-      precision, scale, isPrimaryKey));
+      precision, scale, isIdentity));
   }
 
   await reader.CloseAsync().ConfigureAwait(false);

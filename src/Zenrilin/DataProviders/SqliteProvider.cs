@@ -150,7 +150,7 @@ ORDER BY
 				throw;
 			}
 			m_connection = connection;
-			var version = m_connection.ServerVersion;
+			_ = m_connection.ServerVersion;
 		}
 	
 		/// <summary>
@@ -258,8 +258,7 @@ ORDER BY
 	
 		public override string GetParameterSql(string parameterName)
 		{
-			var sql = "@" + parameterName;
-			return sql;
+			return "@" + parameterName;
 		}
 	
 		public override string GetBooleanParameterSql(string parameterName)

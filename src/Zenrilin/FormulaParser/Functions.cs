@@ -232,7 +232,7 @@ namespace FormulaParser
 		}
 
 		/// <summary>
-		/// Invliner delegate for the NOT function, that inlines a JavaScript negation expression.
+		/// Inliner delegate for the NOT function, that inlines a JavaScript negation expression.
 		/// </summary>
 		/// <param name="args">The arguments.</param>
 		/// <param name="resolver">The resolver.</param>
@@ -264,7 +264,7 @@ namespace FormulaParser
 		}
 
 		/// <summary>
-		/// Invliner delegate for the AND function, that inlines a JavaScript AND (&amp;&amp;) expression.
+		/// Inliner delegate for the AND function, that inlines a JavaScript AND (&amp;&amp;) expression.
 		/// </summary>
 		/// <param name="args">The arguments.</param>
 		/// <param name="resolver">The resolver.</param>
@@ -293,7 +293,7 @@ namespace FormulaParser
 		}
 
 		/// <summary>
-		/// Invliner delegate for the OR function, that inlines a JavaScript OR (||) expression.
+		/// Inliner delegate for the OR function, that inlines a JavaScript OR (||) expression.
 		/// </summary>
 		/// <param name="args">The arguments.</param>
 		/// <param name="resolver">The resolver.</param>
@@ -595,9 +595,8 @@ namespace FormulaParser
 			if (!(args[2] is ConstantNode))
 				throw new ParserException(exceptionText);
 
-			object result = ((ConstantNode)args[2]).GetValue().Value;
 			// A constant that is not a string becomes null here and fails the check below.
-			string unit = result as string;
+			string unit = ((ConstantNode)args[2]).GetValue().Value as string;
 
 			if (unit != "Y" && unit != "M" && unit != "D")
 				throw new ParserException(exceptionText);
@@ -644,8 +643,7 @@ namespace FormulaParser
 			if (!(args[2] is ConstantNode))
 				throw new ParserException(exceptionText);
 
-			object result = ((ConstantNode)args[2]).GetValue().Value;
-			string unit = result as string;
+			string unit = ((ConstantNode)args[2]).GetValue().Value as string;
 
 			if (unit != "Y" && unit != "M" && unit != "D")
 				throw new ParserException(exceptionText);

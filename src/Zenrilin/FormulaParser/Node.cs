@@ -254,10 +254,10 @@ namespace FormulaParser
         {
             // Both sides always run, because the XOR result depends on both values and has no
             // short-circuit form.
-            object rexpr = left.Execute(resolver);
-            object rleft = right.Execute(resolver);
+            object leftValue = left.Execute(resolver);
+            object rightValue = right.Execute(resolver);
 
-            return ((bool)rexpr ^ (bool)rleft);
+            return ((bool)leftValue ^ (bool)rightValue);
         }
     }
 
@@ -490,13 +490,13 @@ namespace FormulaParser
         /// <param name="resolver">Provides symbol resolution</param>
         public override object Execute(IResolver resolver)
         {
-            object rexpr = left.Execute(resolver);
-            object rleft = right.Execute(resolver);
+            object leftValue = left.Execute(resolver);
+            object rightValue = right.Execute(resolver);
 
             // A null operand contributes an empty string, so concatenating null and "a" gives "a".
             // Any other value uses its own ToString.
-            string ls = rexpr == null ? string.Empty : rexpr.ToString();
-            string rs = rleft == null ? string.Empty : rleft.ToString();
+            string ls = leftValue == null ? string.Empty : leftValue.ToString();
+            string rs = rightValue == null ? string.Empty : rightValue.ToString();
 
             return ls + rs;
         }
@@ -609,8 +609,8 @@ namespace FormulaParser
             // The branch below is chosen from the run-time types of the values, not from
             // GetResultType. The resolver may supply values whose run-time type differs from the
             // static type reported at validation.
-            object rexpr = left.Execute(resolver);
-            object rleft = right.Execute(resolver);
+            object leftValue = left.Execute(resolver);
+            object rightValue = right.Execute(resolver);
 
             // if either side is a string produce a string result
             // because this is addition on the type object the resolver
@@ -618,24 +618,24 @@ namespace FormulaParser
             // and this code ensures that string concatenation is performed
             // even if the passed value is not technically a string type, such
             // as a datetime
-            if (rexpr is string || rleft is string)
+            if (leftValue is string || rightValue is string)
             {
                 // Convert.ToString turns null into an empty string, so "a" + null gives "a". A
                 // number on the other side is formatted as text, so "x" + 3 gives "x3".
-                return Convert.ToString(rexpr) + Convert.ToString(rleft);
+                return Convert.ToString(leftValue) + Convert.ToString(rightValue);
             }
 
             // follow C# spec to convert any int into double if either side is a double
-            if (rexpr is double || rexpr is float || rleft is double || rleft is float)
+            if (leftValue is double || leftValue is float || rightValue is double || rightValue is float)
             {
                 // For example, 2 + 0.5 gives 2.5. A float value is widened the same way, even
                 // though Validate only admits int, double and string.
-                return Convert.ToDouble(rexpr) + Convert.ToDouble(rleft);
+                return Convert.ToDouble(leftValue) + Convert.ToDouble(rightValue);
             }
 
             // Convert.ToInt32 turns a null value into 0, so an int added to a null resolver value
             // returns the int unchanged.
-            return Convert.ToInt32(rexpr) + Convert.ToInt32(rleft);
+            return Convert.ToInt32(leftValue) + Convert.ToInt32(rightValue);
         }
     }
 
@@ -732,17 +732,17 @@ namespace FormulaParser
         /// <param name="resolver">Provides symbol resolution</param>
         public override object Execute(IResolver resolver)
         {
-            object rexpr = left.Execute(resolver);
-            object rleft = right.Execute(resolver);
+            object leftValue = left.Execute(resolver);
+            object rightValue = right.Execute(resolver);
 
             // follow C# spec to convert any int into double if either side is a double
-            if (rexpr is double || rexpr is float || rleft is double || rleft is float)
+            if (leftValue is double || leftValue is float || rightValue is double || rightValue is float)
             {
-                return Convert.ToDouble(rexpr) - Convert.ToDouble(rleft);
+                return Convert.ToDouble(leftValue) - Convert.ToDouble(rightValue);
             }
 
             // Convert.ToInt32 maps a null value to 0, so 5 - null gives 5.
-            return Convert.ToInt32(rexpr) - Convert.ToInt32(rleft);
+            return Convert.ToInt32(leftValue) - Convert.ToInt32(rightValue);
         }
     }
 
@@ -1004,17 +1004,17 @@ namespace FormulaParser
         /// <param name="resolver">Provides symbol resolution</param>
         public override object Execute(IResolver resolver)
         {
-            object rexpr = left.Execute(resolver);
-            object rleft = right.Execute(resolver);
+            object leftValue = left.Execute(resolver);
+            object rightValue = right.Execute(resolver);
 
             // follow C# spec to convert any int into double if either side is a double
-            if (rexpr is int && rleft is int)
+            if (leftValue is int && rightValue is int)
             {
-                return (int)rexpr * (int)rleft;
+                return (int)leftValue * (int)rightValue;
             }
             else
             {
-                return Convert.ToDouble(rexpr) * Convert.ToDouble(rleft);
+                return Convert.ToDouble(leftValue) * Convert.ToDouble(rightValue);
             }
         }
     }

@@ -67,37 +67,37 @@ public class NaturalLanguageQueryAI
 		}
 
 		var choice = response.choices[0];
-		string queryJson = choice.message.content;
+		string sql = choice.message.content;
 
-		string jsonStart = "```sql";
-		string jsonEnd = "```";
+		string markdownStart = "```sql";
+		string markdownEnd = "```";
 		// This must run before the end-fence search, which would otherwise match the opening fence
 		// at position 0.
-		if (queryJson.StartsWith(jsonStart, StringComparison.OrdinalIgnoreCase))
+		if (sql.StartsWith(markdownStart, StringComparison.OrdinalIgnoreCase))
 		{
-			queryJson = queryJson.Substring(jsonStart.Length);
+			sql = sql.Substring(markdownStart.Length);
 		}
-		else if (queryJson.StartsWith(jsonEnd))
+		else if (sql.StartsWith(markdownEnd))
 		{
-			queryJson = queryJson.Substring(jsonEnd.Length);
+			sql = sql.Substring(markdownEnd.Length);
 		}
-		int endPosition = queryJson.IndexOf(jsonEnd);
+		int endPosition = sql.IndexOf(markdownEnd);
 		if (endPosition != -1)
 		{
-			queryJson = queryJson.Substring(0, endPosition);
+			sql = sql.Substring(0, endPosition);
 		}
-		queryJson = queryJson.Trim();
+		sql = sql.Trim();
 
 		// Force trailing semicolons on queries to be removed
-		if (queryJson.EndsWith(";"))
+		if (sql.EndsWith(";"))
 		{
 			// Only one semicolon is removed: "select 1;;" becomes "select 1;".
-			queryJson = queryJson.Substring(0, queryJson.Length - 1);
+			sql = sql.Substring(0, sql.Length - 1);
 		}	
 
 		return new Zenrilin.Models.TranslationResult
 		       {
-			       Sql = queryJson
+			       Sql = sql
 		       };
 	}
 }
