@@ -146,8 +146,7 @@ namespace Zenrilin.Auth
 
 				// ValidateToken checks signature, lifetime and audience; issuer is not checked
 				// because ValidateIssuer is false.
-				var principal = handler.ValidateToken(tokenString, validationParameters, out var validatedToken);
-				return principal;
+				return handler.ValidateToken(tokenString, validationParameters, out var validatedToken);
 			}
 			catch( SecurityTokenExpiredException )
 			{

@@ -76,8 +76,7 @@ namespace Zenrilin.Auth
 				return null;
 			}
 
-			var publicKey = keys.keys.Where(k => k.kid == kid).FirstOrDefault();
-			return publicKey;
+			return keys.keys.Where(k => k.kid == kid).FirstOrDefault();
 		}
 
 

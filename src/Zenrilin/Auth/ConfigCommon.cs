@@ -21,8 +21,7 @@ namespace Zenrilin.Auth
         {
 			// GetStringAsync throws on a non-success status, so callers see an exception rather
 			// than empty JSON.
-			string json = await SharedHttpClient.GetStringAsync(url).ConfigureAwait(false);
-            return json;
+			return await SharedHttpClient.GetStringAsync(url).ConfigureAwait(false);
 		}
 
 		public static async Task<OpenIdConfig> GetOpenIdConfig( string url )

@@ -33,11 +33,11 @@ namespace Zenrilin.Auth
 
 			if (tokenPayload != null)
 			{
-				context.GetRouteData().Values.TryGetValue("appId", out object? appName);
+				context.GetRouteData().Values.TryGetValue("appId", out object? appIdValue);
 
 				string role = "None";
 
-				if (appName is string appId)
+				if (appIdValue is string appId)
 				{
 					try
 					{
@@ -63,8 +63,7 @@ namespace Zenrilin.Auth
 							new Claim(ClaimTypes.Role, role)
 				}, "Custom");
 
-				ClaimsPrincipal user = new ClaimsPrincipal(identity);
-				context.User = user;
+				context.User = new ClaimsPrincipal(identity);
 			}
 
 			await this.next(context);

@@ -67,8 +67,7 @@ namespace Zenrilin.Auth
             }
 
             uriBuilder.Path = "/account/googlecallback";
-            var uri = uriBuilder.Uri.ToString();
-            return uri;
+            return uriBuilder.Uri.ToString();
  
         }
 
@@ -99,8 +98,7 @@ namespace Zenrilin.Auth
                 var response = await client.PostAsync(url, content).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                 {
-                    var tokenResultJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    return tokenResultJson;
+                    return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
             }
 

@@ -29,15 +29,14 @@ namespace Zenrilin.Auth
         public static string GenerateRandomString(int byteCount)
         {
             byte[] bytes = GenerateRandomBytes(byteCount);
-            var str = Base64UrlEncode(bytes);
-            return str;
+            return Base64UrlEncode(bytes);
         }
 
         public static string Base64UrlEncode(byte[] arg)
         {
             if (arg == null)
             {
-                return (string)null;
+                return null;
             }
 
             // URL-safe Base64: '+' and '/' become '-' and '_' and '=' padding is dropped, so the
@@ -49,7 +48,7 @@ namespace Zenrilin.Auth
         {
             if (arg == null)
             {
-                return (byte[])null;
+                return null;
             }
 
             string s = arg;

@@ -68,7 +68,7 @@ public class OtpAuth
 			codeKey = (RedisKey)codeKey,
 			cooldownSec = CooldownSeconds,
 			verifier = (RedisValue)codeHashOrVerifier,
-			ttlSec = CodeTtlMinutes * CooldownSeconds
+			ttlSec = CodeTtlMinutes * 60
 		});
 
 		var status = (int)result[0];

@@ -305,7 +305,7 @@ public class ChatController : Controller
                 }
             }
 
-            var systemPrompt = AiChatProvider.BuildSystemPromptAsync(dataProvider.GetRdbmsName(), allTablesDdl);
+            var systemPrompt = AiChatProvider.BuildSystemPrompt(dataProvider.GetRdbmsName(), allTablesDdl);
             // Each bubble from the provider becomes one NDJSON line.
             var sink = new ChatBubbleSink(bubble => WriteLineAsync(bubble));
 

@@ -938,13 +938,12 @@ namespace Zenrilin.Controllers
                 data = null;
             }
                 
-            var result_ = new QueryPlusData
+            return new QueryPlusData
             {
                 Data = data,
                 Query = querySpec,
                 OrderedQueries = queriesInDependencyOrder
             };
-            return result_;
         }
         
         [Authorize(Roles = nameof(Role.DatabaseAdmin))]

@@ -120,8 +120,7 @@ public class DemoController : ControllerBase
     private async Task<string> LoadSqlScript()
     {
         string ScriptFilePath = Path.Combine(environment.ContentRootPath, "Data", "chinook-postgres.sql");
-        string script = await System.IO.File.ReadAllTextAsync(ScriptFilePath);
-        return script;
+        return await System.IO.File.ReadAllTextAsync(ScriptFilePath);
     }
 
     private String UserEmail

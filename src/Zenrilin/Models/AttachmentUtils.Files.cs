@@ -40,8 +40,7 @@ namespace Zenrilin.Models
         public static HashSet<string> GetAttachmentColumnNames(Specification.Query query, List<Specification.Value> values)
         {
             // Only the first table is searched.
-            var tables = query.QueryBuilderData.Tables;
-            var table = tables[0];
+            var table = query.QueryBuilderData.Tables[0];
             HashSet<string> attachmentColumns = null;
 
             foreach (Specification.Value value in values)

@@ -177,16 +177,16 @@ namespace Zenrilin.Models
                 return;
             }
 
-            object[] values2;
+            object[] recordValues;
 
             try
             {
                 // Clone the query to avoid messing it up
-                Specification.Query query2 = Utils.DeepClone(query);
+                Specification.Query queryCopy = Utils.DeepClone(query);
 
                 // The record is read by primary key, so this must run before the row is deleted;
                 // afterwards the read finds nothing and no files are removed.
-                values2 = await QueryExecutor.ReadSingleRecord(userEmail, false, connection, query2, primaryKeyValues);
+                recordValues = await QueryExecutor.ReadSingleRecord(userEmail, false, connection, queryCopy, primaryKeyValues);
             }
             catch (Zenrilin.DataProviders.RecordNotFoundException)
             {
@@ -200,11 +200,11 @@ namespace Zenrilin.Models
                 Specification.Value value = values[i];
                 if (value.InputType == Specification.InputType.Attachment)
                 {
-                    int valueIndex2 = query.Fields.FindIndex(f => f.FieldName == value.ValueField);
-                    if (valueIndex2 != -1)
+                    int fieldIndex = query.Fields.FindIndex(f => f.FieldName == value.ValueField);
+                    if (fieldIndex != -1)
                     {
-                        // values2 follows the field order of the query, which the clone keeps.
-                        string attachmentsJson = values2[valueIndex2] as string;
+                        // recordValues follows the field order of the query, which the clone keeps.
+                        string attachmentsJson = recordValues[fieldIndex] as string;
                         if (!string.IsNullOrEmpty(attachmentsJson))
                         {
                             try

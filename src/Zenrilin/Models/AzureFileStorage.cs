@@ -114,7 +114,6 @@ public class AzureFileStorage : IFileStorage
                 throw new ArgumentException("Path element cannot end with a dot or space", nameof(path));
         }
 
-        string name = string.Join('/', path);
-        return name;
+        return string.Join('/', path);
     }
 }

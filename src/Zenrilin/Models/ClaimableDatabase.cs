@@ -73,8 +73,8 @@ public static class ClaimableDatabase
     /// </summary>
     public static async Task CompleteTransfer(IStorage storage, string tag)
     {
-        string[] t = ReadTag(tag);
-        string userEmail = t[0], appId = t[1], connectionName = t[2], databaseId = t[3];
+        string[] tagParts = ReadTag(tag);
+        string userEmail = tagParts[0], appId = tagParts[1], connectionName = tagParts[2], databaseId = tagParts[3];
         if ((await storage.GetConnection(appId, connectionName))?.DatabaseId != databaseId)
             throw new ApplicationException("The connection does not hold this database.");
         try

@@ -96,7 +96,7 @@ namespace Zenrilin.Models
       }
       else
       {
-        return ParseUnqotedField(buffer, ref index);
+        return ParseUnquotedField(buffer, ref index);
       }
     }
 
@@ -157,7 +157,7 @@ namespace Zenrilin.Models
       return result.ToString();
     }
 
-    private string ParseUnqotedField(string buffer, ref int index)
+    private string ParseUnquotedField(string buffer, ref int index)
     {
       StringBuilder result = new StringBuilder();
       bool finished = false;
@@ -202,11 +202,11 @@ namespace Zenrilin.Models
         throw new ApplicationException("There are no records.");
       }
 
-      int counts = FieldCount;
+      int expectedFieldCount = FieldCount;
 
       for (int iRecord = 0; iRecord < records.Count; ++iRecord)
       {
-        if (records[iRecord].Length != counts)
+        if (records[iRecord].Length != expectedFieldCount)
         {
           throw new InconsistentFieldCountException(
             string.Format("Record at line {0} has an inconsistent number of fields.", lineNumbers[iRecord]),

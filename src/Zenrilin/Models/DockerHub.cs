@@ -16,18 +16,18 @@ namespace Zenrilin.Models
       var dockerResponse = JsonConvert.DeserializeObject<DockerResponse>(json);
       if (dockerResponse.results.Length > 0)
       {
-        var tagV = Array.FindAll(dockerResponse.results, result => result.name.StartsWith('v'));
-        Array.Sort(tagV, (a, b) =>
+        var versionTags = Array.FindAll(dockerResponse.results, result => result.name.StartsWith('v'));
+        Array.Sort(versionTags, (a, b) =>
         {
-          string strA = a.name;
-          int.TryParse(strA.Substring(1, strA.Length - 1), out int iA);
-          string strB = b.name;
-          int.TryParse(strB.Substring(1, strB.Length - 1), out int iB);
-          return iB - iA;
+          string versionA = a.name;
+          int.TryParse(versionA.Substring(1, versionA.Length - 1), out int numberA);
+          string versionB = b.name;
+          int.TryParse(versionB.Substring(1, versionB.Length - 1), out int numberB);
+          return numberB - numberA;
         });
-        if (tagV.Length > 0)
+        if (versionTags.Length > 0)
         {
-          return tagV[0].name;
+          return versionTags[0].name;
         }
       }
       return null;

@@ -114,8 +114,7 @@ namespace Zenrilin.Models
 		public static string EncryptTextAsText( string clearText, string keyString )
 		{
 			byte[] encryptedBytes = EncryptText( clearText, keyString );
-			string textEncryptedBytes = KeyUtils.Base64UrlEncode( encryptedBytes );
-			return textEncryptedBytes;
+			return KeyUtils.Base64UrlEncode( encryptedBytes );
 		}
 
 
@@ -125,8 +124,7 @@ namespace Zenrilin.Models
 			if( string.IsNullOrEmpty( encryptedText ) ) return string.Empty;
 
 			byte[] encryptedBytes = KeyUtils.Base64UrlDecode( encryptedText );
-			string clearText = DecryptText( encryptedBytes, keyString );
-			return clearText;
+			return DecryptText( encryptedBytes, keyString );
 		}
 
 

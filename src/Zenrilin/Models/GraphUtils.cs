@@ -154,10 +154,10 @@ public static class GraphUtils
                 if (gatheredVertices.Contains(vertex))
                     continue;
                 
-                List<Vertex> temp = new List<Vertex>();
-                bfsVisit(vertex, gatheredVertices, v => temp.Add(v));
-                Graph g = Graph.fromVertices(temp);
-                graphs.Add(g);
+                List<Vertex> componentVertices = new List<Vertex>();
+                bfsVisit(vertex, gatheredVertices, v => componentVertices.Add(v));
+                Graph component = Graph.fromVertices(componentVertices);
+                graphs.Add(component);
             }
         }
         return graphs;

@@ -29,7 +29,7 @@ public interface IArtifactStorage
     /// </summary>
     Task RenameConnection(string applicationId, string oldConnectionName, string newConnectionName);
     Task DeleteConnection(string applicationId, string connectionName);
-    Task ClearDatabaseOwnership(string applicationId, string databaseId);
+    Task ClearDatabaseOwnership(string applicationId, string connectionName);
 
     Task CreateQuery(string applicationId, QueryEntity query);
     Task UpdateQuery(string applicationId, QueryEntity query);

@@ -122,10 +122,8 @@ public class LocalFileStorage : IFileStorage
         var relativePath = Path.Combine(path);
         string filePath = Path.GetFullPath(Path.Combine(this.root, relativePath));
 
-        string fileFullPath = filePath;
-
         // Verify path is inside folder
-        if(!fileFullPath.StartsWith(this.root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if(!filePath.StartsWith(this.root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new SecurityException("Invalid path");
 
         return filePath;

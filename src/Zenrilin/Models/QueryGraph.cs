@@ -18,8 +18,7 @@ public class QueryGraph
         var graph = await BuildQueryGraph(appId, query, storage);
         try
         {
-            var sorted = GraphUtils.toposort(graph);
-            return sorted;
+            return GraphUtils.toposort(graph);
         }
         catch (CycleException e)
         {

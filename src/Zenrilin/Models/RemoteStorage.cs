@@ -136,8 +136,7 @@ namespace Zenrilin.Models
         public async Task<IEnumerable<AuthorizationEntity>> GetAuthorizedUsers(string appId)
         {
             var url = $"{baseUrl}/api/hosts/v1/{hostId}/apps/{appId}/GetAuthorizedUsers";
-            var auths = JsonConvert.DeserializeObject<IEnumerable<AuthorizationEntity>>(await AjaxUtils.AjaxGet(url, authHeader), SpecificationSerializer.serializerSettings);
-            return auths;
+            return JsonConvert.DeserializeObject<IEnumerable<AuthorizationEntity>>(await AjaxUtils.AjaxGet(url, authHeader), SpecificationSerializer.serializerSettings);
         }
 
         public async Task<IEnumerable<AuthorizationEntity>> GetAuthorizedApps(string emailOrDomain)
@@ -145,10 +144,9 @@ namespace Zenrilin.Models
             // The email is escaped for the query string. The cache key is lower-cased, so lookups
             // with different casing share one cached list.
             string url = $"{baseUrl}/api/hosts/v1/{hostId}/home/GetAuthorizedApps?email={Uri.EscapeDataString(emailOrDomain)}";
-            var auths = JsonConvert.DeserializeObject<IEnumerable<AuthorizationEntity>>(
+            return JsonConvert.DeserializeObject<IEnumerable<AuthorizationEntity>>(
                 await this.FetchThroughCache(url, GetAuthorizedAppsKey(emailOrDomain)),
                 SpecificationSerializer.serializerSettings);
-            return auths;
         }
 
         public async Task<AuthorizationEntity> GetAuthorization(string appId, string emailOrDomain)
@@ -254,10 +252,9 @@ namespace Zenrilin.Models
         public async Task<IEnumerable<ConnectionData>> GetConnections(string appId)
         {
             string url = $"{baseUrl}/api/hosts/v1/{hostId}/apps/{appId}/connections/GetConnections";
-            var connections = JsonConvert.DeserializeObject<IEnumerable<ConnectionData>>(
+            return JsonConvert.DeserializeObject<IEnumerable<ConnectionData>>(
                 await FetchThroughCache(url, GetConnectionListKey(appId)),
                 SpecificationSerializer.serializerSettings);
-            return connections;
         }
 
         public async Task<ConnectionData> GetConnection(string appId, string connectionName)
@@ -396,10 +393,9 @@ namespace Zenrilin.Models
         public async Task<IEnumerable<Zenrilin.Specification.Dashboard>> GetDashboards(string appId)
         {
             string url = $"{baseUrl}/api/hosts/v1/{hostId}/apps/{appId}/dashboards/GetDashboards";
-            var dashboards = JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Dashboard>>(
+            return JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Dashboard>>(
                 await FetchThroughCache(url, GetDashboardListKey(appId)),
                 SpecificationSerializer.serializerSettings);
-            return dashboards;
         }
 
         public async Task<Zenrilin.Specification.Dashboard> GetDashboard(string appId, string dashboardName)
@@ -470,10 +466,9 @@ namespace Zenrilin.Models
         public async Task<IEnumerable<Zenrilin.Specification.Form>> GetForms(string appId)
         {
             string url = $"{baseUrl}/api/hosts/v1/{hostId}/apps/{appId}/forms/GetForms";
-            var forms = JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Form>>(
+            return JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Form>>(
                 await FetchThroughCache(url, GetFormListKey(appId)),
                 SpecificationSerializer.serializerSettings);
-            return forms;
         }
 
         public async Task<Zenrilin.Specification.Form> GetForm(string appId, string formName)
@@ -632,10 +627,9 @@ namespace Zenrilin.Models
         public async Task<IEnumerable<Zenrilin.Specification.Query>> GetQueries(string appId)
         {
             string url = $"{baseUrl}/api/hosts/v1/{hostId}/apps/{appId}/queries/GetQueries";
-            var queries = JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Query>>(
+            return JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Query>>(
                 await FetchThroughCache(url, GetQueryListKey(appId)),
                 SpecificationSerializer.serializerSettings);
-            return queries;
         }
 
         public async Task<Zenrilin.Specification.Query> GetQuery(string appId, string queryName)
@@ -694,10 +688,9 @@ namespace Zenrilin.Models
         public async Task<IEnumerable<Zenrilin.Specification.Report>> GetReports(string appId)
         {
             string url = $"{baseUrl}/api/hosts/v1/{hostId}/apps/{appId}/reports/GetReports";
-            var reports = JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Report>>(
+            return JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Report>>(
                 await FetchThroughCache(url, GetReportListKey(appId)),
                 SpecificationSerializer.serializerSettings);
-            return reports;
         }
 
         public async Task<Zenrilin.Specification.Report> GetReport(string appId, string reportName)
@@ -760,10 +753,9 @@ namespace Zenrilin.Models
         public async Task<IEnumerable<Zenrilin.Specification.Sheet>> GetSheets(string appId)
         {
             string url = $"{baseUrl}/api/hosts/v1/{hostId}/apps/{appId}/sheets/GetSheets";
-            var sheets = JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Sheet>>(
+            return JsonConvert.DeserializeObject<IEnumerable<Zenrilin.Specification.Sheet>>(
                 await FetchThroughCache(url, GetSheetListKey(appId)),
                 SpecificationSerializer.serializerSettings);
-            return sheets;
         }
 
         /// <summary>

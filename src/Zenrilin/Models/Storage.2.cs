@@ -276,9 +276,9 @@ namespace Zenrilin.Models {
             return $"Connections:{applicationId}";
         }
 
-        public Storage(IArtifactStorage artifactStorage, IDistributedCache memoryCache) {
+        public Storage(IArtifactStorage artifactStorage, IDistributedCache distributedCache) {
             this.artifactStorage = artifactStorage;
-            this.cache = new CacheWrapper(memoryCache);
+            this.cache = new CacheWrapper(distributedCache);
         }
 
         /// <summary>
@@ -1034,7 +1034,7 @@ namespace Zenrilin.Models {
             }
             // The key is the same for every user, so this clears all cached copies of the shared
             // part.
-            await cache.Remove(GetSheetKey(applicationId, sheet.SheetName, userId)); // remove cache unilaterally to push the views out of sync
+            await cache.Remove(GetSheetKey(applicationId, sheet.SheetName)); // remove cache unilaterally to push the views out of sync
             if (userId != null) {
                 await cache.Remove(GetSheetViewsKey(applicationId, updatedSheet.Id, userId)); // same goes for the views cache
             }
@@ -1056,7 +1056,7 @@ namespace Zenrilin.Models {
         public async Task<Sheet> GetSheet(string applicationId, string sheetName, string? userId) {
             // The shared sheet cache key is the same for every user and ends in a bare colon, as in
             // "Sheet:a1:Sales:".
-            var cacheKey = GetSheetKey(applicationId, sheetName, userId);
+            var cacheKey = GetSheetKey(applicationId, sheetName);
             var json = await FetchThroughCache(cacheKey, async () => {
                 return JsonConvert.SerializeObject(await artifactStorage.GetSheet(applicationId, sheetName));
             });
@@ -1085,13 +1085,13 @@ namespace Zenrilin.Models {
 
         public async Task RenameSheet(string applicationId, string oldName, string newName, string? userId) {
             await artifactStorage.RenameSheet(applicationId, oldName, newName);
-            await cache.Remove(GetSheetKey(applicationId, oldName, userId));
+            await cache.Remove(GetSheetKey(applicationId, oldName));
             await cache.Remove(GetSheetListKey(applicationId));
         }
 
         public async Task DeleteSheet(string applicationId, string sheetName, string? userId) {
             await artifactStorage.DeleteSheet(applicationId, sheetName);
-            await cache.Remove(GetSheetKey(applicationId, sheetName, userId));
+            await cache.Remove(GetSheetKey(applicationId, sheetName));
             await cache.Remove(GetSheetListKey(applicationId));
         }
 
@@ -1115,7 +1115,7 @@ namespace Zenrilin.Models {
             }
         }
 
-        private static string GetSheetKey(string applicationId, string sheetName, string? userId) {
+        private static string GetSheetKey(string applicationId, string sheetName) {
             return $"Sheet:{applicationId}:{sheetName}:";
         }
 
@@ -1268,7 +1268,7 @@ namespace Zenrilin.Models {
         {
             string semanticLayerKey = GetSemanticLayerKey(applicationId, semanticLayerName);
 
-            var c = JsonConvert.DeserializeObject<SemanticLayerEntity>(
+            var entity = JsonConvert.DeserializeObject<SemanticLayerEntity>(
                 await FetchThroughCache(
                     semanticLayerKey,
                     async () =>
@@ -1279,7 +1279,7 @@ namespace Zenrilin.Models {
                 )
             );
 
-            return JsonConvert.DeserializeObject<SemanticLayer>(c.Specification, SpecificationSerializer.serializerSettings)!;
+            return JsonConvert.DeserializeObject<SemanticLayer>(entity.Specification, SpecificationSerializer.serializerSettings)!;
         }
 
         public async Task RenameSemanticLayer(string applicationId, string oldName, string newName)

@@ -429,10 +429,10 @@ namespace Zenrilin.Models
         /// The distributed cache is wrapped once here, and every read, write and removal in this
         /// class goes through that wrapper.
         /// </summary>
-        public Storage(IArtifactStorage artifactStorage, IDistributedCache memoryCache)
+        public Storage(IArtifactStorage artifactStorage, IDistributedCache distributedCache)
         {
             this.artifactStorage = artifactStorage;
-            cache = new CacheWrapper(memoryCache);
+            cache = new CacheWrapper(distributedCache);
         }
 
         /// <summary>
@@ -1542,7 +1542,7 @@ namespace Zenrilin.Models
 
             // The shared sheet entry and this user's views entry are removed. Views entries cached
             // under other user ids are left in place.
-            await cache.Remove(GetSheetKey(applicationId, sheet.SheetName, userId));
+            await cache.Remove(GetSheetKey(applicationId, sheet.SheetName));
             
             if (userId != null) {
                 await cache.Remove(GetSheetViewsKey(applicationId, updatedSheetEntity.Id!, userId));
@@ -1575,7 +1575,7 @@ namespace Zenrilin.Models
         {
             // The cached value is the shared sheet entity. This user's private views are cached
             // under a separate key and merged after the read.
-            string sheetKey = GetSheetKey(applicationId, sheetName, userId);
+            string sheetKey = GetSheetKey(applicationId, sheetName);
 
             string jsonResult = await FetchThroughCache(
                 sheetKey,
@@ -1624,7 +1624,7 @@ namespace Zenrilin.Models
 
             await artifactStorage.RenameSheet(applicationId, oldName, newName);
 
-            await cache.Remove(GetSheetKey(applicationId, oldName, userId));
+            await cache.Remove(GetSheetKey(applicationId, oldName));
             await cache.Remove(GetSheetListKey(applicationId));
         }
 
@@ -1632,7 +1632,7 @@ namespace Zenrilin.Models
         {
             await artifactStorage.DeleteSheet(applicationId, sheetName);
 
-            await cache.Remove(GetSheetKey(applicationId, sheetName, userId));
+            await cache.Remove(GetSheetKey(applicationId, sheetName));
             await cache.Remove(GetSheetListKey(applicationId));
         }
 
@@ -1660,7 +1660,7 @@ namespace Zenrilin.Models
             }
         }
 
-        private static string GetSheetKey(string applicationId, string sheetName, string userId)
+        private static string GetSheetKey(string applicationId, string sheetName)
         {
             return $"Sheet:{applicationId}:{sheetName}";
         }

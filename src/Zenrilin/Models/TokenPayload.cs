@@ -36,8 +36,7 @@ namespace Zenrilin.Models
 			byte[] payloadBytes = KeyUtils.Base64UrlDecode(stringifiedPayload);
 			// Private setters must be populatable by Newtonsoft; here it binds through the
 			// constructor parameters by name.
-			TokenPayload tokenPayload = JsonConvert.DeserializeObject<TokenPayload>(Encoding.UTF8.GetString(payloadBytes));
-			return tokenPayload;
+			return JsonConvert.DeserializeObject<TokenPayload>(Encoding.UTF8.GetString(payloadBytes));
 		}
 
 
@@ -108,8 +107,7 @@ namespace Zenrilin.Models
 			// first sign-in.
 			string cookieValue = tokenGenerator.CreateAuthToken(base64Payload, creationTime, expirationTime);
 
-			bool useSecure = ApplicationSettings.UseSecureCookie;
-			var authTokenCookieOptions = new CookieOptions {HttpOnly = true, Secure = useSecure, SameSite = SameSiteMode.Lax};
+			var authTokenCookieOptions = new CookieOptions {HttpOnly = true, Secure = ApplicationSettings.UseSecureCookie, SameSite = SameSiteMode.Lax};
 			httpContext.Response.Cookies.Append(AuthTokenCookieName, cookieValue, authTokenCookieOptions);
         }
 

@@ -85,7 +85,7 @@ namespace Zenrilin.Models
         /// </summary>
         public override string ToString()
         {
-            return Convert.ToString(Column) + " = " + Convert.ToString(Value);
+            return Column + " = " + Convert.ToString(Value);
         }
     }
 }

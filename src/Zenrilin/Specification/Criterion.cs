@@ -127,12 +127,12 @@ public class Criterion
     {
         int level = 0;
 
-        Criterion? temp = m_parent;
+        Criterion? ancestor = m_parent;
 
-        while (temp != null)
+        while (ancestor != null)
         {
             level++;
-            temp = temp.Parent!;
+            ancestor = ancestor.Parent!;
         }
 
         return level;

@@ -31,10 +31,9 @@ namespace Zenrilin.Specification
         }
 
         /// <summary>
-        /// Despite its name this is a shallow copy, so a reference-type Value is shared by the
-        /// original and the clone.
+        /// A shallow copy, so a reference-type Value is shared by the original and the clone.
         /// </summary>
-        public LabelValuePair DeepClone()
+        public LabelValuePair ShallowClone()
         {
             return (LabelValuePair) MemberwiseClone();
         }

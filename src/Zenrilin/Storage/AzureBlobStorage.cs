@@ -62,8 +62,7 @@ public class AzureBlobStorage
     {
         var credential = new StorageSharedKeyCredential(blobAccountName, blobAccountKey);
         var blobServiceClient = new BlobServiceClient(blobServiceUri, credential);
-        var containerClient = blobServiceClient.GetBlobContainerClient(containerName);
-        return containerClient;
+        return blobServiceClient.GetBlobContainerClient(containerName);
     }
 
     public async Task<BlobContentInfo> UploadFile(string containerName, string blobName, BinaryData data,
@@ -72,9 +71,8 @@ public class AzureBlobStorage
         var blobClient = GetContainerClient(containerName).GetBlobClient(blobName);
         var blobHttpHeader = new BlobHttpHeaders { ContentType = contentType };
         // Throws if the blob already exists, because no overwrite flag is passed.
-        var result = await blobClient.UploadAsync(data,
+        return await blobClient.UploadAsync(data,
             new BlobUploadOptions { HttpHeaders = blobHttpHeader });
-        return result;
     }
     
     public async Task<BlobDownloadResult> DownloadFile(string containerName, string blobName)

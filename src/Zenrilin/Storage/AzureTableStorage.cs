@@ -119,13 +119,13 @@ namespace Zenrilin.Storage;
         /// </summary>
         public async Task UpdateUserInfo(string userEmail, string userName, string userId)
         {
-            var emails = await this.GetAuthorizedApps(userEmail);
-            foreach (var email in emails)
+            var authorizedApps = await this.GetAuthorizedApps(userEmail);
+            foreach (var authorization in authorizedApps)
             {
                 await this.UpdateRecord(
                     this.authorizationsTableClient,
                     NormalizeEmail(userEmail),
-                    email.AppId,
+                    authorization.AppId,
                     userInfoColumns,
                     userName,
                     userId);
@@ -142,12 +142,12 @@ namespace Zenrilin.Storage;
             string icon,
             string color)
         {
-            var emails = await this.GetAuthorizedUsers(appId);
-            foreach (var email in emails)
+            var authorizations = await this.GetAuthorizedUsers(appId);
+            foreach (var authorization in authorizations)
             {
                 await this.UpdateRecord(
                     this.authorizationsTableClient,
-                    email.EmailOrDomain,
+                    authorization.EmailOrDomain,
                     appId,
                     applicationInfoColumns,
                     name,
@@ -174,9 +174,9 @@ namespace Zenrilin.Storage;
         public async Task DeleteApp(string applicationId)
         {
             var users = await this.GetAuthorizedUsers(applicationId);
-            foreach (var email in users)
+            foreach (var authorization in users)
             {
-                await this.DeleteAuthorization(applicationId, email.EmailOrDomain);
+                await this.DeleteAuthorization(applicationId, authorization.EmailOrDomain);
             }
         }
 

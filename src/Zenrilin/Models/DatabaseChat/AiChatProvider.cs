@@ -41,7 +41,7 @@ public abstract class AiChatProvider(ILogger logger)
         _ => new OpenAiChatProvider(logger),
     };
 
-    public static string BuildSystemPromptAsync(string rdbmsName, string ddl) =>
+    public static string BuildSystemPrompt(string rdbmsName, string ddl) =>
         $"You answer questions about a {rdbmsName} database whose schema follows.\n\n{ddl}\n\n" +
         "To answer from the data, call query_database with one read-only SELECT in the database's dialect and a short title; " +
         "the rows are shown to the user and their first rows come back to you. To show a chart, call show_chart. " +

@@ -100,11 +100,11 @@ namespace Zenrilin.Models.DatabaseChat
 
                 // Only the first choice is used. An empty Choices list throws here.
                 var choice = response.Choices[0];
-                var choiceJson = fullResponse["choices"]![0]!["message"]!;
+                var messageJson = fullResponse["choices"]![0]!["message"]!;
                 // Append the raw assistant message rather than the typed one so that tool_calls
                 // and their ids go back to the service exactly as received. Each following tool
                 // message has to refer to one of those ids.
-                messages.Add(choiceJson.DeepClone());
+                messages.Add(messageJson.DeepClone());
 
                 if (!string.IsNullOrWhiteSpace(choice.Message.Content))
                 {
