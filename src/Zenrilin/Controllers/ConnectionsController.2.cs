@@ -345,12 +345,12 @@ namespace Zenrilin.Controllers
 
                 // Opens a real connection to the target database, so an unreachable server
                 // surfaces here as a 400.
-                String verionInfo = await dataProvider.GetRdbmsVersion();
+                String versionInfo = await dataProvider.GetRdbmsVersion();
 
                 RdbmsInfo ret = new RdbmsInfo
                 {
                     ProviderName = connection.ProviderName,
-                    VersionInfo = verionInfo,
+                    VersionInfo = versionInfo,
                 };
 
                 return Ok(ret);

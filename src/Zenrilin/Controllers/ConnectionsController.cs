@@ -195,13 +195,13 @@ namespace Zenrilin.Controllers
                 }
 
                 var semanticLayers = await this.storage.GetSemanticLayers(appId);
-                foreach (var query in semanticLayers)
+                foreach (var layerSummary in semanticLayers)
                 {
-                    if (query.ConnectionName == oldName)
+                    if (layerSummary.ConnectionName == oldName)
                     {
-                        var q = await this.storage.GetSemanticLayer(appId, query.SemanticLayerName);
-                        q!.ConnectionName = newName;
-                        await this.storage.UpdateSemanticLayer(appId, q);
+                        var semanticLayer = await this.storage.GetSemanticLayer(appId, layerSummary.SemanticLayerName);
+                        semanticLayer!.ConnectionName = newName;
+                        await this.storage.UpdateSemanticLayer(appId, semanticLayer);
                     }
                 }
 

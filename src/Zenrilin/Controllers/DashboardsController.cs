@@ -135,10 +135,10 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] {UserEmail} updated dashboard [{DashboardName}] in app {AppId}", nameof(UpdateDashboard), UserEmail, dashboard.DashboardName, appId);
 
-            // Set to 1 only when the update reports the dashboard missing. Every other path
+            // Set only when the update reports the dashboard missing. Every other path
             // returns inside the try block, so reaching the fallback below means "create instead",
             // which makes this endpoint an upsert.
-            int r = 0;
+            bool dashboardNotFound = false;
             try
             {
                 await storage.UpdateDashboard(appId, dashboard);
@@ -148,7 +148,7 @@ namespace Zenrilin.Controllers
             {
                 // Only records the miss. The create runs outside this catch so that its own
                 // failures get a separate handler and a 400 response.
-                r = 1;
+                dashboardNotFound = true;
             }
             catch (ApplicationException ax)
             {
@@ -162,7 +162,7 @@ namespace Zenrilin.Controllers
             }
 
             // The more resilient approach is to always to StoreItemIfNotExist
-            if (r == 1)
+            if (dashboardNotFound)
             {
                 try
                 {
@@ -176,7 +176,7 @@ namespace Zenrilin.Controllers
                 }
             }
 
-            // Reached only if a catch clause above neither returns nor sets r to 1.
+            // Reached only if a catch clause above neither returns nor sets dashboardNotFound.
             throw new InvalidOperationException("The previous `if` block should always evaluate to true or return");
         }
 

@@ -105,7 +105,7 @@ namespace Zenrilin.Controllers
                 // (for example, when filling in records or record pickers).
                 // We also pass it the list of ordered dependency queries for
                 // the same reason.
-                var result_ = new SheetPlusData
+                var sheetPlusData = new SheetPlusData
                 {
                     Data = data,
                     Query = querySpec,
@@ -114,7 +114,7 @@ namespace Zenrilin.Controllers
                     Errors = errors,
                     AvailableValuesResults = availableValuesResults
                 };
-                var json = JsonConvert.SerializeObject(result_, SpecificationSerializer.serializerSettings);
+                var json = JsonConvert.SerializeObject(sheetPlusData, SpecificationSerializer.serializerSettings);
                 
                 return Content(json, "application/json");
             }
@@ -312,7 +312,7 @@ namespace Zenrilin.Controllers
                 // (for example, when filling in records or record pickers).
                 // We also pass it the list of ordered dependency queries for
                 // the same reason.
-                var result_ = new ReportPlusData
+                var reportPlusData = new ReportPlusData
                 {
                     Data = data,
                     Query = querySpec,
@@ -320,7 +320,7 @@ namespace Zenrilin.Controllers
                     Spec = reportSpec,
                     Errors = errors
                 };
-                var json = JsonConvert.SerializeObject(result_, SpecificationSerializer.serializerSettings);
+                var json = JsonConvert.SerializeObject(reportPlusData, SpecificationSerializer.serializerSettings);
                 
                 return Content(json, "application/json");
             }
@@ -459,7 +459,7 @@ namespace Zenrilin.Controllers
                 // (for example, when filling in records or record pickers).
                 // We also pass it the list of ordered dependency queries for
                 // the same reason.
-                var result_ = new FormPlusData
+                var formPlusData = new FormPlusData
                 {
                     Data = data,
                     Query = querySpec,
@@ -468,7 +468,7 @@ namespace Zenrilin.Controllers
                     Errors = errors,
                     AvailableValuesResults = availableValuesResults
                 };
-                var json = JsonConvert.SerializeObject(result_, SpecificationSerializer.serializerSettings);
+                var json = JsonConvert.SerializeObject(formPlusData, SpecificationSerializer.serializerSettings);
                 
                 return Content(json, "application/json");
             }
@@ -914,14 +914,14 @@ namespace Zenrilin.Controllers
             var queriesInDependencyOrder = await Task.WhenAll(queries);
             var connectionSpec = await StorageUtils.GetConnection(storage, appId, querySpec.ConnectionName);
             // Use default parameter values to test a query, if supplied
-            var parameterValues_ = GetDefaultParameterValues(querySpec.Parameters);
+            var defaultParameterValues = GetDefaultParameterValues(querySpec.Parameters);
             List<object[]> data;
             if (querySpec.Parameters is null || querySpec.Parameters.Count == 0 ||
-                (parameterValues is not null && parameterValues.Count == querySpec.Parameters.Count) || parameterValues_ is not null)
+                (parameterValues is not null && parameterValues.Count == querySpec.Parameters.Count) || defaultParameterValues is not null)
             {
                 if (parameterValues is null || parameterValues.Count != (querySpec.Parameters?.Count ?? 0))
                 {
-                    parameterValues = parameterValues_;
+                    parameterValues = defaultParameterValues;
                 }
                 var result = await QueryExecutor.ReadAllValues(
                     this.UserEmail,
@@ -1073,8 +1073,8 @@ namespace Zenrilin.Controllers
                 {
                     if (formName.StartsWith("@"))
                     {
-                        var sheetName_ = formName.Substring(1);
-                        var sheetSpec = await this.storage.GetSheet(appId, sheetName_, this.UserId);
+                        var referencedSheetName = formName.Substring(1);
+                        var sheetSpec = await this.storage.GetSheet(appId, referencedSheetName, this.UserId);
                         querySpec = await this.storage.GetQuery(appId, sheetSpec.QueryName);
                     }
                     else
@@ -1154,8 +1154,8 @@ namespace Zenrilin.Controllers
                 {
                     if (formName.StartsWith("@"))
                     {
-                        var sheetName_ = formName.Substring(1);
-                        var sheet = await this.storage.GetSheet(appId, sheetName_, this.UserId);
+                        var referencedSheetName = formName.Substring(1);
+                        var sheet = await this.storage.GetSheet(appId, referencedSheetName, this.UserId);
                         values = sheet.Columns;
                     }
                     else
@@ -1298,8 +1298,7 @@ namespace Zenrilin.Controllers
                         }
                         else if (jProperty.Name == "values")
                         {
-                            var parameterValues_ = jProperty.Values().Select(x => x.ToString()).ToList<object>();
-                            parameterValues.Add(new ParameterValue(parameterName, parameterValues_));
+                            parameterValues.Add(new ParameterValue(parameterName, jProperty.Values().Select(x => x.ToString()).ToList<object>()));
                         }
                     }
                 }

@@ -115,9 +115,9 @@ public class EmbedController : Controller
             string json = JsonConvert.SerializeObject(new FormPlusData() { Data = new List<object[]>(), Query = querySpec, OrderedQueries = Array.Empty<Query>(), Spec = formSpec, Errors = errors, AvailableValuesResults = availableValuesResults }, SpecificationSerializer.serializerSettings);
             return Content(json, "application/json");
         }
-        catch (ItemNotFoundException parseError)
+        catch (ItemNotFoundException notFoundError)
         {
-            logger.LogError(parseError, "[{Operation}] form not found", "EmbedGetForm");
+            logger.LogError(notFoundError, "[{Operation}] form not found", "EmbedGetForm");
             return this.BadRequest(new ErrorResult("Form named \"" + formName + "\" could not be found."));
         }
         catch (SpecificationException parseError)

@@ -14,7 +14,7 @@ namespace Zenrilin.Controllers
 				string errorColumnName;
 				switch (pgEx.SqlState)
 				{
-					case "42501": // insufficient_privilege (RLS)
+					case PostgresErrorCodes.InsufficientPrivilege: // insufficient_privilege (RLS)
 						if (pgEx.MessageText.Contains("row-level security policy"))
 						{
 							errorMessage = "Permission denied: You can only modify records assigned to your email address.";
@@ -22,22 +22,22 @@ namespace Zenrilin.Controllers
 						}
 						break;
 
-					case "23502": // not_null_violation
+					case PostgresErrorCodes.NotNullViolation: // not_null_violation
 						errorColumnName = pgEx.ColumnName;
 						if (string.IsNullOrEmpty(errorColumnName)) errorColumnName = "field";
 						errorMessage = $"Missing required information: {errorColumnName} cannot be empty.";
 						return true;
 
-					case "23503": // foreign_key_violation
+					case PostgresErrorCodes.ForeignKeyViolation: // foreign_key_violation
 						errorMessage = "Invalid foreign key: The id you specified does not exist.";
 						if (!string.IsNullOrEmpty(pgEx.Detail)) errorMessage += " \n" + pgEx.Detail;
 						return true;
 
-					case "23505": // unique_violation
+					case PostgresErrorCodes.UniqueViolation: // unique_violation
 						errorMessage = $"Duplicate entry: A record with this key already exists.";
 						return true;
 
-					case "23514": // check_violation
+					case PostgresErrorCodes.CheckViolation: // check_violation
 						errorMessage = "Invalid data: A value violates database constraints.";
 						return true;
 				}

@@ -21,7 +21,7 @@ namespace Zenrilin.Controllers
         readonly IWebhookQueue webhookQueue;
         readonly ILogger<FormController> logger;
 
-        private string UserEmail => User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress");
+        private string UserEmail => User.FindFirstValue(System.Security.Claims.ClaimTypes.Email);
 
         public FormController(IStorage storage, IWebhookQueue webhookQueue, ILogger<FormController> logger)
         {

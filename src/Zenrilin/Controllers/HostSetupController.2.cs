@@ -166,8 +166,8 @@ public class HostSetupController : Controller
             }
 
             await cache.Set(MakeVariablesKey(userEmail), variablesJson, 3600);
-            var newVariables = JsonConvert.DeserializeObject<SelfHostVariables>(variablesJson);
-            return this.Ok(newVariables.HostId);
+            var cachedVariables = JsonConvert.DeserializeObject<SelfHostVariables>(variablesJson);
+            return this.Ok(cachedVariables.HostId);
         }
         catch (Exception ex)
         {
@@ -215,8 +215,8 @@ public class HostSetupController : Controller
     {
         try
         {
-            var variablesJson = $"currentTag:{arm}";
-            var currentTag = await cache.Get(variablesJson);
+            var key = $"currentTag:{arm}";
+            var currentTag = await cache.Get(key);
             if (currentTag == null)
             {
                 currentTag = await DockerHub.GetCurrentTag(arm);
@@ -224,7 +224,7 @@ public class HostSetupController : Controller
                 if (currentTag == null)
                     return DefaultImageTag;
 
-                await cache.Set(variablesJson, currentTag, 3 * 60 * 60);
+                await cache.Set(key, currentTag, 3 * 60 * 60);
             }
 
             return currentTag;

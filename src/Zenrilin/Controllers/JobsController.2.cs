@@ -40,8 +40,8 @@ public class JobsController : Controller
 
             // Jobs are keyed by the logged-in user's UserId, not by the email claim used in the
             // log messages.
-            var userEmail = loggedInUser.UserId;
-            var jobs = await JobUtils.GetJobs(appId, userEmail, this.cache);
+            var userId = loggedInUser.UserId;
+            var jobs = await JobUtils.GetJobs(appId, userId, this.cache);
             return this.Ok(jobs);
         }
         catch (Exception ex)
@@ -63,9 +63,9 @@ public class JobsController : Controller
             if (loggedInUser == null)
                 return this.Unauthorized();
 
-            var userEmail = loggedInUser.UserId;
+            var userId = loggedInUser.UserId;
             // The job is addressed by appId and jobId together with the caller's own user id.
-            JobUtils.DeleteJob(appId, userEmail, jobId, this.cache);
+            JobUtils.DeleteJob(appId, userId, jobId, this.cache);
             return this.Ok();
         }
         catch (Exception ex)

@@ -17,7 +17,7 @@ public class MySqlController : ControllerBase
 {
     readonly IStorage storage;
     readonly ILogger<MySqlController> logger;
-    private string UserEmail => User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress");
+    private string UserEmail => User.FindFirstValue(System.Security.Claims.ClaimTypes.Email);
 
     public MySqlController(IStorage storage, ILogger<MySqlController> logger)
     {
@@ -76,10 +76,10 @@ public class MySqlController : ControllerBase
             var password = connection.Password;
             if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
             {
-                var cx = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (cx != null && cx.ConnectionString == connection.ConnectionString)
+                var savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
+                if (savedConnection != null && savedConnection.ConnectionString == connection.ConnectionString)
                 {
-                    password = cx.Password;
+                    password = savedConnection.Password;
                 }
             }
             using var mySql = new MySqlProvider();

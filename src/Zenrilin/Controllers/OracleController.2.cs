@@ -18,7 +18,7 @@ public class OracleController : ControllerBase
     readonly IStorage storage;
     readonly ILogger<OracleController> logger;
 
-    private string UserEmail => User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress");
+    private string UserEmail => User.FindFirstValue(System.Security.Claims.ClaimTypes.Email);
 
     public OracleController(IStorage storage, ILogger<OracleController> logger)
     {
@@ -36,10 +36,10 @@ public class OracleController : ControllerBase
             var password = connection.Password;
             if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
             {
-                var cx = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (cx != null && cx.ConnectionString == connection.ConnectionString)
+                var savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
+                if (savedConnection != null && savedConnection.ConnectionString == connection.ConnectionString)
                 {
-                    password = cx.Password;
+                    password = savedConnection.Password;
                 }
             }
             using var oracle = new OracleProvider();

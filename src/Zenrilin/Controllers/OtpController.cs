@@ -75,8 +75,7 @@ public class OtpController(IOtpService otpService, ILogger<OtpController> logger
                 {
                     logger.LogInformation("[{Operation}] requesting profile info for {Email}", nameof(LoginUsingOtpCode), email);
 
-                    var otpResult = new OtpLoginResult(OtpLoginStatus.NeedProfileInfo, result.ProfileToken);
-                    return Ok(otpResult);
+                    return Ok(new OtpLoginResult(OtpLoginStatus.NeedProfileInfo, result.ProfileToken));
                 }
 
                 // For an existing user, the auth token payload is parsed and written as the auth
@@ -84,8 +83,7 @@ public class OtpController(IOtpService otpService, ILogger<OtpController> logger
                 var tokenPayload = TokenPayload.Parse(result.AuthTokenPayload);
 
                 AuthCookieUtils.SetCookie(HttpContext, tokenPayload, logger);
-                var loginResult = new OtpLoginResult(OtpLoginStatus.LoginSuccessful);
-                return Ok(loginResult);
+                return Ok(new OtpLoginResult(OtpLoginStatus.LoginSuccessful));
             }
 
             // Handle failure cases => Incorrect code, expired, failed attempts exceeded.

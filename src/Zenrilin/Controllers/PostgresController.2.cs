@@ -18,7 +18,7 @@ public class PostgresController : ControllerBase
     readonly IStorage storage;
     readonly ILogger<PostgresController> logger;
 
-    private string UserEmail => User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress");
+    private string UserEmail => User.FindFirstValue(System.Security.Claims.ClaimTypes.Email);
 
     public PostgresController(IStorage storage, ILogger<PostgresController> logger)
     {
@@ -37,10 +37,10 @@ public class PostgresController : ControllerBase
             var password = connection.Password;
             if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
             {
-                var cx = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (cx != null && cx.ConnectionString == connection.ConnectionString)
+                var savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
+                if (savedConnection != null && savedConnection.ConnectionString == connection.ConnectionString)
                 {
-                    password = cx.Password;
+                    password = savedConnection.Password;
                 }
             }
             using var postgres = new PostgresProvider();
@@ -86,10 +86,10 @@ public class PostgresController : ControllerBase
             var password = connection.Password;
             if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
             {
-                var cx = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (cx != null && cx.ConnectionString == connection.ConnectionString)
+                var savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
+                if (savedConnection != null && savedConnection.ConnectionString == connection.ConnectionString)
                 {
-                    password = cx.Password;
+                    password = savedConnection.Password;
                 }
             }
             using var postgres = new PostgresProvider();

@@ -126,8 +126,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(connection.ConnectionName))
                 return BadRequest("ConnectionName is not specified.");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             // Any storage failure is reported as 400, with the exception wrapped in ErrorResult,
@@ -156,8 +155,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched connections in app {AppId}", nameof(GetConnections), appId);
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -198,8 +196,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched connection [{ConnectionName}] in app {AppId}", nameof(GetConnection), connectionName, appId);
             
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -250,8 +247,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(connectionName))
                 return BadRequest("connectionName is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -299,8 +295,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched queries in app {AppId}", nameof(GetQueries), appId);
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -341,8 +336,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched query [{QueryName}] in app {AppId}", nameof(GetQuery), queryName, appId);
             
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -391,8 +385,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(connectionName))
                 return BadRequest("connectionName is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -444,8 +437,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(queryName))
                 return BadRequest("queryName is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -507,8 +499,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched forms in app {AppId}", nameof(GetForms), appId);
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -547,8 +538,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched form [{FormName}] in app {AppId}", nameof(GetQuery), formName, appId);
             
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -595,8 +585,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(queryName))
                 return BadRequest("queryName is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -646,8 +635,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(formName))
                 return BadRequest("formName is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -681,8 +669,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched sheets in app {AppId}", nameof(GetSheets), appId);
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -721,8 +708,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched sheet [{SheetName}] in app {AppId}", nameof(GetSheet), sheetName, appId);
             
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -768,8 +754,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(queryName))
                 return BadRequest("queryName is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -819,8 +804,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(sheetName))
                 return BadRequest("sheetName is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -854,8 +838,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched reports in app {AppId}", nameof(GetReports), appId);
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -894,8 +877,7 @@ namespace Zenrilin.Controllers
         {
             logger.LogInformation("[{Operation}] public API fetched report [{ReportName}] in app {AppId}", nameof(GetReport), reportName, appId);
             
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -941,8 +923,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(queryName))
                 return BadRequest("queryName is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -992,8 +973,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(reportName))
                 return BadRequest("reportName is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -1035,8 +1015,7 @@ namespace Zenrilin.Controllers
             if (artifact == null)
                 return BadRequest("artifact is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -1106,8 +1085,7 @@ namespace Zenrilin.Controllers
             if (string.IsNullOrEmpty(appId))
                 return BadRequest("appId is not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -1167,8 +1145,7 @@ namespace Zenrilin.Controllers
                     return BadRequest($"The Owner role cannot be granted using the API");
             }
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try
@@ -1221,8 +1198,7 @@ namespace Zenrilin.Controllers
             if (userEmails == null || userEmails.Count == 0)
                 return BadRequest("userEmails not supplied");
 
-            bool isValid = await Authenticate(appId);
-            if (!isValid)
+            if (!await Authenticate(appId))
                 return Unauthorized();
 
             try

@@ -80,8 +80,8 @@ namespace Zenrilin.Controllers
         // if the name changes, the new name must not exist yet
         if (newFieldName.ToLowerInvariant() != oldFieldName.ToLowerInvariant())
         {
-          var newField = query.FindField(newFieldName);
-          if (newField != null)
+          var clashingField = query.FindField(newFieldName);
+          if (clashingField != null)
           {
             return BadRequest(new ErrorResult($"Can't update field name because a field with the specified name already exists."));
           }

@@ -113,9 +113,9 @@ public class ReportsController : ControllerBase
     {
         logger.LogInformation("[{Operation}] {UserEmail} updated a report in app {AppId}", "UpdateReport", UserEmail, appId);
 
-        // Set to 1 only when the report does not exist yet; that sends control to the create
+        // Set only when the report does not exist yet; that sends control to the create
         // branch below, so this action creates missing reports.
-        int count = 0;
+        bool reportNotFound = false;
         try
         {
             await storage.UpdateReport(appId, report);
@@ -124,7 +124,7 @@ public class ReportsController : ControllerBase
         }
         catch (ItemNotFoundException)
         {
-            count = 1;
+            reportNotFound = true;
         }
         catch (System.ApplicationException x)
         {
@@ -140,7 +140,7 @@ public class ReportsController : ControllerBase
             return StatusCode(500, new ErrorResult(x));
         }
 
-        if(count == 1)
+        if(reportNotFound)
         {
             try
             {

@@ -61,12 +61,12 @@ namespace Zenrilin.Controllers
 			}
 
 			// Build a set of the supplied parameters...
-			HashSet<string> paramVals = new HashSet<string>( parameterValues.Select( pv => pv.Name ) );
+			HashSet<string> suppliedParameterNames = new HashSet<string>( parameterValues.Select( pv => pv.Name ) );
 
 			// Verify that all parameters have been supplied...
 			foreach ( QueryParameter qp in querySpec.Parameters )
 			{
-				if ( !paramVals.Contains( qp.Name ) )
+				if ( !suppliedParameterNames.Contains( qp.Name ) )
 				{
 					throw new ApplicationException( "Not all query parameters supplied." );
 				}

@@ -106,7 +106,7 @@ public class SemanticLayersController : ControllerBase
     {
         logger.LogInformation("[{Operation}] {UserEmail} updated a semantic layer in app {AppId}", nameof(UpdateSemanticLayer), UserEmail, appId);
 
-        int retry = 0;
+        bool layerNotFound = false;
         try
         {
             await storage.UpdateSemanticLayer(appId, semanticLayer);
@@ -116,7 +116,7 @@ public class SemanticLayersController : ControllerBase
         {
             // A missing layer is not an error here; it triggers the create below instead of a
             // response.
-            retry = 1;
+            layerNotFound = true;
         }
         catch (ApplicationException ex)
         {
@@ -133,7 +133,7 @@ public class SemanticLayersController : ControllerBase
 
         // Reached only after the update reported the layer missing, since every other path has
         // already returned. The same request body is then used to create it.
-        if (retry == 1)
+        if (layerNotFound)
         {
             try
             {

@@ -329,12 +329,12 @@ namespace Zenrilin.Controllers
 
                             var queryForSingleResult = Zenrilin.Models.Utils.DeepClone(querySpec);
 
-                            object[]? currrentValues = null;
+                            object[]? currentValues = null;
                             var sheetError = SheetError.Conflict;
 
                             try
                             {
-                                currrentValues = await QueryExecutor.ReadSingleRecord(UserEmail, sheetSpec.RowLevelSecurityEnabled, connectionSpec, queryForSingleResult, updateData.PrimaryKeyValues);
+                                currentValues = await QueryExecutor.ReadSingleRecord(UserEmail, sheetSpec.RowLevelSecurityEnabled, connectionSpec, queryForSingleResult, updateData.PrimaryKeyValues);
                             }
                             catch (RecordNotFoundException)
                             {
@@ -346,7 +346,7 @@ namespace Zenrilin.Controllers
                                 ErrorCode = sheetError,
                                 ClientId = updateData.ClientId,
                                 ErrorMessage = ex.Message,
-                                CurrentValues = currrentValues
+                                CurrentValues = currentValues
                             });
 
                             if (++errorCount == 1)

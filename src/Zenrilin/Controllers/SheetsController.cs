@@ -280,18 +280,18 @@ namespace Zenrilin.Controllers
 							logger.LogError(ex, "[{Operation}] Error processing {SubOperation} request for {UserEmail}", "MakeBatchChanges", "UpdateRecord", UserEmail);
                             logger.LogError("{AdditionalInfo}", ex.GetAdditionalInfo());
 							Query querySpecDeepClone = Utils.DeepClone(querySpec);
-							object[]? currrentValues = null;
+							object[]? currentValues = null;
                             SheetError sheetError = SheetError.Conflict;
                             try
 							{
-								currrentValues = await QueryExecutor.ReadSingleRecord(UserEmail, sheetSpec.RowLevelSecurityEnabled, connectionSpec, querySpecDeepClone, updateData.PrimaryKeyValues);
+								currentValues = await QueryExecutor.ReadSingleRecord(UserEmail, sheetSpec.RowLevelSecurityEnabled, connectionSpec, querySpecDeepClone, updateData.PrimaryKeyValues);
 							}
 							catch (RecordNotFoundException)
 							{
 								sheetError = SheetError.RecordMissing;
 							}
 
-							sheetChangeResults.Add(new SheetChangeResult { ErrorCode = sheetError, ClientId = updateData.ClientId, ErrorMessage = ex.Message, CurrentValues = currrentValues });
+							sheetChangeResults.Add(new SheetChangeResult { ErrorCode = sheetError, ClientId = updateData.ClientId, ErrorMessage = ex.Message, CurrentValues = currentValues });
 							if (++errorCount == 1)
 								break;
 						}

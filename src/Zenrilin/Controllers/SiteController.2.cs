@@ -69,11 +69,11 @@ namespace Zenrilin.Controllers
 
             try
             {
-                var mgr = new SystemInfo();
-                var systemInfo = mgr.GetFormattedSystemInfo();
-                systemInfo.Add("VDB_HOST_ID", ApplicationSettings.SelfHostingHostId!);
+                var systemInfo = new SystemInfo();
+                var formattedInfo = systemInfo.GetFormattedSystemInfo();
+                formattedInfo.Add("VDB_HOST_ID", ApplicationSettings.SelfHostingHostId!);
 
-                return Ok(systemInfo);
+                return Ok(formattedInfo);
             }
             catch (Exception ex)
             {
