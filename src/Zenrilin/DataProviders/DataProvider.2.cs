@@ -823,7 +823,7 @@ namespace Zenrilin.DataProviders
                                     }
                                 }
                             }
-                            else if ((fields[i].DataType == DataType.Integer || fields[i].DataType == DataType.Real) && !string.IsNullOrWhiteSpace(record[i]))
+                            else if ((fields[i].DataType == DataType.Integer || fields[i].DataType == DataType.Number) && !string.IsNullOrWhiteSpace(record[i]))
                             {
                                 valueToUse = fields[i].DataType == DataType.Integer ? (object)Convert.ToInt64(record[i], cultureInfo) : Convert.ToDouble(record[i], cultureInfo);
                             }
@@ -903,7 +903,7 @@ namespace Zenrilin.DataProviders
                 return ConvertBoolValue(FieldTypeDetector.trueValues.Contains(parsedValue));
             }
 
-            if (dataType == DataType.Integer || dataType == DataType.Real)
+            if (dataType == DataType.Integer || dataType == DataType.Number)
             {
                 if (string.IsNullOrWhiteSpace(value.ToString()))
                 {
