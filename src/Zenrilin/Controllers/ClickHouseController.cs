@@ -36,16 +36,7 @@ namespace Zenrilin.Controllers
             {
                 using DataProviders.ClickHouseProvider clickHouse = new DataProviders.ClickHouseProvider();
                 clickHouse.ConnectionString = connection.ConnectionString;
-                string password = connection.Password;
-                if (password == ConnectionsController.DummyPassword)
-                {
-                    if(!string.IsNullOrEmpty(connection.ConnectionName))
-                    {
-                        Connection? c = await StorageUtils.GetConnection(this.storage, appId, connection.ConnectionName);
-                        if (c != null && c.ConnectionString == connection.ConnectionString)
-                            password = c.Password;
-                    }
-                }
+                string password = await ConnectionsController.GetPassword(this.storage, appId, connection);
                 clickHouse.Credentials = new DataProviders.Credentials(connection.UserName, password);
                 var databases = await clickHouse.GetDatabaseNames().ConfigureAwait(false);
                 return Ok(databases);
@@ -65,16 +56,7 @@ namespace Zenrilin.Controllers
 
             try
             {
-                string password = connection.Password;
-                if (password == ConnectionsController.DummyPassword)
-                {
-                    if(!string.IsNullOrEmpty(connection.ConnectionName))
-                    {
-                        Connection? c = await StorageUtils.GetConnection(this.storage, appId, connection.ConnectionName);
-                        if (c != null && c.ConnectionString == connection.ConnectionString)
-                            password = c.Password;
-                    }
-                }
+                string password = await ConnectionsController.GetPassword(this.storage, appId, connection);
 
                 using DataProviders.ClickHouseProvider clickHouse = new DataProviders.ClickHouseProvider();
                 clickHouse.ConnectionString = connection.ConnectionString;

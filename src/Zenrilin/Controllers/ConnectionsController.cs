@@ -24,6 +24,21 @@ namespace Zenrilin.Controllers
 
         public static readonly string DummyPassword = "**************";
 
+        /// <summary>
+        /// The password to connect with. A saved connection's stored password stands in for DummyPassword
+        /// only when the connection string sent is the stored one, so it is never sent to another server.
+        /// </summary>
+        public static async Task<string> GetPassword(IStorage storage, string appId, Connection connection)
+        {
+            if (connection.Password == DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
+            {
+                var savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
+                if (savedConnection != null && savedConnection.ConnectionString == connection.ConnectionString)
+                    return savedConnection.Password;
+            }
+            return connection.Password;
+        }
+
         public ConnectionsController(IStorage storage, IDistributedCache distributedCache, ILogger<ConnectionsController> logger)
         {
             this.storage = storage;

@@ -38,13 +38,7 @@ public class MySqlController : ControllerBase
         try
         {
             // The provider is disposed when the action returns, on success or failure.
-            string connectionPassword = connection.Password;
-            if (connectionPassword == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
-            {
-                var dbConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (dbConnection is not null && string.Equals(dbConnection.ConnectionString, connection.ConnectionString, StringComparison.Ordinal))
-                    connectionPassword = dbConnection.Password;
-            }
+            string connectionPassword = await ConnectionsController.GetPassword(storage, appId, connection);
 
             using var mySql = new MySqlProvider();
             
@@ -99,19 +93,7 @@ public class MySqlController : ControllerBase
 
         try
         {
-            string connectionPassword = connection.Password;
-            // When the password sent equals ConnectionsController.DummyPassword and a connection
-            // name is given, the stored password for that name is used instead. This happens only
-            // if the connection exists and its stored connection string matches the sent one
-            // exactly (ordinal, case-sensitive), so a saved password is never tried against a
-            // different connection string. Otherwise the placeholder itself is sent as the
-            // password.
-            if (connectionPassword == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
-            {
-                var dbConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (dbConnection is not null && string.Equals(dbConnection.ConnectionString, connection.ConnectionString, StringComparison.Ordinal))
-                    connectionPassword = dbConnection.Password;
-            }
+            string connectionPassword = await ConnectionsController.GetPassword(storage, appId, connection);
 
             using var mySql = new MySqlProvider();
             

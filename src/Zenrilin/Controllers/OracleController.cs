@@ -37,16 +37,7 @@ public class OracleController : ControllerBase
 
         try
         {
-            string connectionPassword = connection.Password;
-            // This follows the same rule as MySqlController: the stored password replaces
-            // DummyPassword only when the named connection exists and its connection string
-            // matches the sent one exactly.
-            if (connectionPassword == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
-            {
-                var dbConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (dbConnection is not null && string.Equals(dbConnection.ConnectionString, connection.ConnectionString, StringComparison.Ordinal))
-                    connectionPassword = dbConnection.Password;
-            }
+            string connectionPassword = await ConnectionsController.GetPassword(storage, appId, connection);
 
             using var oracle = new OracleProvider();
             

@@ -34,15 +34,7 @@ public class PostgresController : ControllerBase
         logger.LogInformation("[{Operation}] {UserEmail} fetched PostgreSQL databases in app {AppId}", nameof(GetDatabases), UserEmail, appId);
         try
         {
-            var password = connection.Password;
-            if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
-            {
-                var savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (savedConnection != null && savedConnection.ConnectionString == connection.ConnectionString)
-                {
-                    password = savedConnection.Password;
-                }
-            }
+            string password = await ConnectionsController.GetPassword(storage, appId, connection);
             using var postgres = new PostgresProvider();
             postgres.ConnectionString = connection.ConnectionString;
             postgres.Credentials = new(connection.UserName, password);
@@ -83,15 +75,7 @@ public class PostgresController : ControllerBase
         logger.LogInformation("[{Operation}] {UserEmail} tested a PostgreSQL connection in app {AppId}", nameof(TestConnectionString), UserEmail, appId);
         try
         {
-            var password = connection.Password;
-            if (password == ConnectionsController.DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
-            {
-                var savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-                if (savedConnection != null && savedConnection.ConnectionString == connection.ConnectionString)
-                {
-                    password = savedConnection.Password;
-                }
-            }
+            string password = await ConnectionsController.GetPassword(storage, appId, connection);
             using var postgres = new PostgresProvider();
             postgres.ConnectionString = connection.ConnectionString;
             postgres.Credentials = new(connection.UserName, password);

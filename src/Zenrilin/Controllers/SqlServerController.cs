@@ -35,13 +35,7 @@ namespace Zenrilin.Controllers
 			{
 				using (SqlServerProvider sqlServer = new SqlServerProvider())
 				{
-					string? password = connection.Password;
-					if (password == DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
-					{
-						Connection? savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-						if (savedConnection != null && string.Equals(savedConnection.ConnectionString, connection.ConnectionString, StringComparison.Ordinal))
-							password = savedConnection.Password;
-					}
+					string password = await GetPassword(storage, appId, connection);
 
 					sqlServer.ConnectionString = connection.ConnectionString;
 					sqlServer.Credentials = new Credentials(connection.UserName, password);
@@ -87,13 +81,7 @@ namespace Zenrilin.Controllers
 
 			try
 			{
-				string? password = connection.Password;
-				if (password == DummyPassword && !string.IsNullOrEmpty(connection.ConnectionName))
-				{
-					Connection? savedConnection = await StorageUtils.GetConnection(storage, appId, connection.ConnectionName);
-					if (savedConnection != null && string.Equals(savedConnection.ConnectionString, connection.ConnectionString, StringComparison.Ordinal))
-						password = savedConnection.Password;
-				}
+				string password = await GetPassword(storage, appId, connection);
 
 				using (SqlServerProvider sqlServer = new SqlServerProvider())
 				{
