@@ -38,6 +38,16 @@ public class ProviderRuleTests
     }
 
     [Fact]
+    public void ANestedCommentEndsWhereTheServerEndsIt()
+    {
+        // SQL Server, PostgreSQL and ClickHouse nest block comments: the quote is inside the comment, the DROP is not.
+        const string sql = "select 1 /* /* */ ' */; drop table t; -- '";
+        Assert.False(SqlServer_SqlTokenizer.IsReadOnlySelect(sql, out _));
+        Assert.False(Postgres_SqlTokenizer.IsReadOnlySelect(sql, out _));
+        Assert.False(ClickHouse_SqlTokenizer.IsReadOnlySelect(sql, out _));
+    }
+
+    [Fact]
     public void IdentifiersAreEscapedPerEngine()
     {
         Assert.Equal("`we``ird`", new MySqlProvider().EscapeIdentifier("we`ird"));

@@ -36,6 +36,11 @@ namespace Zenrilin.DataProviders
         protected override bool SupportsBackslashEscapes => false;
 
         /// <summary>
+        /// Gets a value indicating whether block comments nest, each /* needing its own */
+        /// </summary>
+        protected override bool SupportsNestedComments => true;
+
+        /// <summary>
         /// Given a SQL query text, returns a list with the query's parameter tokens
         /// </summary>
         /// <param name="sql">Query text</param>

@@ -17,6 +17,7 @@ namespace Zenrilin.DataProviders
         protected override bool SupportsBracketedIdentifiers => true;
         protected override bool SupportsBacktickedIdentifiers => false;
         protected override bool SupportsBackslashEscapes => false;
+        protected override bool SupportsNestedComments => true;
 
         public static List<ParameterToken> GetParameterTokens(string sql)
         {

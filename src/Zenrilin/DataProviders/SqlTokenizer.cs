@@ -19,6 +19,7 @@ namespace Zenrilin.DataProviders
         protected abstract bool SupportsBracketedIdentifiers { get; }
         protected abstract bool SupportsBacktickedIdentifiers { get; }
         protected abstract bool SupportsBackslashEscapes { get; }
+        protected virtual bool SupportsNestedComments => false;
 
         public SqlTokenizer(string sql)
         {
@@ -53,17 +54,27 @@ namespace Zenrilin.DataProviders
         }
 
         /// <summary>
-        /// An unclosed comment consumes the rest of the input.
+        /// An unclosed comment consumes the rest of the input. Where comments nest, each /* inside
+        /// needs its own */, as the server reads them.
         /// </summary>
         private void SkipMultilineComment()
         {
             this.i += 2;
+            int depth = 1;
             while (this.i < this.input.Length)
             {
                 if (this.i + 1 < this.input.Length && this.input[this.i] == '*' && this.input[this.i + 1] == '/')
                 {
                     this.i += 2;
-                    break;
+                    if (--depth == 0)
+                        break;
+                    continue;
+                }
+                if (this.SupportsNestedComments && this.i + 1 < this.input.Length && this.input[this.i] == '/' && this.input[this.i + 1] == '*')
+                {
+                    this.i += 2;
+                    ++depth;
+                    continue;
                 }
                 ++this.i;
             }
