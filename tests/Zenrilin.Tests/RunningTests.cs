@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using Npgsql;
 using static Zenrilin.Tests.Api;
 
 namespace Zenrilin.Tests;
@@ -109,6 +110,56 @@ public class RunningTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
 
         var blocked = new MultipartFormDataContent { { new ByteArrayContent([1]), "file", "setup.EXE" } };
         Assert.Equal(HttpStatusCode.BadRequest, (await owner.PostAsync($"{api}/Attachment/UploadAttachment", blocked)).StatusCode);
+    }
+
+    [Fact]
+    public async Task AnAttachmentFieldKeepsItsFilesUntilItsRecordIsDeleted()
+    {
+        var (owner, appId, table) = await ArtifactTests.AppWithTable(factory);
+        string api = $"/api/Apps/{appId}";
+        string database = $"Host=127.0.0.1;Database=postgres;Username={ConnectionTests.DbUser};Password={ConnectionTests.DbPassword}";
+        await using (var db = new NpgsqlConnection(database))
+        {
+            await db.OpenAsync();
+            await new NpgsqlCommand($"alter table public.{table} add column files text; update public.{table} set files = 'not a list' where id = 2; create table public.{table}_use (item_id int references public.{table} (id)); insert into public.{table}_use values (1)", db).ExecuteNonQueryAsync();
+        }
+        await Read(await owner.PostAsync($"{api}/Queries/CreateSimpleQuery?queryName=Items&connectionName=Pg&schema=public&table={table}", null));
+        string fields = """[{"valueField":"files","inputType":"Attachment"}]""";
+        await Read(await owner.PostAsync($"{api}/Forms/CreateForm", Json($$"""{"formName":"Form","queryName":"Items","fields":{{fields}}}""")));
+        await Read(await owner.PostAsync($"{api}/Sheets/CreateSheet", Json($$"""{"sheetName":"Sheet","queryName":"Items","columns":{{fields}}}""")));
+        var upload = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("kept")), "file", "note.txt" } };
+        var attachment = await Read(await owner.PostAsync($"{api}/Attachment/UploadAttachment", upload));
+        string download = $"{api}/Attachment/DownloadAttachment?attachmentId={attachment["id"]}&fileName=note.txt&mimeType=text/plain";
+        object Key(int id) => new[] { new { column = "id", value = (object)id } };
+        Task<HttpResponseMessage> Update(object change) => owner.PostAsync($"{api}/Attachment/UpdateAttachmentField", Json(change));
+
+        Assert.Single(await Read(await Update(new { action = "Add", formName = "Form", primaryKeyValues = Key(1), attachmentField = "files", attachment })));
+        Assert.Equal(HttpStatusCode.BadRequest, (await Update(new { action = "Rename", formName = "Form", primaryKeyValues = Key(1), attachmentField = "files", attachmentId = "missing", newName = "x.txt" })).StatusCode);
+        // A field that holds no list of attachments is not written over.
+        Assert.Equal(HttpStatusCode.BadRequest, (await Update(new { action = "Add", formName = "Form", primaryKeyValues = Key(2), attachmentField = "files", attachment })).StatusCode);
+        await using (var db = new NpgsqlConnection(database))
+        {
+            await db.OpenAsync();
+            Assert.Equal("not a list", await new NpgsqlCommand($"select files from public.{table} where id = 2", db).ExecuteScalarAsync());
+        }
+
+        // While another table refers to the record, neither the form nor the sheet deletes it, nor its file.
+        var delete = () => new HttpRequestMessage(HttpMethod.Delete, $"{api}/Form/DeleteRecord") { Content = Json(new { formName = "Form", primaryKeyValues = Key(1) }) };
+        Assert.False((await owner.SendAsync(delete())).IsSuccessStatusCode);
+        var batch = await Read(await owner.PostAsync($"{api}/Sheets/MakeBatchChanges", Json(new { sheetName = "Sheet", insertList = Array.Empty<object>(), updateList = Array.Empty<object>(), deleteList = new[] { new { clientId = "d1", primaryKeyValues = Key(1) } } })));
+        Assert.Equal("Failed", (string?)batch[0]!["errorCode"]);
+        await Task.Delay(500);
+        Assert.Equal("kept", await (await owner.GetAsync(download)).Content.ReadAsStringAsync());
+
+        await using (var db = new NpgsqlConnection(database))
+        {
+            await db.OpenAsync();
+            await new NpgsqlCommand($"delete from public.{table}_use", db).ExecuteNonQueryAsync();
+        }
+        await Read(await owner.SendAsync(delete()));
+        for (int i = 0; i < 600 && (await owner.GetAsync(download)).IsSuccessStatusCode; i++)
+            await Task.Delay(100);
+        Assert.False((await owner.GetAsync(download)).IsSuccessStatusCode);
     }
 
     [Fact]

@@ -218,15 +218,17 @@ public class FormController : ControllerBase
 
 			try
 			{
-				// Attachments are removed while the row still exists, looked up by the same
-				// primary key values. If this throws, the catch rolls back and the row stays.
+				// Attachments are looked up while the row still exists, by the same primary key
+				// values, and removed once the delete has committed. If this throws, the catch rolls
+				// back and the row and its attachments stay.
 				await AttachmentUtils.DeleteAttachmentsInRecord(attachmentStorage, logger, UserEmail, appId,
-					formSpec.Fields, querySpec, connectionSpec, deletionData.PrimaryKeyValues);
+					formSpec.Fields, querySpec, connectionSpec, deletionData.PrimaryKeyValues, formSpec.RowLevelSecurityEnabled, async () =>
+					{
+						await dataProvider.DeleteRecord(transaction, table.Schema, table.Name, deletionData.PrimaryKeyValues, table.Fields);
 
-				await dataProvider.DeleteRecord(transaction, table.Schema, table.Name, deletionData.PrimaryKeyValues, table.Fields);
-
-				if (transaction != null)
-					await transaction.CommitAsync();
+						if (transaction != null)
+							await transaction.CommitAsync();
+					});
 			}
 			catch
 			{

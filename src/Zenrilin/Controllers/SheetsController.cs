@@ -320,10 +320,12 @@ namespace Zenrilin.Controllers
                         try
 						{
                             transaction = await dataProvider.CreateRlsTransaction(UserEmail, sheetSpec.RowLevelSecurityEnabled);
-                            await AttachmentUtils.DeleteAttachmentsInRecord(attachmentStorage, logger, UserEmail, appId, sheetSpec.Columns, querySpec, connectionSpec, deletionData.PrimaryKeyValues);
-							await dataProvider.DeleteRecord(transaction, table.Schema, table.Name, deletionData.PrimaryKeyValues, table.Fields);
-                            if (transaction != null)
-                                await transaction.CommitAsync();
+                            await AttachmentUtils.DeleteAttachmentsInRecord(attachmentStorage, logger, UserEmail, appId, sheetSpec.Columns, querySpec, connectionSpec, deletionData.PrimaryKeyValues, sheetSpec.RowLevelSecurityEnabled, async () =>
+                            {
+                                await dataProvider.DeleteRecord(transaction, table.Schema, table.Name, deletionData.PrimaryKeyValues, table.Fields);
+                                if (transaction != null)
+                                    await transaction.CommitAsync();
+                            });
 
 							sheetChangeResults.Add(new SheetChangeResult { ErrorCode = SheetError.Success, ClientId = deletionData.ClientId });
 

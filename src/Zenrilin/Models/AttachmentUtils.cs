@@ -77,7 +77,8 @@ namespace Zenrilin.Models
                 }
                 catch (JsonException)
                 {
-                    // If deserialization fails, start with empty list
+                    // Writing a list back would erase what the field holds.
+                    throw new System.ApplicationException("The attachment field does not hold a list of attachments.");
                 }
             }
 
@@ -97,7 +98,8 @@ namespace Zenrilin.Models
                     attachments.RemoveAll(a => a.Id == attachmentUpdateData.AttachmentId);
                     break;
                 case AttachmentAction.Rename:
-                    Attachment attachmentToRename = attachments.Find(a => a.Id == attachmentUpdateData.AttachmentId);
+                    Attachment attachmentToRename = attachments.Find(a => a.Id == attachmentUpdateData.AttachmentId)
+                        ?? throw new System.ApplicationException("Attachment not found");
                     attachmentToRename.Name = attachmentUpdateData.NewName;
                     break;
             }
@@ -145,7 +147,8 @@ namespace Zenrilin.Models
         }
 
         /// <summary>
-        /// Deletes all attachments in a record.
+        /// Deletes a record through deleteRecord, and then all attachments in it. The files go
+        /// only once deleteRecord has returned, so a failed delete leaves them.
         /// </summary>
         public static async Task DeleteAttachmentsInRecord(
             IAttachmentStorage attachmentStorage,
@@ -155,13 +158,16 @@ namespace Zenrilin.Models
             List<Specification.Value> values,
             Specification.Query query,
             Specification.Connection connection,
-            ColumnAndValue[] primaryKeyValues)
+            ColumnAndValue[] primaryKeyValues,
+            bool rowLevelSecurityEnabled,
+            Func<Task> deleteRecord)
         {
-            // Returns before touching storage or the database when the form has no attachment
+            // Only deletes the record, touching no storage, when the form has no attachment
             // inputs.
             bool hasAttachmentFields = values.Any(value => value.InputType == Specification.InputType.Attachment);
             if (!hasAttachmentFields)
             {
+                await deleteRecord();
                 return;
             }
 
@@ -174,6 +180,7 @@ namespace Zenrilin.Models
                 // An unconfigured storage is not an error here; the record delete goes on and no
                 // files are removed.
                 logger.LogDebug(ex, "[{Operation}] Attachment storage not configured, skipping attachment deletion", "DeleteAttachmentsInRecord");
+                await deleteRecord();
                 return;
             }
 
@@ -185,11 +192,13 @@ namespace Zenrilin.Models
                 Specification.Query queryCopy = Utils.DeepClone(query);
 
                 // The record is read by primary key, so this must run before the row is deleted;
-                // afterwards the read finds nothing and no files are removed.
-                recordValues = await QueryExecutor.ReadSingleRecord(userEmail, false, connection, queryCopy, primaryKeyValues);
+                // afterwards the read finds nothing and no files are removed. A row that
+                // row-level security hides from the user is not found, and its files stay.
+                recordValues = await QueryExecutor.ReadSingleRecord(userEmail, rowLevelSecurityEnabled, connection, queryCopy, primaryKeyValues);
             }
             catch (Zenrilin.DataProviders.RecordNotFoundException)
             {
+                await deleteRecord();
                 return;
             }
 
@@ -223,6 +232,8 @@ namespace Zenrilin.Models
                     }
                 }
             }
+
+            await deleteRecord();
 
             // Entries stamped with another app id are left in storage.
             foreach (var attachment in attachments.Where(a => a.AppId == appId))
