@@ -78,6 +78,10 @@ public class ConnectionTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFa
         var refused = await owner.PostAsync($"{api}/TestConnectionString", new StringContent(wrong.ToString(), Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         Assert.Contains(engine == "MySql" ? "Access denied" : "password authentication failed", await refused.Content.ReadAsStringAsync());
+        // A TLS mode that the connection string asks for is kept: the local server's certificate is not one it trusts.
+        wrong = JObject.FromObject(connection);
+        wrong["connectionString"] += ";SSL Mode=VerifyFull";
+        Assert.Equal(HttpStatusCode.BadRequest, (await owner.PostAsync($"{api}/TestConnectionString", new StringContent(wrong.ToString(), Encoding.UTF8, "application/json"))).StatusCode);
 
         // A saved connection's placeholder password stands for its stored one, only for its own connection string.
         await Read(await owner.PostAsync($"/api/Apps/{appId}/Connections/PostConnection", Json(connection)));

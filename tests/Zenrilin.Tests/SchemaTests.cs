@@ -52,6 +52,13 @@ public class SchemaTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactor
         var product = await Read(await owner.PostAsync($"{api}/GetTableColumns?connectionName=Db", Json($$"""{"schema":"{{schema}}","objectName":"product"}""")));
         Assert.Equal(["id", "name", "price", "categoryId"], product["columns"]!.Select(c => (string)c["name"]!));
         Assert.True((bool)product["columns"]![0]!["isPrimaryKey"]!);
+        if (engine == "POSTGRES")
+        {
+            await Read(await owner.PostAsync($"{api}/AddColumn?connectionName=Db&schemaName={schema}&tableName=category", Json("""{"name":"seen","dataType":"DateTimeTZ","isNullable":true}""")));
+            await Read(await owner.PostAsync($"{api}/AddColumn?connectionName=Db&schemaName={schema}&tableName=category", Json("""{"name":"ref","dataType":"Uuid","isNullable":true}""")));
+            var category = await Read(await owner.PostAsync($"{api}/GetTableColumns?connectionName=Db", Json($$"""{"schema":"{{schema}}","objectName":"category"}""")));
+            Assert.Equal(["Integer", "Text", "DateTimeTZ", "Uuid"], category["columns"]!.Select(c => (string)c["dataType"]!));
+        }
 
         await Read(await owner.PostAsync($"{api}/AddRelationship?connectionName=Db&schema={schema}&table=product&column=categoryId&foreignSchema={schema}&foreignTable=category&foreignColumn=id", null));
         var foreignKey = Assert.Single(await Read(await owner.GetAsync($"{api}/GetForeignKeys?connectionName=Db")), k => (string)k["schema"]! == schema);

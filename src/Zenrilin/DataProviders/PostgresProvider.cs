@@ -488,10 +488,11 @@ order by idx.relname, k.ord";
 				builder.Password = m_credentials.Password;
 			}
 
-			// These settings override whatever the connection string says. Prefer tries TLS and
-			// falls back to an unencrypted connection. IncludeErrorDetail puts server error
-			// details into exceptions.
-			builder.SslMode = SslMode.Prefer;
+			// These settings override whatever the connection string says, save a stricter TLS
+			// mode, which is kept. Prefer tries TLS and falls back to an unencrypted connection.
+			// IncludeErrorDetail puts server error details into exceptions.
+			if (builder.SslMode < SslMode.Prefer)
+				builder.SslMode = SslMode.Prefer;
 			builder.IncludeErrorDetail = true;
 
 			var dataSourceBuilder = new NpgsqlDataSourceBuilder(builder.ConnectionString);
@@ -650,6 +651,8 @@ order by idx.relname, k.ord";
 				DataType.Bool => "boolean",
 				DataType.Date => "date",
 				DataType.DateTime => "timestamp",
+				DataType.DateTimeTZ => "timestamptz",
+				DataType.Uuid => "uuid",
 				DataType.Integer => "int",
 				DataType.Real => $"decimal({precision}, {scale})",
 				DataType.Json => "jsonb",
