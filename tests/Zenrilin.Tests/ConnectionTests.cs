@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 
 using static Zenrilin.Tests.Api;
@@ -99,6 +100,10 @@ public class ConnectionTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFa
         string api = $"/api/Apps/{appId}";
         Assert.True((bool)await Read(await owner.PostAsync($"{api}/Database/CanCreateDatabase", null)));
         await Read(await owner.PostAsync($"{api}/Database/CreateDatabase?connectionName=Hosted", null));
+        // A connection name already taken: the database made for it is dropped again.
+        Assert.False((await owner.PostAsync($"{api}/Database/CreateDatabase?connectionName=Hosted", null)).IsSuccessStatusCode);
+        string email = (string)(await Read(await owner.GetAsync("/api/User/GetUser")))["userEmail"]!;
+        Assert.Single(await factory.Services.GetRequiredService<Zenrilin.Models.IStorage>().GetDatabases(email));
         Assert.Contains("PostgreSQL", (string?)(await Read(await owner.GetAsync($"{api}/Connections/GetRdbmsInfo?connectionName=Hosted")))["versionInfo"]);
 
         // A tag made by hand, naming a database the connection does not hold, is refused.

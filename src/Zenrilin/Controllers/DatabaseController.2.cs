@@ -106,11 +106,22 @@ namespace Zenrilin.Controllers
                     DatabaseId = dbResult.DatabaseId,
                 };
 
-                // If this store fails after the database was created, the 500 is returned and the
-                // created database has no connection pointing to it.
-                await storage.CreateConnection(
-                    appId: appId,
-                    cd: connection);
+                // If this store fails after the database was created, the database is deleted
+                // again before the 500 is returned.
+                try
+                {
+                    await storage.CreateConnection(
+                        appId: appId,
+                        cd: connection);
+                }
+                catch
+                {
+                    if (ApplicationSettings.IsSelfHosted)
+                        await RemoteClaimableDatabase.DeleteDatabase(appId, this.UserEmail, connectionName);
+                    else
+                        await ClaimableDatabase.DeleteDatabase(storage, appId, connection, logger);
+                    throw;
+                }
 
                 return Ok();
             }

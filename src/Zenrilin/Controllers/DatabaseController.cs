@@ -107,9 +107,20 @@ namespace Zenrilin.Controllers
                     DatabaseId = creationResult.DatabaseId
                 };
 
-                // This runs after provisioning, so a failure here returns 500 even though the
-                // database was already created.
-                await storage.CreateConnection(appId, newConnection);
+                // This runs after provisioning, so a failure here deletes the database just made
+                // before the 500 is returned.
+                try
+                {
+                    await storage.CreateConnection(appId, newConnection);
+                }
+                catch
+                {
+                    if (ApplicationSettings.IsSelfHosted)
+                        await RemoteClaimableDatabase.DeleteDatabase(appId, UserEmail, connectionName);
+                    else
+                        await ClaimableDatabase.DeleteDatabase(storage, appId, newConnection, logger);
+                    throw;
+                }
                 return Ok();
             }
             catch (Exception ex)
