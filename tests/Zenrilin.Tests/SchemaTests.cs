@@ -116,6 +116,21 @@ public class SchemaTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFactor
         Assert.StartsWith("Name,Price,Added,id\r\n\"Pen, blue\",1.5", download);
 
         await Read(await owner.GetAsync($"/api/Apps/{appId}/Jobs/ClearJob?jobId={job!["id"]}"));
+
+        // A decimal comma is not read as a group separator: the import fails rather than store 15.
+        form = new MultipartFormDataContent();
+        csv = new ByteArrayContent(Encoding.UTF8.GetBytes("Weight\r\n\"1,5\"\r\n"));
+        csv.Headers.ContentType = new MediaTypeHeaderValue("text/csv");
+        form.Add(csv, "file", "weights.csv");
+        key = (string)(await Read(await owner.PostAsync($"{api}/UploadDataFile", form)))["key"]!;
+        await Read(await owner.PostAsync($"{api}/ImportDataIntoTable?key={key}&connectionName=Db&firstRecordIsFieldNames=true&culture=de-DE&tableName=weights&primaryKeyColumnName=id", Json("""[{"name":"Weight","dataType":"Real"}]""")));
+        job = null;
+        for (int i = 0; i < 600 && (string?)job?["status"] is not ("Complete" or "Failed"); i++, await Task.Delay(100))
+        {
+            var jobs = await owner.GetAsync($"/api/Apps/{appId}/Jobs/GetJobs");
+            job = jobs.StatusCode == HttpStatusCode.OK ? (await Read(jobs)).FirstOrDefault(j => (string?)j["title"] == "Importing data into weights") : null;
+        }
+        Assert.Equal("Failed", (string?)job?["status"]);
         await Read(await owner.PostAsync($"{api}/Test", Json("""{"error":"e","lineNumber":3}""")));
     }
 }

@@ -1092,9 +1092,15 @@ public abstract class DataProvider : IEscapeIdentifier
                             }
                         }
                     }
+                    else if (fields[fieldIndex].DataType == DataType.Real && !string.IsNullOrWhiteSpace(record[fieldIndex]))
+                    {
+                        // Read as the field type detector reads it: a comma is no group separator,
+                        // so "1,5" is refused rather than stored as 15.
+                        value = double.Parse(record[fieldIndex], NumberStyles.Float, CultureInfo.InvariantCulture);
+                    }
                     else
                     {
-                        // Non-date values go through ConvertValue, which parses numbers with the
+                        // Other values go through ConvertValue, which parses numbers with the
                         // invariant culture whatever culture was passed in.
                         value = ConvertValue(record[fieldIndex], fields[fieldIndex].DataType, null);
                     }
