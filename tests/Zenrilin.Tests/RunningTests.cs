@@ -117,12 +117,9 @@ public class RunningTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
     {
         var (owner, appId, table) = await ArtifactTests.AppWithTable(factory);
         string api = $"/api/Apps/{appId}";
-        string database = $"Host=127.0.0.1;Database=postgres;Username={ConnectionTests.DbUser};Password={ConnectionTests.DbPassword}";
-        await using (var db = new NpgsqlConnection(database))
-        {
-            await db.OpenAsync();
-            await new NpgsqlCommand($"alter table public.{table} add column files text; update public.{table} set files = 'not a list' where id = 2; create table public.{table}_use (item_id int references public.{table} (id)); insert into public.{table}_use values (1)", db).ExecuteNonQueryAsync();
-        }
+        await using var db = new NpgsqlConnection($"Host=127.0.0.1;Database=postgres;Username={ConnectionTests.DbUser};Password={ConnectionTests.DbPassword}");
+        await db.OpenAsync();
+        await new NpgsqlCommand($"alter table public.{table} add column files text; update public.{table} set files = 'not a list' where id = 2; create table public.{table}_use (item_id int references public.{table} (id)); insert into public.{table}_use values (1)", db).ExecuteNonQueryAsync();
         await Read(await owner.PostAsync($"{api}/Queries/CreateSimpleQuery?queryName=Items&connectionName=Pg&schema=public&table={table}", null));
         string fields = """[{"valueField":"files","inputType":"Attachment"}]""";
         await Read(await owner.PostAsync($"{api}/Forms/CreateForm", Json($$"""{"formName":"Form","queryName":"Items","fields":{{fields}}}""")));
@@ -137,11 +134,7 @@ public class RunningTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
         Assert.Equal(HttpStatusCode.BadRequest, (await Update(new { action = "Rename", formName = "Form", primaryKeyValues = Key(1), attachmentField = "files", attachmentId = "missing", newName = "x.txt" })).StatusCode);
         // A field that holds no list of attachments is not written over.
         Assert.Equal(HttpStatusCode.BadRequest, (await Update(new { action = "Add", formName = "Form", primaryKeyValues = Key(2), attachmentField = "files", attachment })).StatusCode);
-        await using (var db = new NpgsqlConnection(database))
-        {
-            await db.OpenAsync();
-            Assert.Equal("not a list", await new NpgsqlCommand($"select files from public.{table} where id = 2", db).ExecuteScalarAsync());
-        }
+        Assert.Equal("not a list", await new NpgsqlCommand($"select files from public.{table} where id = 2", db).ExecuteScalarAsync());
 
         // While another table refers to the record, neither the form nor the sheet deletes it, nor its file.
         var delete = () => new HttpRequestMessage(HttpMethod.Delete, $"{api}/Form/DeleteRecord") { Content = Json(new { formName = "Form", primaryKeyValues = Key(1) }) };
@@ -151,11 +144,7 @@ public class RunningTests(ZenrilinFactory factory) : IClassFixture<ZenrilinFacto
         await Task.Delay(500);
         Assert.Equal("kept", await (await owner.GetAsync(download)).Content.ReadAsStringAsync());
 
-        await using (var db = new NpgsqlConnection(database))
-        {
-            await db.OpenAsync();
-            await new NpgsqlCommand($"delete from public.{table}_use", db).ExecuteNonQueryAsync();
-        }
+        await new NpgsqlCommand($"delete from public.{table}_use", db).ExecuteNonQueryAsync();
         await Read(await owner.SendAsync(delete()));
         for (int i = 0; i < 600 && (await owner.GetAsync(download)).IsSuccessStatusCode; i++)
             await Task.Delay(100);
