@@ -758,7 +758,7 @@ namespace Zenrilin.DataProviders
             return GetParameterSql(parameterName);
         }
 
-        public async Task InsertRecords(string schema, string tableName, DatabaseField[] fields, List<string[]> records, bool firstRowIsHeader, string culture, Action<int> progressCallback)
+        public async Task InsertRecords(string schema, string tableName, DatabaseField[] fields, List<string[]> records, bool firstRowIsHeader, string culture, Func<int, Task> progressCallback)
         {
             const int batchSize = 10;
             MakeConnection();
@@ -772,7 +772,8 @@ namespace Zenrilin.DataProviders
                 int currentBatchSize = Math.Min(batchSize, records.Count - currentIndex);
                 await InsertBatch(schema, tableName, fields, records, currentIndex, currentBatchSize, cultureInfo);
                 currentIndex += currentBatchSize;
-                progressCallback?.Invoke(currentIndex - dataRowOffset);
+                if (progressCallback != null)
+                    await progressCallback(currentIndex - dataRowOffset);
             }
         }
 

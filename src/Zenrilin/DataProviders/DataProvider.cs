@@ -1001,7 +1001,7 @@ public abstract class DataProvider : IEscapeIdentifier
         return GetParameterSql(parameterName);
     }
 
-    public async Task InsertRecords(string schema, string tableName, DatabaseField[] fields, List<string[]> records, bool firstRowIsHeader, string culture, Action<int> progressCallback)
+    public async Task InsertRecords(string schema, string tableName, DatabaseField[] fields, List<string[]> records, bool firstRowIsHeader, string culture, Func<int, Task> progressCallback)
     {
         const int batchSize = 10; // Process records in batches
         
@@ -1024,7 +1024,8 @@ public abstract class DataProvider : IEscapeIdentifier
             // Progress counts data rows done, with the header excluded; the case above reports 10,
             // 20 and 24. With only a header row the loop never runs and the callback is never
             // called.
-            progressCallback?.Invoke(currentIndex - dataRowOffset);
+            if (progressCallback != null)
+                await progressCallback(currentIndex - dataRowOffset);
         }
     }
 

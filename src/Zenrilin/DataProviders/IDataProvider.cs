@@ -252,7 +252,7 @@ namespace Zenrilin.DataProviders
         /// progressCallback is given a count as rows are inserted; when firstRowIsHeader is set,
         /// the first record is not inserted as data.
         /// </summary>
-        Task InsertRecords(string schemaName, string tableName, DatabaseField[] fields, List<string[]> records, bool firstRowIsHeader, string culture, Action<int> progressCallback);
+        Task InsertRecords(string schemaName, string tableName, DatabaseField[] fields, List<string[]> records, bool firstRowIsHeader, string culture, Func<int, Task> progressCallback);
         // The return value of InsertRecord is the newly assigned primary key for the given table.
         Task<string> InsertRecord(DbTransaction transaction, string schemaName, string tableName, DatabaseField[] fields, object[] values, string? identityColumn, bool returnRecord);
         /// <summary>
